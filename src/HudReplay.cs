@@ -278,7 +278,7 @@ namespace Streplay
                         b.LogPos = b.Info.States[firstOn].Pos;
                         // Only the line's panel adds a birth, so a line with several pieces counts
                         // once when others are moved up.
-                        if (b.Info.Kind == UiKind.Image && b.Info.Path.EndsWith("/LogsPosition/LogPrefab(Clone)/Panel (1)", StringComparison.Ordinal))
+                        if (b.Info.Kind == UiKind.Graphic && b.Info.Path.EndsWith("/LogsPosition/LogPrefab(Clone)/Panel (1)", StringComparison.Ordinal))
                             _logBirths.Add(b.LogBirth);
                     }
                 }

@@ -330,7 +330,7 @@ namespace Streplay
 
         private void Teardown()
         {
-            StopRender(aborted: true);
+            StopRender(cancelled: true);
             if (_audioPass != null) { _audioPass.Tap.Stop(); _audioPass = null; }
             _phase = Phase.Idle;
             // Resets time scaling and fixed-rate capture that playback or rendering may have

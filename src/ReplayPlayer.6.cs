@@ -26,7 +26,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         if (r.y < 12f) { ph += r.y - 12f; r = new Rect(r.x, 12f, pw, ph); }
         Claim(r);
         Ui.Panel(r);
-        Ui.Text(new Rect(r.x + 22f, r.y + 12f, 200f, 30f), "RENDER", 22, Ui.Bright, true, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(r.x + 22f, r.y + 12f, 200f, 30f), "RENDER", 22, Ui.Bright, true, anchor: TextAnchor.MiddleLeft);
         // The clip range falls back to the playhead and the end of the replay. An inverted or
         // empty range renders from the start point to the end.
         float a = _in ?? _t, b = _out ?? _data.Duration;
@@ -35,9 +35,9 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         // seconds-of-video division from going to zero.
         int fps = Mathf.Max(1, Plugin.RenderFps.Value);
         var ramp = RampFor(a, b);
-        int frames = PlanFrames(a, b, Speed, fps, ramp).Frames;
+        int frames = PlanFrames(a, b, Speed, fps, ramp).frames;
         Ui.Text(new Rect(r.x + 22f, r.y + 40f, pw - 260f, 18f),
-            $"{Fmt(a)} → {Fmt(b)}  ·  {(float)frames / fps:0.00} s of video  ·  {frames} frames", 12, Ui.Dim, false, style: TextAnchor.MiddleLeft);
+            $"{Fmt(a)} → {Fmt(b)}  ·  {(float)frames / fps:0.00} s of video  ·  {frames} frames", 12, Ui.Dim, false, anchor: TextAnchor.MiddleLeft);
 
         float ss = Ui.AutoW("Start render", Ui.IconFilm, 36f, 14);
         if (Ui.Button(new Rect(r.xMax - 52f - ss, r.y + 16f, ss, 36f), "Start render", false, Ui.Kind.Accent, Ui.IconFilm, 14, "Render the clip range (or from here to the end) from the camera you're in"))
@@ -49,7 +49,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         float lx = r.x + 22f;
         float fx = r.x + 140f;   // field column, shared by every row
         float y = r.y + 78f;
-        void Label(string s) => Ui.Text(new Rect(lx, y, 116f, 30f), s.ToUpperInvariant(), 12, Ui.Dim, true, style: TextAnchor.MiddleLeft);
+        void Label(string s) => Ui.Text(new Rect(lx, y, 116f, 30f), s.ToUpperInvariant(), 12, Ui.Dim, true, anchor: TextAnchor.MiddleLeft);
         void Section(string s) { Ui.Heading(new Rect(lx, y, 200f, 18f), s); y += 22f; }
 
         Section("Output");
@@ -66,7 +66,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
             _wText = _hText = null;
         }
         IntField(new Rect(fx + 244f, y, 70f, 30f), ref _wText, Plugin.RenderWidth);
-        Ui.Text(new Rect(fx + 318f, y, 14f, 30f), "×", 13, Ui.Dim, false, style: TextAnchor.MiddleCenter);
+        Ui.Text(new Rect(fx + 318f, y, 14f, 30f), "×", 13, Ui.Dim, false, anchor: TextAnchor.MiddleCenter);
         IntField(new Rect(fx + 334f, y, 70f, 30f), ref _hText, Plugin.RenderHeight);
         y += 36f;
         Label("Frame rate");
@@ -78,7 +78,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         // _fpsText is cleared so the field shows the preset and not stale typed text.
         if (nf != fi) { Plugin.RenderFps.Value = fpsOptions[nf]; _fpsText = null; }
         IntField(new Rect(fx + 244f, y, 70f, 30f), ref _fpsText, Plugin.RenderFps);   // any value: the fixed steps are just a shortcut
-        Ui.Text(new Rect(fx + 320f, y, 40f, 30f), "fps", 12, Ui.Dim, false, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(fx + 320f, y, 40f, 30f), "fps", 12, Ui.Dim, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Format");
         var fmts = new[] { RenderFormat.H264, RenderFormat.H265, RenderFormat.ProRes4444, RenderFormat.PngSequence };
@@ -91,7 +91,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         // This line is written back every frame, even when the value has not changed.
         Plugin.RenderAudio.Value = na == 1;
         if (Plugin.RenderAudio.Value)
-            Ui.Text(new Rect(fx + 152f, y, 300f, 30f), "recorded in real time before the render", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+            Ui.Text(new Rect(fx + 152f, y, 300f, 30f), "recorded in real time before the render", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 42f;
 
         Section("Motion");
@@ -107,7 +107,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
             // Choosing "Off" keeps the last sub-frame count, so turning blur back on restores it.
             if (nb > 0) Plugin.RenderSubFrames.Value = bl[nb - 1];
         }
-        Ui.Text(new Rect(fx + 312f, y, 160f, 30f), "sub-frames per frame", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(fx + 312f, y, 160f, 30f), "sub-frames per frame", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Shutter");
         float[] shut = { 90f, 180f, 270f, 360f };
@@ -143,7 +143,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
             _shutterText = null;
         }
         Ui.Tip(new Rect(fx, y, 300f, 30f), "Film: even streaks like a camera. Smooth: soft, frame-blended blur like HLAE / RSMB (sets a 360° shutter)");
-        Ui.Text(new Rect(fx + 312f, y, 200f, 30f), wt == BlurWeighting.Gaussian ? "HLAE / RSMB style" : "camera shutter", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(fx + 312f, y, 200f, 30f), wt == BlurWeighting.Gaussian ? "HLAE / RSMB style" : "camera shutter", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Slow-mo");
         float[] slows = { 0.2f, 0.3f, 0.5f };
@@ -166,7 +166,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
             if (nh != hi) Plugin.SlowMoHold.Value = holds[nh];
             Ui.Tip(new Rect(fx + 312f, y, 180f, 30f), "How long the kill stays fully slowed (replay time)");
         }
-        else Ui.Text(new Rect(fx + 312f, y, 200f, 30f), "eases in and out around your kills", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+        else Ui.Text(new Rect(fx + 312f, y, 200f, 30f), "eases in and out around your kills", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 42f;
 
         Section("Look");
@@ -183,7 +183,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         Label("Outlines");
         int no = Ui.Segmented(new Rect(fx, y, 140f, 30f), new[] { "Off", "On" }, Plugin.PlayerOutlines.Value ? 1 : 0);
         Plugin.PlayerOutlines.Value = no == 1;
-        Ui.Text(new Rect(fx + 152f, y, 300f, 30f), "around players, in your outline colours", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(fx + 152f, y, 300f, 30f), "around players, in your outline colours", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Viewmodel");
         bool kv = KestrelViewmodels.Installed;
@@ -196,7 +196,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         int nv = Ui.Segmented(vm, new[] { "Default", "Kestrel" }, kv && Plugin.Viewmodel.Value == ViewmodelStyle.Kestrel ? 1 : 0);
         GUI.enabled = true;
         if (kv) Plugin.Viewmodel.Value = nv == 1 ? ViewmodelStyle.Kestrel : ViewmodelStyle.Default;
-        Ui.Text(new Rect(fx + 212f, y, 300f, 30f), kv ? "Kestrel: as set in Minimal Viewmodels Reborn" : "Kestrel needs Minimal Viewmodels Reborn", 11, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+        Ui.Text(new Rect(fx + 212f, y, 300f, 30f), kv ? "Kestrel: as set in Minimal Viewmodels Reborn" : "Kestrel needs Minimal Viewmodels Reborn", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Folder");
         // Every keystroke in the folder field is stored at once. A blank value means the default
@@ -204,7 +204,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         string fo = Ui.Field(new Rect(fx, y, pw - 160f, 30f), Plugin.RenderFolder.Value, 200);
         if (fo != Plugin.RenderFolder.Value) Plugin.RenderFolder.Value = fo;
         if (string.IsNullOrWhiteSpace(Plugin.RenderFolder.Value))
-            Ui.Text(new Rect(fx + 10f, y, pw - 180f, 30f), Path.Combine(Plugin.ReplayFolder.Value, "renders"), 12, Ui.Faint, false, style: TextAnchor.MiddleLeft);
+            Ui.Text(new Rect(fx + 10f, y, pw - 180f, 30f), Path.Combine(Plugin.ReplayFolder.Value, "renders"), 12, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 40f;
         string dir = Ffmpeg.Cached;
         // The ffmpeg line is only shown for video formats, since a PNG sequence does not need it.

@@ -361,6 +361,7 @@ namespace Streplay
             Current, FirstPerson, Chase, Orbit, VictimPov,
             VictimCam,
             Drone, Low, Flyby, Sweep, TopDown, Static,
+            None, ViewOnly,   // not in Angles; ViewOnly shares FirstPerson's file
         }
 
         static readonly Vector3[] VictimSpots =

@@ -20,9 +20,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 
 	public static ReplayPlayer Instance;
 
-	enum Phase { None, Loading, Ready, Error }
-
-	Phase _phase = Phase.None;
+	Phase _phase = Phase.Idle;
 	ReplayData _data;
 	ReplayMeta _meta;
 	string _loadError;
@@ -70,7 +68,6 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	string _wText = "1920", _hText = "1080", _fpsText = "60", _shutterText = "180";
 	bool _startRender;
 
-	enum CamMode { Original, Chase, Orbit, VictimCam, Drone, Low, Static, Flyby, Sweep, TopDown }
 	CamMode _camMode;
 	Puppet _hudBoundTo;
 	Vector3 _freePos;

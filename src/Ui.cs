@@ -35,11 +35,12 @@ internal static class Ui
     public static readonly Color OnAccent = new(0.040f, 0.070f, 0.045f);
     public static readonly Color PrimaryBg = new(0.820f, 0.930f, 0.780f);
 
-    public enum Kind { Normal, Accent, Primary, Ghost, Danger }
+    public enum Kind { Normal, Accent, Primary, Ghost, Danger, NormalHover }
 
     /// <summary>How far a slanted edge leans, per unit of height.</summary>
     public const float SlantTan = 0.2126f;
     public const float PadX = 16f;
+    public const float IconSize = 16f;
 
     /// <summary>The game's own font when one is found; IMGUI needs a dynamic font, so a TMP asset's
     /// source file is used when that's where it lives. Falls back to an OS font.</summary>
@@ -275,6 +276,8 @@ internal static class Ui
                     fill = h ? new Color(.360f, .120f, .090f, 1) : Raised; ink = h ? Bright : new Color(1, .6f, .52f); break;
                 case Kind.Ghost:
                     fill = h ? Raised : new Color(0, 0, 0, 0); ink = h ? Bright : Dim; break;
+                case Kind.NormalHover:
+                    fill = held ? new Color(.2f, .28f, .23f) : RaisedHover; ink = TextC; break;
                 default:
                     fill = on ? PrimaryBg : held ? new Color(.2f, .28f, .23f) : h ? RaisedHover : Raised;
                     ink = on ? OnAccent : TextC; break;
@@ -286,7 +289,7 @@ internal static class Ui
         string up = string.IsNullOrEmpty(label) ? "" : label.ToUpperInvariant();
         if (icon != null)
         {
-            float ds = Mathf.Min(16, r.height - 12);
+            float ds = Mathf.Min(IconSize, r.height - 12);
             // The extra 8 is the gap between icon and text; icon and text are centred as one
             // group.
             float tw = up.Length == 0 ? 0 : Measure(up, size, true) + 8;
