@@ -42,6 +42,7 @@ public sealed class StartupTests(HostFixture host)
         var ensure = typeof(Plugin).GetMethod("EnsureReplayFolder", BindingFlags.NonPublic | BindingFlags.Static);
         string saved = Plugin.ReplayFolder.Value, xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         string local = Path.Combine(host.GameDir, "localappdata");
+        Directory.CreateDirectory(local);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", local); // %LocalAppData% here
         try
         {

@@ -13,7 +13,7 @@ public static class Engine
 
     public static readonly List<string> OpenedUrls = new();
 
-    // (level, message): "Error" for exceptions thrown by messages and coroutines, else "Warning"/"Info".
+    // (level, message): "Error" for exceptions thrown by messages and coroutines and for unknown scene loads.
     public static event Action<string, string> Log;
 
     internal static int nextId;

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
     public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     public class AnimatorControllerParameter

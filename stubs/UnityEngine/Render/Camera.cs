@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, Depth = 3 }
 
     public sealed class Camera : Behaviour
     {
@@ -19,8 +19,8 @@ namespace UnityEngine
         public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public bool orthographic, allowHDR = true;
-        /// <summary>What a render clears its target to (Skybox and SolidColor clear the colour).</summary>
-        public Color backgroundColor = new(0.19f, 0.3f, 0.47f, 0f);
+        /// <summary>What a render clears its target to (Depth keeps the colour).</summary>
+        internal Color backgroundColor = new(0.19f, 0.3f, 0.47f, 0f);
         Matrix4x4 customProjection;
         bool hasCustomProjection;
 
@@ -97,7 +97,7 @@ namespace UnityEngine
         public void Render()
         {
             Raise(onPreRender);
-            if (clearFlags <= CameraClearFlags.SolidColor) (targetTexture != null ? targetTexture : ScreenTarget).Fill(backgroundColor);
+            if (clearFlags < CameraClearFlags.Depth) (targetTexture != null ? targetTexture : ScreenTarget).Fill(backgroundColor);
             Raise(onPostRender);
         }
 
@@ -189,7 +189,7 @@ namespace UnityEngine
         public static int PropertyToID(string name) => Crc.Of(name);
 
         /// <summary>One shader per name, made on first use.</summary>
-        public static Shader Find(string name)
+        internal static Shader Find(string name)
         {
             if (!found.TryGetValue(name, out var s) || s == null) found[name] = s = new Shader { name = name };
             return s;

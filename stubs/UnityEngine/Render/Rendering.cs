@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Unity.Collections;
 
 namespace UnityEngine.Rendering
@@ -30,7 +29,7 @@ namespace UnityEngine.Rendering
         public bool done => true;
         public bool hasError => data == null;
         public void WaitForCompletion() { }
-        public NativeArray<T> GetData<T>() where T : struct => new(MemoryMarshal.Cast<byte, T>(data).ToArray());
+        public NativeArray<T> GetData<T>() where T : struct => NativeArray<T>.Over(data);
     }
 
     public static class AsyncGPUReadback
@@ -88,16 +87,19 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public sealed class PostProcessLayer : MonoBehaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+        public enum Antialiasing { None }
         public Transform volumeTrigger;
         public LayerMask volumeLayer;
         public Antialiasing antialiasingMode;
-        internal PostProcessResources m_Resources;
+        /// <summary>The package's resources, as a layer set up in the editor has them.</summary>
+        internal PostProcessResources m_Resources = PostProcessResources.Shared;
         public void Init(PostProcessResources resources) => m_Resources = resources;
     }
 
     public sealed class PostProcessResources : Object
     {
+        static PostProcessResources shared;
+        internal static PostProcessResources Shared => shared != null ? shared : shared = new() { name = "PostProcessResources" };
         public sealed class Shaders { public Shader texture2dLerp = Shader.Find("Hidden/PostProcessing/Texture2DLerp"); }
         public Shaders shaders = new();
     }

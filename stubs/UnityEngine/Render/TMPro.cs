@@ -7,9 +7,9 @@ using UnityEngine.UI;
 namespace TMPro;
 
 /// <summary>TMP's bit layout: horizontal alignment in the low byte, vertical in the next.</summary>
-public enum TextAlignmentOptions { TopLeft = 0x101, Left = 0x201, Center = 0x202 }
+public enum TextAlignmentOptions { TopLeft = 0x101 }
 public enum HorizontalAlignmentOptions { Center = 0x2 }
-public enum FontStyles { Normal = 0, Bold = 1 }
+public enum FontStyles { Normal = 0 }
 
 public abstract class TMP_Text : MaskableGraphic
 {

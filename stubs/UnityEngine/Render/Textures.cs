@@ -15,15 +15,15 @@ namespace UnityEngine
     public enum TextureWrapMode { Clamp = 1 }
 
     /// <summary>
-    /// width x height pixels, row 0 at the bottom: Color32 for 8-bit formats, four floats for float ones.
+    /// width x height pixels, row 0 at the bottom: RGBA bytes for 8-bit formats, four floats for float ones.
     /// A clear is kept as one colour until a pixel is needed, so clearing a frame costs nothing.
     /// </summary>
     public class Texture : Object
     {
         internal readonly int w, h;
         readonly bool hdr;
-        Color32[] px;
-        float[] fx;
+        byte[] bytes;
+        float[] floats;
         bool pending = true;
         Color fill;
         public FilterMode filterMode;
@@ -36,23 +36,30 @@ namespace UnityEngine
 
         internal void Fill(Color c) { pending = true; fill = hdr ? c : (Color)(Color32)c; }
 
-        internal void Free() { px = null; fx = null; pending = true; fill = default; }
+        internal void Free() { bytes = null; floats = null; pending = true; fill = default; }
 
         internal void Ready()
         {
-            if (hdr) fx ??= new float[w * h * 4]; else px ??= new Color32[w * h];
+            if (hdr) floats ??= new float[w * h * 4]; else bytes ??= new byte[w * h * 4];
             if (!pending) return;
             pending = false;
-            if (!hdr) Array.Fill(px, (Color32)fill);
-            else for (int i = 0; i < fx.Length; i += 4) { fx[i] = fill.r; fx[i + 1] = fill.g; fx[i + 2] = fill.b; fx[i + 3] = fill.a; }
+            if (hdr) for (int i = 0; i < floats.Length; i += 4) { floats[i] = fill.r; floats[i + 1] = fill.g; floats[i + 2] = fill.b; floats[i + 3] = fill.a; }
+            else
+            {
+                Color32 c = fill;
+                MemoryMarshal.Cast<byte, int>(bytes.AsSpan()).Fill(BitConverter.ToInt32([c.r, c.g, c.b, c.a]));
+            }
         }
 
-        Color Get(int i) => hdr ? new Color(fx[4 * i], fx[4 * i + 1], fx[4 * i + 2], fx[4 * i + 3]) : px[i];
+        Color Get(int i) => hdr
+            ? new Color(floats[4 * i], floats[4 * i + 1], floats[4 * i + 2], floats[4 * i + 3])
+            : new Color32(bytes[4 * i], bytes[4 * i + 1], bytes[4 * i + 2], bytes[4 * i + 3]);
 
         internal void Set(int i, Color c)
         {
-            if (!hdr) { px[i] = c; return; }
-            fx[4 * i] = c.r; fx[4 * i + 1] = c.g; fx[4 * i + 2] = c.b; fx[4 * i + 3] = c.a;
+            if (hdr) { floats[4 * i] = c.r; floats[4 * i + 1] = c.g; floats[4 * i + 2] = c.b; floats[4 * i + 3] = c.a; return; }
+            Color32 b = c;
+            bytes[4 * i] = b.r; bytes[4 * i + 1] = b.g; bytes[4 * i + 2] = b.b; bytes[4 * i + 3] = b.a;
         }
 
         /// <summary>dst = src scaled to dst's size (nearest pixel), or lerp(src, to, t) when 'to' is given.</summary>
@@ -60,7 +67,7 @@ namespace UnityEngine
         {
             if (src.pending && (to == null || to.pending)) { dst.Fill(to == null ? src.fill : Color.Lerp(src.fill, to.fill, t)); return; }
             src.Ready(); to?.Ready(); dst.Ready();
-            if (to == null && !src.hdr && !dst.hdr && src.w == dst.w && src.h == dst.h) { Array.Copy(src.px, dst.px, dst.px.Length); return; }
+            if (to == null && !src.hdr && !dst.hdr && src.w == dst.w && src.h == dst.h) { src.bytes.CopyTo(dst.bytes, 0); return; }
             for (int y = 0; y < dst.h; y++)
                 for (int x = 0; x < dst.w; x++)
                 {
@@ -78,9 +85,9 @@ namespace UnityEngine
             for (int y = 0; y < rh; y++)
                 for (int x = 0; x < rw; x++)
                 {
-                    int fx0 = sx + x, fy0 = sy + y, tx = dx + x, ty = dy + y;
-                    if (fx0 >= 0 && fy0 >= 0 && fx0 < src.w && fy0 < src.h && tx >= 0 && ty >= 0 && tx < w && ty < h)
-                        Set(ty * w + tx, src.Get(fy0 * src.w + fx0));
+                    int fx = sx + x, fy = sy + y, tx = dx + x, ty = dy + y;
+                    if (fx >= 0 && fy >= 0 && fx < src.w && fy < src.h && tx >= 0 && ty >= 0 && tx < w && ty < h)
+                        Set(ty * w + tx, src.Get(fy * src.w + fx));
                 }
         }
 
@@ -88,10 +95,11 @@ namespace UnityEngine
         internal byte[] Rgba()
         {
             Ready();
+            if (!hdr) return (byte[])bytes.Clone();
             var b = new byte[w * h * 4];
             for (int i = 0; i < w * h; i++)
             {
-                Color32 c = hdr ? (Color32)Get(i) : px[i];
+                Color32 c = Get(i);
                 b[4 * i] = c.r; b[4 * i + 1] = c.g; b[4 * i + 2] = c.b; b[4 * i + 3] = c.a;
             }
             return b;
@@ -129,7 +137,7 @@ namespace UnityEngine
             CopyFrom(RenderTexture.active != null ? RenderTexture.active : Camera.ScreenTarget,
                 (int)source.x, (int)source.y, (int)source.width, (int)source.height, destX, destY);
 
-        public NativeArray<T> GetRawTextureData<T>() where T : struct => new(MemoryMarshal.Cast<byte, T>(Rgba()).ToArray());
+        public NativeArray<T> GetRawTextureData<T>() where T : struct => NativeArray<T>.Over(Rgba());
     }
 
     public class RenderTexture : Texture
@@ -236,6 +244,8 @@ namespace Unity.Collections
     {
         readonly T[] items;
         internal NativeArray(T[] array) => items = array;
+        /// <summary>Bytes seen as T (shared when T is byte).</summary>
+        internal static NativeArray<T> Over(byte[] data) => new((object)data as T[] ?? MemoryMarshal.Cast<byte, T>(data).ToArray());
         public void CopyTo(T[] array) => Array.Copy(items, array, items.Length);
     }
 }
