@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BepInEx.StandIn;
 using GameStandIn;
 using UnityEngine;
@@ -74,7 +76,7 @@ public static class Host
         {
             switch (a[0])
             {
-                case "wait": Engine.RunSeconds(F(a[1])); break;
+                case "wait": Paced(F(a[1])); break;
                 case "frames": Engine.RunFrames(int.Parse(a[1])); break;
                 case "key": HostInput.Tap(Key(a[1])); Engine.RunFrames(2); break;
                 case "down": HostInput.Down(Key(a[1])); Engine.Frame(); break;
@@ -96,6 +98,20 @@ public static class Host
             return $"bad command '{line.Trim()}': {e.Message}";
         }
         return "";
+    }
+
+    /// <summary>Runs S seconds of frames paced to the wall clock (60 a second, as the game runs), so that the
+    /// plugin's background threads get the time they would have in the game; `frames N` runs flat out.</summary>
+    static void Paced(float s)
+    {
+        var clock = Stopwatch.StartNew();
+        int n = (int)MathF.Round(s / Engine.Step);
+        for (int i = 1; i <= n; i++)
+        {
+            Engine.Frame();
+            double ahead = i * (double)Engine.Step - clock.Elapsed.TotalSeconds;
+            if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+        }
     }
 
     /// <summary>The game's actions.</summary>

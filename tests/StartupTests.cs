@@ -33,7 +33,7 @@ public sealed class StartupTests(HostFixture host)
         // Every hook is in place, and the start logged no error.
         Assert.Contains(host.StartLog, l => l.Contains("STREPLAY 1.1.2 loaded"));
         Assert.DoesNotContain(host.StartLog, l => l.Contains("Could not hook") || l.StartsWith("[Error"));
-        Assert.True(File.ReadAllText(Path.Combine(host.GameDir, "BepInEx", "LogOutput.log")).Contains("[Info   :STREPLAY]"));
+        Assert.Contains("[Info   :STREPLAY]", File.ReadAllText(Path.Combine(host.GameDir, "BepInEx", "LogOutput.log")));
     }
 
     [Fact]
