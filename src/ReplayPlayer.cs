@@ -65,7 +65,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	float _engineT;
 
 	bool _renderPanel;
-	string _wText = "1920", _hText = "1080", _fpsText = "60", _shutterText = "180";
+	string _wText, _hText, _fpsText, _shutterText;
 	bool _startRender;
 
 	CamMode _camMode;

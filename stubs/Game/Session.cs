@@ -156,13 +156,21 @@ public class VoiceChatUI : MonoBehaviour
     private void Awake() => Instance = this;
 }
 
-/// <summary>The main menu; its start menu is the title screen.</summary>
+/// <summary>The main menu; its start menu is the title screen, left by a click (its PLAY, through the menu's
+/// EventSystem: not while the plugin has switched that off).</summary>
 public class MenuController : MonoBehaviour
 {
     public static MenuController Instance;
     public GameObject startMenu;
 
     private void Awake() => Instance = this;
+
+    private void Update()
+    {
+        if (startMenu == null || !startMenu.activeSelf || !Input.GetKeyDown(KeyCode.Mouse0)) return;
+        foreach (var es in FindObjectsOfType<UnityEngine.EventSystems.EventSystem>())
+            if (es.enabled) { startMenu.SetActive(false); return; }
+    }
 }
 
 /// <summary>The lobby state: in a lobby, or searching for a quick match. Kept across scenes.</summary>

@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Streplay.Tests;
+
+/// <summary>Issue 3: every round played is saved as .strp + .strp.json, with markers, sounds, the disk guard and retention.</summary>
+[Collection("Host")]
+public sealed class RecordingTests(HostFixture host)
+{
+    /// <summary>Runs body from the main menu with a fresh, empty replay folder; restores the folder and the settings after.</summary>
+    void InFreshFolder(Action<string> body)
+    {
+        string saved = Plugin.ReplayFolder.Value, dir = Directory.CreateTempSubdirectory("streplay-rec-").FullName;
+        bool rec = Plugin.RecordEnabled.Value;
+        float limit = Plugin.MaxFolderSizeGB.Value;
+        host.Run("menu");
+        Plugin.ReplayFolder.Value = dir;
+        try { body(dir); }
+        finally
+        {
+            host.Run("menu");
+            Disk.TestFree = -1;
+            Plugin.RecordEnabled.Value = rec;
+            Plugin.MaxFolderSizeGB.Value = limit;
+            WaitRetention();
+            Plugin.ReplayFolder.Value = saved;
+        }
+    }
+
+    /// <summary>The rounds saved in dir, oldest first.</summary>
+    static List<ReplayMeta> Rounds(string dir) =>
+        Directory.GetFiles(dir, "*.strp.json").Select(ReplayMeta.Load).OrderBy(m => m.StartUtc).ToList();
+
+    /// <summary>Runs frames until retention's background pass is over.</summary>
+    static void WaitRetention()
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (Retention.Running && DateTime.UtcNow < until) Engine.Frame();
+        Assert.False(Retention.Running);
+    }
+
+    [Fact]
+    public void PlayedRoundIsSavedAsReplayAndSidecar() => InFreshFolder(dir =>
+    {
+        host.Run("join Factory Alice Bob Carol", "wait 1");
+        Assert.Contains("REC", host.Run("screen"));
+        host.Run("walk Alice 2 0 3", "aim Alice 20 -5", "shoot Alice", "sound Bob taunt", "wait 1",
+            "kill Alice Bob Bayshore head", "wait 1", "kill Carol Alice Shotgun", "wait 2");
+        Assert.Single(Directory.GetFiles(dir, "*.strp"));
+        host.Run("leave", "wait 1");
+        Assert.DoesNotContain("REC", host.Run("screen"));
+
+        var meta = Assert.Single(Rounds(dir));
+        Assert.True(File.Exists(meta.ReplayPath));
+        Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d_Factory\.strp$", meta.ReplayFile);
+        Assert.True(meta.Finished);
+        Assert.InRange(meta.Duration, 5f, 6f);
+        Assert.Equal((1, 1), (meta.Take, meta.Part));
+        Assert.Equal(new[] { "Alice", "Bob", "Carol" }, meta.Players.OrderBy(p => p.PlayerId).Select(p => p.Name));
+        Assert.Equal("Alice", Assert.Single(meta.Players, p => p.IsLocal).Name);
+        Assert.Equal(new[] { "Kill: Bob", "Died" }, meta.Markers.Select(m => m.Label));
+
+        var data = ReplayIO.Read(meta.ReplayPath);
+        Assert.Equal("Factory", data.Header.Scene);
+        Assert.InRange(data.Frames.Count, 250, 400);
+        var alice = Assert.Single(data.Objects, o => o.Player?.Name == "Alice");
+        Assert.True(alice.Player.IsLocal && alice.IsPlayer);
+        Assert.Equal(new[] { "Alice", "Bob", "Carol" }, data.Objects.Where(o => o.IsPlayer).Select(o => o.Player.Name).OrderBy(n => n));
+        Assert.Contains(data.Objects, o => o.Name == "Crate" && o.IsSceneObject);
+        Assert.Equal(9, alice.BonePaths.Length);
+        var pose = data.Frames[^1].Objects.Single(s => s.Obj == alice.Index);
+        Assert.Equal(new Vector3(2f, 0f, 3f), pose.Pos);
+        Assert.True(pose.HasPlayer && pose.VmPos.Length > 0 && pose.BoneRot.Length == 9);
+        Assert.Equal(new[] { "ExplodeForAll", "RpcSendChatLineToAllObservers", "ShootObservers", "SpawnVFX" },
+            data.Events.Select(e => e.Method).Distinct().OrderBy(m => m));
+        var shot = Assert.Single(data.Sounds, s => s.Clip == "bayshore_shot");
+        Assert.True(shot.InRpc);
+        Assert.Equal("ShootObservers", shot.Rpc.Method);
+        Assert.False(Assert.Single(data.Sounds, s => s.Clip == "taunt").InRpc);
+        Assert.Contains(data.Sounds, s => s.Clip == "kill_confirm");
+        Assert.Equal(new[] { "Kill", "Died" }, data.Markers.Select(m => m.Label));
+        Assert.NotEmpty(data.ViewStates);
+        Assert.NotEmpty(data.Ui);
+    });
+
+    [Fact]
+    public void TakesAndPartsChainShortTakesDropAndF9Toggles() => InFreshFolder(dir =>
+    {
+        string nonMap = Plugin.NonMapScenes.Value;
+        try
+        {
+            // Non-map scenes are never recorded: the menu, the victory screen and a scene listed in NonMapScenes.
+            Plugin.NonMapScenes.Value = nonMap + ",Rooftops";
+            host.Run("wait 1", "join Rooftops Alice Bob", "wait 4", "leave", "wait 1");
+            Assert.Empty(Directory.GetFiles(dir));
+
+            // A new take after 3 s closes the file; F9 off and on within a take starts its next part.
+            host.Run("join Factory Alice Bob", "wait 1", "take", "wait 3");
+            Assert.Single(Directory.GetFiles(dir, "*.strp"));   // a take seen in the first 3 s doesn't split
+            host.Run("take", "wait 4");
+            Assert.Contains(host.Log, l => l.EndsWith("Take 3 started"));
+            host.Run("key F9");
+            Assert.False(Plugin.RecordEnabled.Value);
+            Assert.Contains("Enabled = false", File.ReadAllText(host.CfgPath));
+            string off = host.Run("screen");
+            Assert.Contains("RECORDING OFF", off);
+            Assert.Contains("F9 to turn it back on", off);
+            Assert.DoesNotContain("REC\n", off);
+            Assert.Equal(2, Rounds(dir).Count(m => m.Finished));   // turning it off saved the round so far
+            host.Run("wait 2", "key F9");
+            Assert.Contains("F9 to turn it off", host.Run("screen"));
+            host.Run("wait 4", "leave", "wait 1");
+            var rounds = Rounds(dir);
+            Assert.Equal(new[] { (1, 1), (3, 1), (3, 2) }, rounds.Select(m => (m.Take, m.Part)));
+            Assert.Equal(new[] { 0, 1, 2 }, rounds.Select(m => m.RoundIndex));
+            Assert.Single(rounds.Select(m => m.SessionId).Distinct());
+            Assert.All(rounds, m => Assert.True(m.Finished && File.Exists(m.ReplayPath)));
+
+            // A take under 3 s with nothing marked is dropped; one with a marker is kept.
+            host.Run("join Factory Alice Bob", "wait 1", "leave", "wait 1");
+            Assert.Equal(3, Rounds(dir).Count);
+            Assert.Equal(6, Directory.GetFiles(dir).Length);
+            host.Run("join Factory Alice Bob", "wait 1", "key F8", "leave", "wait 1");
+            var marked = Rounds(dir)[^1];
+            Assert.Equal(4, Rounds(dir).Count);
+            Assert.Equal((1, 1, "Marker"), (marked.Take, marked.Part, Assert.Single(marked.Markers).Label));
+            Assert.NotEqual(rounds[0].SessionId, marked.SessionId);   // a new match
+        }
+        finally { Plugin.NonMapScenes.Value = nonMap; }
+    });
+
+    [Fact]
+    public void MarkersCoalesceNameTheVictimAndF8FlagsTheLastKill() => InFreshFolder(dir =>
+    {
+        float grace = Plugin.MarkerKillGrace.Value;
+        try
+        {
+            Plugin.MarkerKillGrace.Value = 2f;
+            host.Run("join Factory Alice Bob Carol Dave", "wait 1");
+            // Two kills within 0.15 s make one marker, named after the first victim by its kill-feed line.
+            host.Run("kill Alice Bob Bayshore", "kill Alice Carol Revolver", "wait 1");
+            // F8 within the grace flags the last kill (the coalesced one is added then); a second press adds a plain marker.
+            Assert.Contains("your last kill\n", host.Run("key F8", "screen"));
+            Assert.Contains("this moment", host.Run("key F8", "screen"));
+            // Others' kills add no marker; a self-kill stays "Kill"; the local player's deaths coalesce into one "Died".
+            host.Run("wait 3", "kill Dave Bob Shotgun", "kill Alice Alice Bayshore", "kill Dave Alice Shotgun", "wait 3");
+            // Past the grace F8 adds a marker again.
+            host.Run("key F8", "wait 1");
+            var m = Assert.Single(Rounds(dir));
+            Assert.Equal(new[] { ("Kill: Bob", true), ("Flagged kill: Carol", false), ("Marker", false), ("Kill", true), ("Died", true), ("Marker", false) },
+                m.Markers.Select(k => (k.Label, k.Auto)));
+
+            // The kill just before a new take is flagged in the previous round's file.
+            host.Run("kill Alice Dave Bayshore", "take", "wait 1");
+            Assert.Contains("your last kill, previous round", host.Run("key F8", "screen"));
+            var rounds = Rounds(dir);
+            Assert.Equal(2, rounds.Count);
+            Assert.Equal("Flagged kill: Dave", rounds[0].Markers[^1].Label);
+            Assert.Empty(rounds[1].Markers);
+
+            // With recording off in a map F8 says so.
+            host.Run("wait 3", "key F9");
+            Assert.Contains("RECORDING IS OFF", host.Run("key F8", "screen"));
+            Assert.Empty(Rounds(dir)[^1].Markers);
+        }
+        finally { Plugin.MarkerKillGrace.Value = grace; }
+    });
+
+    [Fact]
+    public void SoundsBecomeEventsOrTrackedSources()
+    {
+        string ignored = Plugin.IgnoredSoundClips.Value;
+        try
+        {
+            InFreshFolder(dir =>
+            {
+                Plugin.IgnoredSoundClips.Value = "VOICE,hum";
+                host.Run("join Factory Alice Bob", "wait 1", "sound Bob VOICE_7", "sound Alice humming", "sound Bob laugh");
+                // Play on a networked source (the game's looped or long sounds) makes a tracked source.
+                var alice = UnityEngine.Object.FindObjectsOfType<PlayerValues>().Single(v => v.playerClient.PlayerName == "Alice");
+                var src = alice.GetComponent<AudioSource>();
+                src.clip = Sounds.Clip("engine", 0.5f);
+                src.Play();
+                host.Run("wait 4", "leave", "wait 1");
+                var data = ReplayIO.Read(Assert.Single(Directory.GetFiles(dir, "*.strp")));
+                Assert.Equal(new[] { "laugh" }, data.Sounds.Select(e => e.Clip));
+                var tracked = Assert.Single(data.AudioSources.Values);
+                Assert.Equal("Alice", data.Objects[tracked.Obj].Player.Name);
+                Assert.Equal(new[] { (true, "engine"), (false, "engine") }, tracked.States.Select(st => (st.Playing, st.Clip)));
+            });
+        }
+        finally { Plugin.IgnoredSoundClips.Value = ignored; }
+    }
+
+    [Fact]
+    public void LowDiskPausesRecordingAndSpaceResumesIt() => InFreshFolder(dir =>
+    {
+        host.Run("join Factory Alice Bob", "wait 1");
+        Disk.TestFree = 1L << 30;
+        // Below 2 GB retention runs first; once it is stuck the next check pauses and saves the round.
+        Until(() => host.Run("screen").Contains("RECORDING PAUSED"), 12);
+        Assert.True(Retention.Stuck);
+        Assert.Contains(host.Log, l => l.Contains("Recording paused: 1.0 GB free"));
+        Assert.False(Recorder.Instance.IsRecording);
+        Assert.True(Assert.Single(Rounds(dir)).Finished);
+        // 2.2 GB is not enough to resume (it gives the one low-space notice); 2.5 GB is.
+        Disk.TestFree = 2200L << 20;
+        Until(() => host.Log.Any(l => l.Contains("Low disk space: 2.1 GB free")), 6);
+        Assert.False(Retention.Stuck || Recorder.Instance.IsRecording);
+        Disk.TestFree = 3L << 30;
+        Until(() => host.Run("screen").Contains("RECORDING RESUMED"), 6);
+        Until(() => Recorder.Instance.IsRecording, 1);
+        host.Run("wait 5.5", "leave", "wait 1");
+        Assert.Single(host.Log, l => l.Contains("Low disk space"));
+        Assert.Equal(new[] { (1, 1), (1, 2) }, Rounds(dir).Select(m => (m.Take, m.Part)));
+    });
+
+    /// <summary>Runs frames until done() holds, for at most that many game seconds.</summary>
+    void Until(Func<bool> done, float seconds)
+    {
+        for (int i = 0; i < seconds * 6 && !done(); i++) host.Run("frames 10");
+        Assert.True(done());
+    }
+}
