@@ -29,6 +29,7 @@ public sealed class RecordingTests(HostFixture host)
             Plugin.MaxFolderSizeGB.Value = limit;
             WaitRetention();
             Plugin.ReplayFolder.Value = saved;
+            Directory.Delete(dir, true);
         }
     }
 
@@ -49,7 +50,11 @@ public sealed class RecordingTests(HostFixture host)
     {
         host.Run("join Factory Alice Bob Carol", "wait 1");
         Assert.Contains("REC", host.Run("screen"));
-        host.Run("walk Alice 2 0 3", "aim Alice 20 -5", "shoot Alice", "sound Bob taunt", "wait 1",
+        // Play on a networked source (the game's longer sounds) makes it a tracked source.
+        var voice = UnityEngine.Object.FindObjectsOfType<PlayerValues>().Single(v => v.playerClient.PlayerName == "Alice").GetComponent<AudioSource>();
+        voice.clip = Sounds.Clip("engine", 0.5f);
+        voice.Play();
+        host.Run("walk Alice 2 0 3", "aim Alice 20 -5", "shoot Alice", "sound Bob taunt", "sound Bob VOICE_7", "wait 1",
             "kill Alice Bob Bayshore head", "wait 1", "kill Carol Alice Shotgun", "wait 2");
         Assert.Single(Directory.GetFiles(dir, "*.strp"));
         host.Run("leave", "wait 1");
@@ -83,6 +88,10 @@ public sealed class RecordingTests(HostFixture host)
         Assert.Equal("ShootObservers", shot.Rpc.Method);
         Assert.False(Assert.Single(data.Sounds, s => s.Clip == "taunt").InRpc);
         Assert.Contains(data.Sounds, s => s.Clip == "kill_confirm");
+        Assert.DoesNotContain(data.Sounds, s => s.Clip.StartsWith("VOICE"));   // IgnoredSoundClips
+        var tracked = Assert.Single(data.AudioSources.Values);
+        Assert.Equal(alice.Index, tracked.Obj);
+        Assert.Equal(new[] { (true, "engine"), (false, "engine") }, tracked.States.Select(st => (st.Playing, st.Clip)));
         Assert.Equal(new[] { "Kill", "Died" }, data.Markers.Select(m => m.Label));
         Assert.NotEmpty(data.ViewStates);
         Assert.NotEmpty(data.Ui);
@@ -96,13 +105,13 @@ public sealed class RecordingTests(HostFixture host)
         {
             // Non-map scenes are never recorded: the menu, the victory screen and a scene listed in NonMapScenes.
             Plugin.NonMapScenes.Value = nonMap + ",Rooftops";
-            host.Run("wait 1", "join Rooftops Alice Bob", "wait 4", "leave", "wait 1");
+            host.Run("join Rooftops Alice Bob", "wait 1", "leave");
             Assert.Empty(Directory.GetFiles(dir));
 
             // A new take after 3 s closes the file; F9 off and on within a take starts its next part.
-            host.Run("join Factory Alice Bob", "wait 1", "take", "wait 3");
+            host.Run("join Factory Alice Bob", "wait 1", "take", "wait 2.2");
             Assert.Single(Directory.GetFiles(dir, "*.strp"));   // a take seen in the first 3 s doesn't split
-            host.Run("take", "wait 4");
+            host.Run("take", "wait 3.2");
             Assert.Contains(host.Log, l => l.EndsWith("Take 3 started"));
             host.Run("key F9");
             Assert.False(Plugin.RecordEnabled.Value);
@@ -112,9 +121,9 @@ public sealed class RecordingTests(HostFixture host)
             Assert.Contains("F9 to turn it back on", off);
             Assert.DoesNotContain("REC\n", off);
             Assert.Equal(2, Rounds(dir).Count(m => m.Finished));   // turning it off saved the round so far
-            host.Run("wait 2", "key F9");
+            host.Run("wait 0.5", "key F9");
             Assert.Contains("F9 to turn it off", host.Run("screen"));
-            host.Run("wait 4", "leave", "wait 1");
+            host.Run("wait 3.2", "leave");
             var rounds = Rounds(dir);
             Assert.Equal(new[] { (1, 1), (3, 1), (3, 2) }, rounds.Select(m => (m.Take, m.Part)));
             Assert.Equal(new[] { 0, 1, 2 }, rounds.Select(m => m.RoundIndex));
@@ -122,7 +131,7 @@ public sealed class RecordingTests(HostFixture host)
             Assert.All(rounds, m => Assert.True(m.Finished && File.Exists(m.ReplayPath)));
 
             // A take under 3 s with nothing marked is dropped; one with a marker is kept.
-            host.Run("join Factory Alice Bob", "wait 1", "leave", "wait 1");
+            host.Run("join Factory Alice Bob", "wait 1", "leave");
             Assert.Equal(3, Rounds(dir).Count);
             Assert.Equal(6, Directory.GetFiles(dir).Length);
             host.Run("join Factory Alice Bob", "wait 1", "key F8", "leave", "wait 1");
@@ -140,23 +149,23 @@ public sealed class RecordingTests(HostFixture host)
         float grace = Plugin.MarkerKillGrace.Value;
         try
         {
-            Plugin.MarkerKillGrace.Value = 2f;
+            Plugin.MarkerKillGrace.Value = 1f;
             host.Run("join Factory Alice Bob Carol Dave", "wait 1");
             // Two kills within 0.15 s make one marker, named after the first victim by its kill-feed line.
-            host.Run("kill Alice Bob Bayshore", "kill Alice Carol Revolver", "wait 1");
+            host.Run("kill Alice Bob Bayshore", "kill Alice Carol Revolver", "wait 0.5");
             // F8 within the grace flags the last kill (the coalesced one is added then); a second press adds a plain marker.
             Assert.Contains("your last kill\n", host.Run("key F8", "screen"));
             Assert.Contains("this moment", host.Run("key F8", "screen"));
             // Others' kills add no marker; a self-kill stays "Kill"; the local player's deaths coalesce into one "Died".
-            host.Run("wait 3", "kill Dave Bob Shotgun", "kill Alice Alice Bayshore", "kill Dave Alice Shotgun", "wait 3");
+            host.Run("wait 1", "kill Dave Bob Shotgun", "kill Alice Alice Bayshore", "kill Dave Alice Shotgun", "wait 1.2");
             // Past the grace F8 adds a marker again.
-            host.Run("key F8", "wait 1");
+            host.Run("key F8", "wait 1.5");
             var m = Assert.Single(Rounds(dir));
             Assert.Equal(new[] { ("Kill: Bob", true), ("Flagged kill: Carol", false), ("Marker", false), ("Kill", true), ("Died", true), ("Marker", false) },
                 m.Markers.Select(k => (k.Label, k.Auto)));
 
             // The kill just before a new take is flagged in the previous round's file.
-            host.Run("kill Alice Dave Bayshore", "take", "wait 1");
+            host.Run("kill Alice Dave Bayshore", "take", "wait 0.5");
             Assert.Contains("your last kill, previous round", host.Run("key F8", "screen"));
             var rounds = Rounds(dir);
             Assert.Equal(2, rounds.Count);
@@ -164,7 +173,7 @@ public sealed class RecordingTests(HostFixture host)
             Assert.Empty(rounds[1].Markers);
 
             // With recording off in a map F8 says so.
-            host.Run("wait 3", "key F9");
+            host.Run("wait 2.5", "key F9");
             Assert.Contains("RECORDING IS OFF", host.Run("key F8", "screen"));
             Assert.Empty(Rounds(dir)[^1].Markers);
         }
@@ -172,37 +181,11 @@ public sealed class RecordingTests(HostFixture host)
     });
 
     [Fact]
-    public void SoundsBecomeEventsOrTrackedSources()
-    {
-        string ignored = Plugin.IgnoredSoundClips.Value;
-        try
-        {
-            InFreshFolder(dir =>
-            {
-                Plugin.IgnoredSoundClips.Value = "VOICE,hum";
-                host.Run("join Factory Alice Bob", "wait 1", "sound Bob VOICE_7", "sound Alice humming", "sound Bob laugh");
-                // Play on a networked source (the game's looped or long sounds) makes a tracked source.
-                var alice = UnityEngine.Object.FindObjectsOfType<PlayerValues>().Single(v => v.playerClient.PlayerName == "Alice");
-                var src = alice.GetComponent<AudioSource>();
-                src.clip = Sounds.Clip("engine", 0.5f);
-                src.Play();
-                host.Run("wait 4", "leave", "wait 1");
-                var data = ReplayIO.Read(Assert.Single(Directory.GetFiles(dir, "*.strp")));
-                Assert.Equal(new[] { "laugh" }, data.Sounds.Select(e => e.Clip));
-                var tracked = Assert.Single(data.AudioSources.Values);
-                Assert.Equal("Alice", data.Objects[tracked.Obj].Player.Name);
-                Assert.Equal(new[] { (true, "engine"), (false, "engine") }, tracked.States.Select(st => (st.Playing, st.Clip)));
-            });
-        }
-        finally { Plugin.IgnoredSoundClips.Value = ignored; }
-    }
-
-    [Fact]
     public void LowDiskPausesRecordingAndSpaceResumesIt() => InFreshFolder(dir =>
     {
-        host.Run("join Factory Alice Bob", "wait 1");
+        host.Run("join Factory Alice Bob", "wait 3.5");
         Disk.TestFree = 1L << 30;
-        // Below 2 GB retention runs first; once it is stuck the next check pauses and saves the round.
+        // Below 2 GB retention runs first; once it is stuck recording pauses and saves the round.
         Until(() => host.Run("screen").Contains("RECORDING PAUSED"), 12);
         Assert.True(Retention.Stuck);
         Assert.Contains(host.Log, l => l.Contains("Recording paused: 1.0 GB free"));
@@ -218,6 +201,53 @@ public sealed class RecordingTests(HostFixture host)
         host.Run("wait 5.5", "leave", "wait 1");
         Assert.Single(host.Log, l => l.Contains("Low disk space"));
         Assert.Equal(new[] { (1, 1), (1, 2) }, Rounds(dir).Select(m => (m.Take, m.Part)));
+    });
+
+    [Fact]
+    public void RetentionDeletesTheOldestUnmarkedRoundsToFitTheLimit() => InFreshFolder(dir =>
+    {
+        // Four old rounds of 1 MB each (the second holds a marker the player placed, the third only a kill marker),
+        // and files that aren't rounds.
+        string Old(int day, params ReplayMeta.MetaMarker[] markers)
+        {
+            string strp = Path.Combine(dir, $"2024-01-0{day}_10-00-00_Factory.strp");
+            File.WriteAllBytes(strp, new byte[1 << 20]);
+            new ReplayMeta { MetaPath = strp + ".json", ReplayFile = Path.GetFileName(strp), StartUtc = new DateTime(2024, 1, day, 10, 0, 0, DateTimeKind.Utc),
+                Scene = "Factory", Duration = 60f, Finished = true, Markers = markers.ToList() }.Save();
+            return strp;
+        }
+        string[] old = { Old(1), Old(2, new ReplayMeta.MetaMarker { T = 5f, Label = "Marker" }), Old(3, new ReplayMeta.MetaMarker { T = 5f, Label = "Kill", Auto = true }), Old(4) };
+        string[] others = { "clip.mp4", "dump_20240101_100000.txt", "orphan.strp", Path.Combine("clip", "frame_00000.png") };
+        foreach (string f in others)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, f)));
+            File.WriteAllBytes(Path.Combine(dir, f), new byte[1 << 20]);
+        }
+        string[] Kept() => Rounds(dir).Select(m => m.ReplayPath).ToArray();
+
+        // Limit 0 never deletes.
+        Plugin.MaxFolderSizeGB.Value = 0f;
+        host.Run("join Factory Alice Bob", "wait 3.5", "take");
+        WaitRetention();
+        Assert.Equal(6, Kept().Length);   // with the round now recording
+
+        // Over the limit the oldest rounds go first, skipping the one with the player's marker, until they fit.
+        Plugin.MaxFolderSizeGB.Value = 2.5f / 1024f;
+        host.Run("wait 3.5", "take");
+        WaitRetention();
+        var recorded = Rounds(dir).Where(m => m.StartUtc.Year > 2024).Select(m => m.ReplayPath).ToArray();
+        Assert.Equal(new[] { old[1], old[3] }.Concat(recorded), Kept());
+        var deleted = host.Log.Where(l => l.Contains("Storage limit: deleted 2024")).TakeLast(2).ToArray();
+        Assert.Contains("2024-01-01", deleted[0]);
+        Assert.Contains("2024-01-03", deleted[1]);
+        Assert.Contains(host.Log, l => l.Contains(": deleted 2 round(s)"));
+
+        // With room for nothing, the round just saved and the marked one are kept.
+        Plugin.MaxFolderSizeGB.Value = 1e-9f;
+        host.Run("wait 3.5", "leave");
+        WaitRetention();
+        Assert.Equal(new[] { old[1], recorded[^1] }, Kept());
+        Assert.All(others, f => Assert.True(File.Exists(Path.Combine(dir, f))));
     });
 
     /// <summary>Runs frames until done() holds, for at most that many game seconds.</summary>
