@@ -6,6 +6,7 @@ using System.Reflection;
 using GameStandIn;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
@@ -34,7 +35,7 @@ public sealed class PlaybackTests(HostFixture host)
     }
 
     /// <summary>Records one round in a fresh replay folder and runs body from the main menu; restores the folder after.</summary>
-    void WithRound(Action<ReplayMeta> body)
+    void WithRound(Action<ReplayMeta> body, Action midRound = null)
     {
         string saved = Plugin.ReplayFolder.Value, dir = Directory.CreateTempSubdirectory("streplay-play-").FullName;
         host.Run("menu");
@@ -42,8 +43,9 @@ public sealed class PlaybackTests(HostFixture host)
         try
         {
             // me (Bayshore) shoots at ~0.6 s (impact: SpawnVFX), anna moves, me kills anna at ~1.7 s (ExplodeForAll).
-            host.Run("join Factory me anna ben", "wait 0.5", "walk me 2 0 3", "aim me 30 0", "shoot me", "wait 1",
-                "walk anna 5 0 5", "aim anna 90 10", "kill me anna Revolver", "wait 2", "leave", "menu", "wait 0.5");
+            host.Run("join Factory me anna ben", "wait 0.5");
+            midRound?.Invoke();
+            host.Run("walk me 2 0 3", "aim me 30 0", "shoot me", "wait 1", "walk anna 5 0 5", "aim anna 90 10", "kill me anna Revolver", "wait 2", "leave", "menu", "wait 0.5");
             body(ReplayMeta.Load(Directory.GetFiles(dir, "*.strp.json").Single()));
         }
         finally
@@ -51,6 +53,7 @@ public sealed class PlaybackTests(HostFixture host)
             if (ReplayPlayer.Active) P.Exit();
             host.Run("menu", "wait 0.5");
             Plugin.ReplayFolder.Value = saved;
+            Directory.Delete(dir, true);
         }
     }
 
@@ -62,6 +65,7 @@ public sealed class PlaybackTests(HostFixture host)
     }
 
     static string Screen() => HostScreen.Print();
+    static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 0.01f, $"{want} != {got}");
     static float TrackX(float t) => 36f + t / Data.Duration * 1848f;   // the timeline's track, not zoomed
 
     [Fact]
@@ -79,16 +83,16 @@ public sealed class PlaybackTests(HostFixture host)
         var puppets = Get<Puppet[]>("_puppets").Where(p => p != null && p.Info.IsPlayer).ToList();
         Assert.Equal(new[] { "anna", "ben", "me" }, puppets.Select(p => p.DisplayName).OrderBy(n => n));
         Assert.All(puppets, p => Assert.False(p.Go.GetComponent<FirstPersonController>().enabled));
-        Assert.Contains(host.Log, l => l.Contains("Cosmetics for ben: suit Suit_Blue"));
-        Assert.Contains("me", Screen());
+        Assert.Equal("Crown", puppets.Single(p => p.DisplayName == "ben").HatPrefab.name);
 
         // It plays to its end, the puppets at their recorded poses there.
         Until(() => !Get<bool>("_playing"), "the end", 30);
         Assert.Equal(Data.Duration, T);
         var last = Data.Frames[^1];
         foreach (var p in puppets)
-            Assert.True(Vector3.Distance(last.Objects.Single(s => s.Obj == p.Info.Index).Pos, p.Go.transform.position) < 0.01f, p.DisplayName);
+            Near(last.Objects.Single(s => s.Obj == p.Info.Index).Pos, p.Go.transform.position);
         Assert.Equal(new Vector3(5f, 0f, 5f), puppets.Single(p => p.DisplayName == "anna").Go.transform.position);
+        Assert.Matches(@"sounds played: \d+ standalone, [1-9]\d* for effect RPCs", P.TestAudioStats);   // the explosion's sound
 
         // Esc closes it: back in the main menu with the browser open again.
         host.Run("key Escape");
@@ -276,12 +280,34 @@ public sealed class PlaybackTests(HostFixture host)
         host.Run($"mousedown {TrackX(0.3f)} 990", $"mouseup {TrackX(0.3f)} 990", "up LeftShift");
         Assert.Null(In());
         Assert.Null(Out());
+
+        // A kill in the side panel clips around it and seeks to its start.
+        float kill = Get<List<(float t, int killer)>>("_localKills").Single().t;
+        var row = HostScreen.Texts.Last(x => x.Text == "CLIP").Rect;
+        host.Run($"click {row.center.x} {row.center.y}");
+        float a = Mathf.Max(0f, kill - Plugin.HighlightPreroll.Value), b = Mathf.Min(dur, kill + Plugin.HighlightPostroll.Value);
+        Assert.Equal((a, b, a), (In().Value, Out().Value, T));
     });
 
     [Fact]
-    public void CamerasAndPlayerViewsSwitch() => WithRound(meta =>
+    public void CamerasAndPlayerViewsSwitch()
     {
-        Open(meta);
+        // The players share one post-processing profile: the round is recorded with a saturation (the game sets the lens from the speed).
+        var fpc = Resources.FindObjectsOfTypeAll<FirstPersonController>().First(f => f.lensDistortion != null);
+        var (lens, grading) = (fpc.lensDistortion, fpc.colorGrading);
+        float lens0 = lens.intensity.value, sat0 = grading.saturation.value;
+        try
+        {
+            WithRound(meta => Cameras(lens, grading, lens0), () => { grading.saturation.value = -40f; host.Run("wait 0.2"); });
+        }
+        finally { lens.intensity.value = lens0; grading.saturation.value = sat0; }
+    }
+
+    void Cameras(LensDistortion lens, ColorGrading grading, float lens0)
+    {
+        lens.intensity.value = lens0;
+        grading.saturation.value = 0f;
+        Open(ReplayMeta.Load(Directory.GetFiles(Plugin.ReplayFolder.Value, "*.strp.json").Single()));
         P.TestSetPlaying(false);
         P.Seek(1f);
         var cam = Get<Camera>("_cam");
@@ -289,24 +315,43 @@ public sealed class PlaybackTests(HostFixture host)
         host.Run("frames 2");
         Assert.Equal("Original", Cam);
         Assert.Contains("MY VIEW", Screen());
-        Assert.True(Vector3.Distance(Get<Vector3>("_origPos"), cam.transform.position) < 0.01f);
+        Near(Get<Vector3>("_origPos"), cam.transform.position);
+        // The replay camera has its native twin's post-processing layer; the recorded lens shows in my view.
+        var layer = cam.GetComponent<PostProcessLayer>();
+        Assert.Equal((1, cam.transform), (layer.volumeLayer.value, layer.volumeTrigger));
+        var view = (ViewState)typeof(ReplayPlayer).GetMethod("ViewAt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(P, new object[] { Get<int>("_curFrameIndex") });
+        Assert.True(view.Lens < -0.1f);   // the game set it from the walk
+        Assert.Equal((view.Lens, -40f), (lens.intensity.value, grading.saturation.value));
 
-        // 1-9 and Tab pick a player's view; the camera sits at that player's eyes.
+        // 1-9 and Tab pick a player's view in the side panel's order; the camera sits at that player's eyes.
+        string Row(int n)
+        {
+            var lead = HostScreen.Texts.First(x => x.Text == n.ToString() && x.Rect.x > 1600f).Rect;
+            return HostScreen.Texts.First(x => x.Rect.x > lead.x + 40f && Mathf.Abs(x.Rect.y - lead.y) < 1f).Text;
+        }
+        string second = Row(2), third = Row(3);
         host.Run("key Alpha2");
-        Assert.Equal(("Pov", "POV ANNA"), (Cam, Screen().Contains("POV ANNA") ? "POV ANNA" : Screen()));
-        Assert.True(Vector3.Distance(Of("anna").PovPos, cam.transform.position) < 0.01f);
+        Assert.Equal("Pov", Cam);
+        Assert.Contains($"POV {second.ToUpperInvariant()}", Screen());
+        Near(Of(second).PovPos, cam.transform.position);
+        if (second != "me") Assert.Equal((0f, 0f), (lens.intensity.value, grading.saturation.value));   // neutral in another's view
         host.Run("key Tab");
-        Assert.True(Screen().Contains("POV BEN"), string.Join(";", Get<Puppet[]>("_puppets").Where(p => p != null && p.Info.IsPlayer).Select(p => $"{p.DisplayName} {p.Info.SpawnTime} {p.Info.Player?.PlayerId} {p.Info.Index}")));
-        Assert.True(Vector3.Distance(Of("ben").PovPos, cam.transform.position) < 0.01f);
+        Assert.Contains($"POV {third.ToUpperInvariant()}", Screen());
+        Near(Of(third).PovPos, cam.transform.position);
 
         // F: free camera from here; W flies forward, Z narrows the field of view.
         host.Run("key F");
         Assert.Equal("Free", Cam);
+        Assert.Equal((0f, 0f), (lens.intensity.value, grading.saturation.value));
         Vector3 from = cam.transform.position, fwd = cam.transform.rotation * Vector3.forward;
         float fov = cam.fieldOfView;
         host.Run("down W", "frames 30", "up W", "down Z", "frames 30", "up Z");
         Assert.True(Vector3.Dot(cam.transform.position - from, fwd) > 1f);
         Assert.True(cam.fieldOfView < fov - 5f);
+        // Right mouse held: the mouse turns the view.
+        float yaw = cam.transform.rotation.eulerAngles.y;
+        host.Run("move-mouse 900 540", "down Mouse1", "move-mouse 1100 540", "up Mouse1");
+        Assert.InRange(Mathf.DeltaAngle(yaw, cam.transform.rotation.eulerAngles.y), 10f, 80f);
 
         // The Chase, Orbit and Victim segments, then V back to the recorded view.
         foreach (var (x, label) in new[] { (850, "CHASE"), (920, "ORBIT"), (990, "VICTIM CAM") })
@@ -316,6 +361,63 @@ public sealed class PlaybackTests(HostFixture host)
         }
         host.Run("key V", "frames 60");
         Assert.Equal("Original", Cam);
-        Assert.True(Vector3.Distance(Get<Vector3>("_origPos"), cam.transform.position) < 0.01f);
+        Near(Get<Vector3>("_origPos"), cam.transform.position);
+        Assert.Equal(view.Lens, lens.intensity.value);
+        P.Exit();
+        host.Run("frames 3");
+        Assert.Equal((lens0, 0f), (lens.intensity.value, grading.saturation.value));   // Dispose put them back
+    }
+
+    [Fact]
+    public void WhileOpenTheGameStaysSuspended() => WithRound(meta =>
+    {
+        var ui = Resources.FindObjectsOfTypeAll<Canvas>().Single(c => c.name == "UI" && c.gameObject.scene.IsValid());
+        var pauseMenu = (GameObject)typeof(PauseManager).GetField("pauseMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PauseManager.Instance);
+        Open(meta);
+        // The game's UI stays hidden, but for the recorded HUD drawn in its canvas; U hides that too.
+        host.Run("frames 30");
+        Assert.True(ui.enabled && Get<HudReplay>("_hud").UsesCanvas(ui));
+        // The recorded kill feed line shows after the kill, unless its HUD part is switched off.
+        TMPro.TMP_Text[] Feed() => ui.GetComponentsInChildren<TMPro.TMP_Text>(true).Where(x => x.enabled && x.gameObject.activeInHierarchy && x.text.Contains("was killed")).ToArray();
+        P.TestSetPlaying(false);
+        host.Run("frames 5");
+        int before = Feed().Length;   // lines of earlier rounds still in the game's feed when this one started
+        P.Seek(Data.Duration);
+        host.Run("frames 5");
+        Assert.Equal(before + 1, Feed().Length);
+        Plugin.HudShow[2].Value = false;
+        try { host.Run("frames 5"); Assert.Empty(Feed()); }
+        finally { Plugin.HudShow[2].Value = true; }
+        host.Run("key U", "frames 30");
+        Assert.False(ui.enabled);
+        host.Run("key U");
+
+        // A quick-match search started behind the replay is cancelled, with a toast.
+        World.QuickMatch(true);
+        host.Run("frames 2");
+        Assert.False(SteamLobby.Instance.findingQuickMatchLobby);
+        Assert.Contains("Quick match search cancelled (a replay is open)", Screen());
+
+        // The kill cam's exception is swallowed while the replay is open (not after).
+        var noisy = new GameObject("noisy kill cam").AddComponent<KillCam>();
+        int errors = host.Log.Count(l => l.StartsWith("[Error"));
+        noisy.enabled = false;
+        Assert.Equal(errors, host.Log.Count(l => l.StartsWith("[Error")));
+
+        // Esc closes the replay; the pause menu stays shut, the game's UI comes back.
+        host.Run("key Escape", "wait 1");
+        Assert.False(pauseMenu.activeSelf);
+        Assert.True(ui.enabled);
+        noisy = new GameObject("noisy kill cam").AddComponent<KillCam>();
+        noisy.enabled = false;
+        Assert.Contains(host.Log.Skip(errors), l => l.StartsWith("[Error") && l.Contains("NullReference"));
+        UnityEngine.Object.Destroy(noisy.gameObject);
+
+        // A lobby joined behind the replay closes it with its notice in the browser, and is left.
+        Open(meta);
+        World.Lobby(true);
+        Until(() => SceneManager.GetActiveScene().name == "MainMenu" && Screen().Contains("a lobby was joined behind it"), "the lobby notice");
+        Assert.False(ReplayPlayer.Active);
+        Until(() => !SteamLobby.Instance.inSteamLobby, "leaving the lobby");
     });
 }
