@@ -80,6 +80,7 @@ public sealed class RenderTests(HostFixture host)
         P.Open(ReplayMeta.Load(Directory.GetFiles(Plugin.ReplayFolder.Value, "*.strp.json").Single()), 0f);
         Until(() => P.TestIsReady, "the replay to open");
         P.TestSetPlaying(false);
+        P.TestRenderPanel(false);
     }
 
     /// <summary>Sets the clip with the I and O keys: In at a, Out three frame steps later (0.05 s: 3 frames at 60 fps).</summary>
@@ -94,16 +95,21 @@ public sealed class RenderTests(HostFixture host)
         P.TestRenderPanel(true);
         host.Run("frames 2");
         var b = HostScreen.Texts.First(x => x.Text == "START RENDER").Rect;
-        host.Run($"click {b.center.x} {b.center.y}");
+        host.Run($"click {b.center.x} {b.center.y}", "frames 1");
     }
 
-    static string Done() { Until(() => !P.RenderBusy && P.TestRenderSummary?.StartsWith("Render finished") != true, "the render"); Until(() => P.TestRenderSummary is { } s && !s.Contains("finishing the video"), "the summary"); return P.TestRenderSummary; }
+    /// <summary>Waits for the render and its output to finish and the closing message to be shown; returns it.</summary>
+    static string Done()
+    {
+        Until(() => !Get<bool>("_startRender") && !P.RenderBusy && Get<string>("_renderDone") == null, "the render");
+        return P.TestRenderSummary;
+    }
 
     static string FakeFfmpeg(string dir, string body)
     {
         string exe = Path.Combine(dir, "ffmpeg.exe");
         File.WriteAllText(exe, "#!/bin/sh\n" + body + "\n");
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return exe;
     }
 
@@ -117,15 +123,16 @@ public sealed class RenderTests(HostFixture host)
         {
             Plugin.RenderFormatSetting.Value = RenderFormat.H264;
             Plugin.RenderSubFrames.Value = 8;
-            host.Run("key F10");
+            if (!Screen().Contains("REPLAYS")) host.Run("key F10");   // it is open already after a replay was closed
             Until(() => Screen().Contains("WATCH"), "the browser's list");
             var watch = HostScreen.Texts.First(x => x.Text == "WATCH").Rect;
             host.Run($"click {watch.center.x} {watch.center.y}");
             Until(() => P.TestIsReady, "the replay to open");
             P.TestSetPlaying(false);
-            ClipWithKeys(1f);
+            P.TestRenderPanel(false);
+            ClipWithKeys(1.25f);   // a range no other test renders, so its sound is not cached yet
             host.Run("key R", "wait 3.1");   // the panel's ffmpeg lookup is cached for 3 s
-            Assert.Contains("0:01.00 → 0:01.05  ·  0.05 s of video  ·  3 frames", Screen());
+            Assert.Contains("0:01.25 → 0:01.30  ·  0.05 s of video  ·  3 frames", Screen());
             Assert.Contains(Ffmpeg.NotFoundMessage, Screen());
             Assert.StartsWith("ffmpeg not found", Ffmpeg.NotFoundMessage);
 
@@ -154,7 +161,11 @@ public sealed class RenderTests(HostFixture host)
             Assert.Contains(host.Log.Skip(n), l => l.Contains("reusing the sound recorded for this range"));
             Assert.All(Directory.GetDirectories(output), d => Assert.True(File.Exists(Path.Combine(d, "audio.wav"))));
         }
-        finally { File.Move(away, link); }
+        finally
+        {
+            File.Move(away, link);
+            typeof(Ffmpeg).GetField("_checkedAt", Any).SetValue(null, -100f);   // the panel looks again
+        }
     });
 
     static int ReadBE(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
@@ -168,10 +179,14 @@ public sealed class RenderTests(HostFixture host)
         ClipWithKeys(1f);
         host.Run("key R", "frames 2");
         Assert.Contains("ffmpeg: " + Path.Combine(host.GameDir, "BepInEx", "plugins", "StreplayFfmpeg", "ffmpeg.exe"), Screen());
+        // The fields show the stored size, and keep what doesn't parse as a size out of the setting.
+        var height = HostScreen.Texts.Single(x => x.Text == "36").Rect;
+        host.Run($"click {height.center.x} {height.center.y}", "type abc", "type 0", "frames 1");
+        Assert.Equal((64, 36), (Plugin.RenderWidth.Value, Plugin.RenderHeight.Value));
+        host.Run("type 36", "key Return");
         ClickStart();
-        string mp4 = Directory.GetFiles(output, "*.mp4").SingleOrDefault() ?? "";
-        Assert.Equal("Saved " + Directory.GetFiles(output, "*.mp4").Single(), Done());
-        mp4 = Directory.GetFiles(output, "*.mp4").Single();
+        string saved = Done(), mp4 = Directory.GetFiles(output, "*.mp4").Single();
+        Assert.Equal("Saved " + mp4, saved);
         Assert.Empty(Directory.GetFiles(output, "*.wav"));   // muxed in, then removed
 
         var psi = new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=codec_type,codec_name,width,height,nb_read_frames -of compact \"{mp4}\"")
@@ -209,13 +224,13 @@ public sealed class RenderTests(HostFixture host)
         Assert.Equal(0.5f, ramp.Factor(5.6f), 3);
         ramp.At.RemoveAt(1);
 
-        // 4-6 s with 1 s slowed to half and two 0.2 s eases at 3/4 on average: about 1.6 + 1.1/0.5... = 3.1 s of video.
+        // 4-6 s: 0.6 s at full speed, two 0.2 s eases (about 0.28 s each) and 1 s at half speed (2 s): about 3.15 s of video.
         (ft, frames) = Plan(4f, 6f, 1f, ramp);
-        Assert.InRange(frames, 180, 192);
+        Assert.InRange(frames, 186, 194);
         Assert.Equal(1f / 60f, ft[10] - ft[9], 4);
         int atKill = Array.FindIndex(ft, t => t >= 5f);
         Assert.Equal(0.5f / 60f, ft[atKill + 1] - ft[atKill], 4);
-        Assert.InRange(ft[frames - 1], 6f - 1f / 60f, 6f);
+        Assert.InRange(ft[frames - 1], 6f - 0.51f / 60f, 6f + 0.5f / 60f);
 
         // Adaptive sub-frames: the minimum where the camera is still, more (up to the cap) where it turns.
         WithRound(_ =>
@@ -239,6 +254,7 @@ public sealed class RenderTests(HostFixture host)
     public void TheRangeRulesAndTheirMessages() => WithRound(output =>
     {
         Plugin.RenderAudio.Value = true;
+        Plugin.RenderFormatSetting.Value = RenderFormat.H264;
         Open();
         string dur = ReplayPlayer.Fmt(Duration);
         void StartsSound(string range)
@@ -280,6 +296,7 @@ public sealed class RenderTests(HostFixture host)
     {
         Plugin.RenderFormatSetting.Value = RenderFormat.PngSequence;
         Plugin.RenderAudio.Value = true;
+        Plugin.RenderMotionBlur.Value = true;
         Open();
         ClickStart();
         Assert.Contains("RECORDING THE SOUND", Screen());
@@ -297,9 +314,9 @@ public sealed class RenderTests(HostFixture host)
         Assert.Contains("RENDERING", card);
         Assert.Contains("ESC CANCELS", card);
         Assert.Matches(@"frame \d+ / \d+  ·  sub-frame \d+/\d+  ·  64×36 @ 60 fps  ·  PngSequence", card);
+        int n = host.Log.Count;
         host.Run("key Escape");
-        var m = System.Text.RegularExpressions.Regex.Match(P.TestRenderSummary ?? "", @"^Render cancelled after (\d+)/(\d+) frames$");
-        Assert.True(m.Success, P.TestRenderSummary);
+        var m = host.Log.Skip(n).Select(l => System.Text.RegularExpressions.Regex.Match(l, @"\[render\] Render cancelled after (\d+)/(\d+) frames -> ")).Single(x => x.Success);
         int kept = int.Parse(m.Groups[1].Value);
         Assert.InRange(kept, 1, int.Parse(m.Groups[2].Value) - 1);
         string dir = Directory.GetDirectories(output).Single();
@@ -313,6 +330,7 @@ public sealed class RenderTests(HostFixture host)
     {
         Plugin.RenderAudio.Value = false;
         Plugin.RenderMotionBlur.Value = false;
+        Plugin.RenderFormatSetting.Value = RenderFormat.H264;
         Plugin.FfmpegPath.Value = FakeFfmpeg(output, "echo \"Unknown encoder 'libx264'\" >&2\nexit 1");
         Open();
         P.TestRender(1f, 1.05f);
@@ -361,12 +379,12 @@ public sealed class RenderTests(HostFixture host)
         }
     }
 
-    static ((string, int, string, short, int, int, string, int), int[]) ReadWav(string path)
+    static ((string, int, string, int, int, int, string, int), int[]) ReadWav(string path)
     {
         using var r = new BinaryReader(File.OpenRead(path));
         string Tag(int n) => new string(r.ReadChars(n));
         string riff = Tag(4); int size = r.ReadInt32(); string wave = Tag(8); r.ReadInt32(); r.ReadInt16();
-        short ch = r.ReadInt16(); int rate = r.ReadInt32(), bps = r.ReadInt32(); r.ReadInt16(); r.ReadInt16();
+        int ch = r.ReadInt16(); int rate = r.ReadInt32(), bps = r.ReadInt32(); r.ReadInt16(); r.ReadInt16();
         string data = Tag(4); int len = r.ReadInt32();
         var samples = new List<int>();
         for (int i = 0; i < len / 2; i++) samples.Add(r.ReadInt16());
