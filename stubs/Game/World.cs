@@ -81,6 +81,8 @@ public static class World
     {
         InstanceFinder.ClientManager?.StopConnection();
         Players.Clear();
+        // The match's kill feed goes with it.
+        for (int i = 0; Build.Feed != null && i < Build.Feed.childCount; i++) Object.Destroy(Build.Feed.GetChild(i).gameObject);
         SceneManager.LoadScene("VictoryScene");
     }
 
