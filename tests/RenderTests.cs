@@ -72,6 +72,7 @@ public sealed class RenderTests(HostFixture host)
             host.Run("menu", "wait 0.2");
             for (int i = 0; i < entries.Count; i++) entries[i].BoxedValue = saved[i];
             Plugin.ReplayFolder.Value = folder;
+            typeof(Ffmpeg).GetField("_checkedAt", Any).SetValue(null, -100f);   // the panel looks for ffmpeg again
         }
     }
 
@@ -164,7 +165,6 @@ public sealed class RenderTests(HostFixture host)
         finally
         {
             File.Move(away, link);
-            typeof(Ffmpeg).GetField("_checkedAt", Any).SetValue(null, -100f);   // the panel looks again
         }
     });
 
