@@ -314,8 +314,13 @@ public sealed class RenderTests(HostFixture host)
         Assert.Contains("RENDERING", card);
         Assert.Contains("ESC CANCELS", card);
         Assert.Matches(@"frame \d+ / \d+  ·  sub-frame \d+/\d+  ·  64×36 @ 60 fps  ·  PngSequence", card);
+        // The game's own motion blur is off while the render draws its own, and back on after.
+        var blurs = Resources.FindObjectsOfTypeAll<UnityEngine.Rendering.PostProcessing.MotionBlur>();
+        Assert.NotEmpty(blurs);
+        Assert.All(blurs, b => Assert.False(b.enabled.value));
         int n = host.Log.Count;
         host.Run("key Escape");
+        Assert.All(blurs, b => Assert.True(b.enabled.value));
         var m = host.Log.Skip(n).Select(l => System.Text.RegularExpressions.Regex.Match(l, @"\[render\] Render cancelled after (\d+)/(\d+) frames -> ")).Single(x => x.Success);
         int kept = int.Parse(m.Groups[1].Value);
         Assert.InRange(kept, 1, int.Parse(m.Groups[2].Value) - 1);

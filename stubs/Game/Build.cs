@@ -118,6 +118,7 @@ internal static class Build
         var profile = new PostProcessProfile { name = "PlayerProfile" };
         fpc.lensDistortion = profile.AddSettings<LensDistortion>();
         fpc.colorGrading = profile.AddSettings<ColorGrading>();
+        profile.AddSettings<MotionBlur>();
         var volume = camGo.AddComponent<PostProcessVolume>();
         volume.isGlobal = true;
         volume.sharedProfile = profile;
