@@ -6,14 +6,11 @@ namespace BepInEx.Configuration;
 public abstract class ConfigEntryBase
 {
     internal readonly ConfigFile File;
-    internal readonly string Section, Key;
     internal readonly ConfigDescription Description;
 
-    private protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
+    private protected ConfigEntryBase(ConfigFile file, ConfigDescription description)
     {
         File = file;
-        Section = section;
-        Key = key;
         Description = description;
     }
 
@@ -48,8 +45,8 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     readonly T _default;
     T _value;
 
-    internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-        : base(file, section, key, description)
+    internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+        : base(file, description)
     {
         _default = _value = Clamp(defaultValue);
     }

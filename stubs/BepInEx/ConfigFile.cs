@@ -42,7 +42,7 @@ public sealed class ConfigFile
         lock (Sync)
         {
             if (_entries.TryGetValue((section, key), out var old)) return (ConfigEntry<T>)old;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, defaultValue, description);
             if (_orphans.Remove((section, key), out string text)) entry.SetText(text);
             _entries[(section, key)] = entry;
             Save();

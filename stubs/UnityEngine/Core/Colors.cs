@@ -71,7 +71,6 @@ public struct Rect
 public class RectOffset
 {
     internal int left, right, top, bottom;
-    internal RectOffset() { }
     public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
 }
 

@@ -44,7 +44,6 @@ public static class Engine
     public static void RegisterScene(string name, Action build) => builders[name] = build;
 
     public static void RunFrames(int n) { for (int i = 0; i < n; i++) Frame(); }
-    public static void RunSeconds(float s) => RunFrames((int)MathF.Round(s / Step));
 
     public static void Quit()
     {

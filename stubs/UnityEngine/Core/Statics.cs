@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float captureDeltaTime { get; set; }
         public static int captureFramerate
         {
-            get => captureDeltaTime > 0 ? (int)MathF.Round(1 / captureDeltaTime) : 0;
             set => captureDeltaTime = value > 0 ? 1f / value : 0;
         }
         public static float fixedDeltaTime { get; set; } = 0.02f;

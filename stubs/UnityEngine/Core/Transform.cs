@@ -118,9 +118,9 @@ public sealed class RectTransform : Transform
 
     public Vector2 anchoredPosition { get => anchored; set => anchored = value; }
     public Vector2 sizeDelta { get => size; set => size = value; }
-    public Vector2 anchorMin { get => min; set => min = value; }
-    public Vector2 anchorMax { get => max; set => max = value; }
-    public Vector2 pivot { get => piv; set => piv = value; }
+    public Vector2 anchorMin { set => min = value; }
+    public Vector2 anchorMax { set => max = value; }
+    public Vector2 pivot { set => piv = value; }
 
     Rect ParentRect => parentT is RectTransform p ? p.rect : default;
 

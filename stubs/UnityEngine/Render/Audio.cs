@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public float time
         {
-            get => position;
             set => position = clip != null ? Math.Clamp(value, 0f, clip.length) : 0f;
         }
 

@@ -155,8 +155,8 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; internal set; }
-        public Rect rect { get; internal set; }
+        public Texture2D texture { get; }
+        public Rect rect { get; }
         public Rect textureRect => rect;
         public bool packed => false;
     }
