@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
+using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
@@ -16,17 +17,6 @@ namespace Streplay.Tests;
 [Collection("Host")]
 public sealed class BrowserTests(HostFixture host)
 {
-    /// <summary>Runs frames until cond holds (background threads are real), failing after a wall-clock timeout.</summary>
-    static void Until(Func<bool> cond, string what, double seconds = 15)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!cond())
-        {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, $"Timed out waiting for {what}; the screen:\n{HostScreen.Print()}");
-            Engine.Frame();
-        }
-    }
-
     static bool Shows(string text) => HostScreen.Texts.Any(t => t.Text.Contains(text));
 
     /// <summary>Clicks the middle of the text drawn exactly as given (a button's label).</summary>

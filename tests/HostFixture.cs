@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.StandIn;
+using UnityEngine.StandIn;
 using Xunit;
 
 // One engine and one plugin per process: every test shares them, one at a time.
@@ -38,6 +40,20 @@ public sealed class HostFixture
     public IReadOnlyList<string> Log => Loader.LogLines;
 
     public HostFixture() => _ = Started.Value;
+
+    /// <summary>What the GUI drew in the last frame, a line per text.</summary>
+    public static string Screen() => HostScreen.Print();
+
+    /// <summary>Runs frames until cond holds (background threads are real), failing after a wall-clock timeout.</summary>
+    public static void Until(Func<bool> cond, string what, double seconds = 15)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!cond())
+        {
+            Assert.True(clock.Elapsed.TotalSeconds < seconds, $"Timed out waiting for {what}; the screen:\n{HostScreen.Print()}");
+            Engine.Frame();
+        }
+    }
 
     /// <summary>Runs script lines through the host; returns what they printed.</summary>
     public string Run(params string[] lines) => string.Concat(lines.Select(l => Host.Run(l) is { Length: > 0 } s ? s + "\n" : ""));

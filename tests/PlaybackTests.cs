@@ -10,6 +10,7 @@ using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
+using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
@@ -23,16 +24,6 @@ public sealed class PlaybackTests(HostFixture host)
     static ReplayData Data => Get<ReplayData>("_data");
     static string Cam => Get<object>("_camMode").ToString();
 
-    /// <summary>Runs frames until cond holds (wall-clock timeout).</summary>
-    static void Until(Func<bool> cond, string what, double secs = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(secs);
-        while (!cond())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-            Engine.Frame();
-        }
-    }
 
     /// <summary>Records one round in a fresh replay folder and runs body from the main menu; restores the folder after.</summary>
     void WithRound(Action<ReplayMeta> body, Action midRound = null)
@@ -64,7 +55,6 @@ public sealed class PlaybackTests(HostFixture host)
         Until(() => P.TestIsReady, "the replay to open");
     }
 
-    static string Screen() => HostScreen.Print();
     static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 0.01f, $"{want} != {got}");
     static float TrackX(float t) => 36f + t / Data.Duration * 1848f;   // the timeline's track, not zoomed
 

@@ -8,6 +8,7 @@ using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
@@ -19,17 +20,6 @@ public sealed class RenderTests(HostFixture host)
     static ReplayPlayer P => ReplayPlayer.Instance;
     static T Get<T>(string field) => (T)typeof(ReplayPlayer).GetField(field, Any).GetValue(P);
     static float Duration => Get<ReplayData>("_data").Duration;
-    static string Screen() => HostScreen.Print();
-
-    static void Until(Func<bool> cond, string what, double secs = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(secs);
-        while (!cond())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-            Engine.Frame();
-        }
-    }
 
     // One round, recorded once for every test here (Alice turns at ~0.5 s and kills Bob at ~1.5 s).
     static string _round;
@@ -66,7 +56,7 @@ public sealed class RenderTests(HostFixture host)
             if (ReplayPlayer.Active)
             {
                 if (P.RenderBusy) P.TestCancelRender();
-                Until(() => !P.RenderBusy, "the render to stop");
+                Until(() => !P.RenderBusy, "the render to stop", 20);
                 P.Exit();
             }
             host.Run("menu", "wait 0.2");
@@ -79,7 +69,7 @@ public sealed class RenderTests(HostFixture host)
     static void Open()
     {
         P.Open(ReplayMeta.Load(Directory.GetFiles(Plugin.ReplayFolder.Value, "*.strp.json").Single()), 0f);
-        Until(() => P.TestIsReady, "the replay to open");
+        Until(() => P.TestIsReady, "the replay to open", 20);
         P.TestSetPlaying(false);
         P.TestRenderPanel(false);
     }
@@ -102,7 +92,7 @@ public sealed class RenderTests(HostFixture host)
     /// <summary>Waits for the render and its output to finish and the closing message to be shown; returns it.</summary>
     static string Done()
     {
-        Until(() => !Get<bool>("_startRender") && !P.RenderBusy && Get<string>("_renderDone") == null, "the render");
+        Until(() => !Get<bool>("_startRender") && !P.RenderBusy && Get<string>("_renderDone") == null, "the render", 20);
         return P.TestRenderSummary;
     }
 
@@ -125,10 +115,10 @@ public sealed class RenderTests(HostFixture host)
             Plugin.RenderFormatSetting.Value = RenderFormat.H264;
             Plugin.RenderSubFrames.Value = 8;
             if (!Screen().Contains("REPLAYS")) host.Run("key F10");   // it is open already after a replay was closed
-            Until(() => Screen().Contains("WATCH"), "the browser's list");
+            Until(() => Screen().Contains("WATCH"), "the browser's list", 20);
             var watch = HostScreen.Texts.First(x => x.Text == "WATCH").Rect;
             host.Run($"click {watch.center.x} {watch.center.y}");
-            Until(() => P.TestIsReady, "the replay to open");
+            Until(() => P.TestIsReady, "the replay to open", 20);
             P.TestSetPlaying(false);
             P.TestRenderPanel(false);
             ClipWithKeys(1.25f);   // a range no other test renders, so its sound is not cached yet
@@ -285,7 +275,7 @@ public sealed class RenderTests(HostFixture host)
         Plugin.RenderMotionBlur.Value = false;
         Plugin.FfmpegPath.Value = FakeFfmpeg(output, "cat > /dev/null\nsleep 1");
         P.TestRender(1f, 1.05f);
-        Until(() => P.TestRenderSummary?.Contains("finishing the video") == true, "the frames");
+        Until(() => P.TestRenderSummary?.Contains("finishing the video") == true, "the frames", 20);
         ClickStart();
         Assert.Contains("Still finishing the previous render", Screen());
         Assert.StartsWith("Saved ", Done());

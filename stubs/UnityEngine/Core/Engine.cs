@@ -76,8 +76,6 @@ public static class Engine
     // Enabled behaviours on objects active in a live scene, in creation order.
     internal static List<MonoBehaviour> LiveBehaviours() => behaviours.Where(b => b.onState && !b.destroyed).ToList();
 
-    internal static object Call(MonoBehaviour b, string name, params object[] args) => b.CallMessage(name, args);
-
     internal static void ReportException(Exception e)
     {
         if (e is TargetInvocationException { InnerException: { } inner }) e = inner;

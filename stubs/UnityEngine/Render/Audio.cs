@@ -95,7 +95,7 @@ namespace UnityEngine
             if (listener == null || frames <= 0) return;
             var data = new float[frames * 2];
             foreach (var mb in listener.GetComponents<MonoBehaviour>())
-                if (mb.enabled) StandIn.Engine.Call(mb, "OnAudioFilterRead", data, 2);
+                if (mb.enabled) mb.CallMessage("OnAudioFilterRead", data, 2);
         }
     }
 }
