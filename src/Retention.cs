@@ -7,9 +7,10 @@ namespace Streplay;
 
 /// <summary>
 /// The storage limit (General.MaxFolderSizeGB). When the replays in the folder (the .strp files
-/// ReplayIndex lists, with their .strp.json) take more than the limit, the oldest rounds are deleted
-/// until they fit. Rounds with a marker the player placed and the round named by keepMetaPath are
-/// kept; nothing else in the folder (renders, dumps, ...) is touched. 0 means never delete.
+/// ReplayIndex lists, with their .strp.json) take more than the limit, or the drive has less than
+/// <see cref="Disk.Floor"/> free, the oldest rounds are deleted until they fit and the drive is back at
+/// the floor. Rounds with a marker the player placed, the round named by keepMetaPath and the round
+/// being recorded are kept; nothing else in the folder (renders, dumps, ...) is touched. 0 means never delete.
 /// </summary>
 internal static class Retention
 {
@@ -42,21 +43,26 @@ internal static class Retention
 
     static void Enforce(string dir, float limitGb, string keepMetaPath)
     {
+        // Free space is measured once; what the pass deletes counts towards the floor.
+        long free = Disk.Free(dir);
+        long need = free >= 0 && free < Disk.Floor ? Disk.Floor - free : 0;
+        long freed = 0;
         if (limitGb > 0f)
         {
             long limit = (long)(limitGb * (double)(1L << 30));
             var rounds = ReplayIndex.Load(dir).List
                 .Select(m => (Meta: m, Bytes: Size(m.ReplayPath) + Size(m.MetaPath)))
                 .ToList();
+            // Read after the listing: the next take may have opened since the pass started.
+            var recording = Recorder.Instance != null ? Recorder.Instance.CurrentMetaPath : null;
             long total = rounds.Sum(r => r.Bytes);
             int deleted = 0;
-            long freed = 0;
-            // Oldest first; rounds holding a marker the player placed, and the kept round, stay.
+            // Oldest first; rounds holding a marker the player placed, the kept round and the one recording stay.
             foreach (var (m, bytes) in rounds.OrderBy(r => r.Meta.StartUtc))
             {
-                if (total <= limit) break;
+                if (total <= limit && freed >= need) break;
                 if (m.Markers.Any(k => !k.Auto)) continue;
-                if (!string.IsNullOrEmpty(keepMetaPath) && string.Equals(Path.GetFullPath(m.MetaPath), Path.GetFullPath(keepMetaPath), StringComparison.OrdinalIgnoreCase)) continue;
+                if (Same(m.MetaPath, keepMetaPath) || Same(m.MetaPath, recording)) continue;
                 try
                 {
                     File.Delete(m.ReplayPath);
@@ -77,10 +83,12 @@ internal static class Retention
             if (deleted > 0)
                 Plugin.Log.LogInfo($"Storage limit {Disk.Gb(limit)}: deleted {deleted} round(s), freed {Disk.Gb(freed)}; the replays now take {Disk.Gb(total)}");
         }
-        // This pass freed what it may; under the floor recording has to pause.
-        long free = Disk.Free(dir);
-        Stuck = free >= 0 && free < Disk.Floor;
+        // This pass freed what it may; still under the floor, recording has to pause.
+        Stuck = freed < need;
     }
+
+    static bool Same(string metaPath, string other) =>
+        !string.IsNullOrEmpty(other) && string.Equals(Path.GetFullPath(metaPath), Path.GetFullPath(other), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Bytes of a file, 0 when it's gone.</summary>
     static long Size(string path)

@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
-/// <summary>Issue 3: every round played is saved as .strp + .strp.json, with markers, sounds, the disk guard and retention.</summary>
+/// <summary>Every round played is saved as .strp + .strp.json, with markers, sounds, the disk guard and retention.</summary>
 [Collection("Host")]
 public sealed class RecordingTests(HostFixture host)
 {
@@ -27,7 +29,7 @@ public sealed class RecordingTests(HostFixture host)
             Disk.TestFree = -1;
             Plugin.RecordEnabled.Value = rec;
             Plugin.MaxFolderSizeGB.Value = limit;
-            WaitRetention();
+            Until(() => !Retention.Running, "the retention pass");
             Plugin.ReplayFolder.Value = saved;
             Directory.Delete(dir, true);
         }
@@ -36,14 +38,6 @@ public sealed class RecordingTests(HostFixture host)
     /// <summary>The rounds saved in dir, oldest first.</summary>
     static List<ReplayMeta> Rounds(string dir) =>
         Directory.GetFiles(dir, "*.strp.json").Select(ReplayMeta.Load).OrderBy(m => m.StartUtc).ToList();
-
-    /// <summary>Runs frames until retention's background pass is over.</summary>
-    static void WaitRetention()
-    {
-        var until = DateTime.UtcNow.AddSeconds(10);
-        while (Retention.Running && DateTime.UtcNow < until) Engine.Frame();
-        Assert.False(Retention.Running);
-    }
 
     [Fact]
     public void PlayedRoundIsSavedAsReplayAndSidecar() => InFreshFolder(dir =>
@@ -186,18 +180,18 @@ public sealed class RecordingTests(HostFixture host)
         host.Run("join Factory Alice Bob", "wait 3.5");
         Disk.TestFree = 1L << 30;
         // Below 2 GB retention runs first; once it is stuck recording pauses and saves the round.
-        Until(() => host.Run("screen").Contains("RECORDING PAUSED"), 12);
+        Until(() => Screen().Contains("RECORDING PAUSED"), "the pause");
         Assert.True(Retention.Stuck);
         Assert.Contains(host.Log, l => l.Contains("Recording paused: 1.0 GB free"));
         Assert.False(Recorder.Instance.IsRecording);
         Assert.True(Assert.Single(Rounds(dir)).Finished);
         // 2.2 GB is not enough to resume (it gives the one low-space notice); 2.5 GB is.
         Disk.TestFree = 2200L << 20;
-        Until(() => host.Log.Any(l => l.Contains("Low disk space: 2.1 GB free")), 6);
+        Until(() => host.Log.Any(l => l.Contains("Low disk space: 2.1 GB free")), "the low-space notice");
         Assert.False(Retention.Stuck || Recorder.Instance.IsRecording);
         Disk.TestFree = 3L << 30;
-        Until(() => host.Run("screen").Contains("RECORDING RESUMED"), 6);
-        Until(() => Recorder.Instance.IsRecording, 1);
+        Until(() => Screen().Contains("RECORDING RESUMED"), "the resume");
+        Until(() => Recorder.Instance.IsRecording, "recording");
         host.Run("wait 5.5", "leave", "wait 1");
         Assert.Single(host.Log, l => l.Contains("Low disk space"));
         Assert.Equal(new[] { (1, 1), (1, 2) }, Rounds(dir).Select(m => (m.Take, m.Part)));
@@ -228,13 +222,17 @@ public sealed class RecordingTests(HostFixture host)
         // Limit 0 never deletes.
         Plugin.MaxFolderSizeGB.Value = 0f;
         host.Run("join Factory Alice Bob", "wait 3.5", "take");
-        WaitRetention();
+        Until(() => !Retention.Running, "the retention pass");
         Assert.Equal(6, Kept().Length);   // with the round now recording
 
-        // Over the limit the oldest rounds go first, skipping the one with the player's marker, until they fit.
-        Plugin.MaxFolderSizeGB.Value = 2.5f / 1024f;
-        host.Run("wait 3.5", "take");
-        WaitRetention();
+        // Under the limit but 1.5 MB short of the drive's floor, the oldest unmarked rounds go until that much is freed.
+        Plugin.MaxFolderSizeGB.Value = (float)Plugin.MaxFolderSizeGB.DefaultValue;
+        host.Run("wait 3.5");
+        Disk.TestFree = Disk.Floor - (3L << 19);
+        host.Run("take");
+        Until(() => !Retention.Running, "the retention pass");
+        Disk.TestFree = -1;
+        Assert.False(Retention.Stuck);
         var recorded = Rounds(dir).Where(m => m.StartUtc.Year > 2024).Select(m => m.ReplayPath).ToArray();
         Assert.Equal(new[] { old[1], old[3] }.Concat(recorded), Kept());
         var deleted = host.Log.Where(l => l.Contains("Storage limit: deleted 2024")).TakeLast(2).ToArray();
@@ -242,18 +240,20 @@ public sealed class RecordingTests(HostFixture host)
         Assert.Contains("2024-01-03", deleted[1]);
         Assert.Contains(host.Log, l => l.Contains(": deleted 2 round(s)"));
 
-        // With room for nothing, the round just saved and the marked one are kept.
+        // Over the limit the oldest unmarked rounds go until they fit.
+        Plugin.MaxFolderSizeGB.Value = 1.5f / 1024f;
+        host.Run("wait 3.5", "take");
+        Until(() => !Retention.Running, "the retention pass");
+        recorded = Rounds(dir).Where(m => m.StartUtc.Year > 2024).Select(m => m.ReplayPath).ToArray();
+        Assert.Equal(new[] { old[1] }.Concat(recorded), Kept());
+
+        // With room for nothing, the marked round, the round just saved and the take that began right after it stay.
+        // The pass is held on the index's lock (as a busy machine or the browser's listing would hold it) until the next take opened.
         Plugin.MaxFolderSizeGB.Value = 1e-9f;
-        host.Run("wait 3.5", "leave");
-        WaitRetention();
-        Assert.Equal(new[] { old[1], recorded[^1] }, Kept());
+        host.Run("wait 3.5");
+        lock (typeof(ReplayIndex).GetField("Lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) host.Run("take", "frames 1");
+        Until(() => !Retention.Running, "the retention pass");
+        Assert.Equal(new[] { old[1], recorded[^1], Path.ChangeExtension(Recorder.Instance.CurrentMetaPath, null) }, Kept());
         Assert.All(others, f => Assert.True(File.Exists(Path.Combine(dir, f))));
     });
-
-    /// <summary>Runs frames until done() holds, for at most that many game seconds.</summary>
-    void Until(Func<bool> done, float seconds)
-    {
-        for (int i = 0; i < seconds * 6 && !done(); i++) host.Run("frames 10");
-        Assert.True(done());
-    }
 }
