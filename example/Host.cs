@@ -24,7 +24,7 @@ public static class Host
         string game = Path.Combine(Path.GetTempPath(), "streplay-game"), script = null;
         for (int i = 0; i < args.Length; i++)
             if (args[i] == "--game" && i + 1 < args.Length) game = args[++i];
-            else script = args[i];
+            else script = Path.GetFullPath(args[i]);   // before Start changes to the game folder
         Start(game);
         using TextReader input = script == null ? Console.In : new StringReader(File.ReadAllText(script));
         string line;
@@ -129,7 +129,8 @@ public static class Host
             case "sound": World.Sound(a[1], a[2]); break;
             case "take": World.NextTake(); break;
             case "win": World.Win(a[1]); break;
-            case "lobby": World.Lobby(a[1] == "on"); break;
+            case "lobby" when a[1] == "search": World.QuickMatch(true); break;
+            case "lobby": World.QuickMatch(false); World.Lobby(a[1] == "on"); break;
             default: throw new ArgumentException("unknown command");
         }
     }

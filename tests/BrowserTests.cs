@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using GameStandIn;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
@@ -39,8 +38,7 @@ public sealed class BrowserTests(HostFixture host)
         try { body(dir); }
         finally
         {
-            World.Lobby(false);
-            World.QuickMatch(false);
+            host.Run("lobby off");
             GUIUtility.keyboardControl = 0; // the folder field's focus would take the player's first Esc
             if (ReplayPlayer.Active) host.Run("key Escape", "frames 5");
             host.Run("menu", "frames 5");
@@ -103,13 +101,13 @@ public sealed class BrowserTests(HostFixture host)
         Assert.Contains("take winner", Assert.Single(meta.Highlights).Tags);
 
         // In a lobby or a quick-match search, Watch refuses.
-        foreach (var lobby in new Action<bool>[] { World.Lobby, World.QuickMatch })
+        foreach (string lobby in new[] { "lobby on", "lobby search" })
         {
-            lobby(true);
+            host.Run(lobby);
             Click("WATCH");
             Assert.True(Shows("Leave your lobby (or stop the quick match search) first"));
             Assert.False(ReplayPlayer.Active);
-            lobby(false);
+            host.Run("lobby off");
         }
 
         Click("WATCH");

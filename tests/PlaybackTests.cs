@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using GameStandIn;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
@@ -383,8 +382,7 @@ public sealed class PlaybackTests(HostFixture host)
         host.Run("key U");
 
         // A quick-match search started behind the replay is cancelled, with a toast.
-        World.QuickMatch(true);
-        host.Run("frames 2");
+        host.Run("lobby search", "frames 2");
         Assert.False(SteamLobby.Instance.findingQuickMatchLobby);
         Assert.Contains("Quick match search cancelled (a replay is open)", Screen());
 
@@ -405,7 +403,7 @@ public sealed class PlaybackTests(HostFixture host)
 
         // A lobby joined behind the replay closes it with its notice in the browser, and is left.
         Open(meta);
-        World.Lobby(true);
+        host.Run("lobby on");
         Until(() => SceneManager.GetActiveScene().name == "MainMenu" && Screen().Contains("a lobby was joined behind it"), "the lobby notice");
         Assert.False(ReplayPlayer.Active);
         Until(() => !SteamLobby.Instance.inSteamLobby, "leaving the lobby");

@@ -50,7 +50,8 @@ namespace UnityEngine
         public static string version => "1.0";
         public static int targetFrameRate { get; set; } = -1;
         public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.builders.ContainsKey(levelName);
-        public static void OpenURL(string url) => Engine.OpenedUrls.Add(url);
+        /// <summary>Where the OS would open it, the stand-in prints it.</summary>
+        public static void OpenURL(string url) { Engine.OpenedUrls.Add(url); Console.WriteLine("OpenURL " + url); }
     }
 
     public static class PlayerPrefs
