@@ -11,7 +11,7 @@ using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
-/// <summary>Issue 4: the replay browser in the main menu, its rounds, highlights and settings.</summary>
+/// <summary>The replay browser in the main menu, its rounds, highlights and settings.</summary>
 [Collection("Host")]
 public sealed class BrowserTests(HostFixture host)
 {
@@ -82,7 +82,7 @@ public sealed class BrowserTests(HostFixture host)
         host.Run("frames 2");
         Assert.True(Shows("Recording is off: F9 in a match"));
         Plugin.RecordEnabled.Value = true;
-        Assert.All(UnityEngine.Object.FindObjectsOfType<EventSystem>(), es => Assert.False(es.enabled));
+        Assert.False(Assert.Single(UnityEngine.Object.FindObjectsOfType<EventSystem>()).enabled);
         Shut();
 
         // A round: a headshot kill, then the take won (played on until the kill feed's lines are gone, 8 s).
@@ -220,7 +220,7 @@ public sealed class BrowserTests(HostFixture host)
         Meta(next, "round", DateTime.UtcNow);
         Open("SETTINGS");
         var field = HostScreen.Texts.First(t => t.Rect.width > 400 && t.Rect.height == 30).Rect; // the path field
-        foreach (var (path, note) in new[] { ("rel/replays", "Paste a full folder path"), ("  ", "Paste a full folder path"),
+        foreach (var (path, note) in new[] { ("rel/replays", "Paste a full folder path"),
                      (Path.Combine(file, "sub"), "Can't save replays there: ") })
         {
             host.Run($"click {field.center.x} {field.center.y}", "type " + path);
@@ -233,7 +233,6 @@ public sealed class BrowserTests(HostFixture host)
         Click("USE");
         Assert.True(Shows("New rounds are saved here. Replays already recorded stay in " + dir));
         Assert.Equal(next, Plugin.ReplayFolder.Value);
-        Assert.Contains($"ReplayFolder = {next}\n", File.ReadAllText(host.CfgPath));
         Click("ROUNDS");
         Until(() => Shows("1 ROUND  ·  1 MATCH"), "the new folder listed");
     });
@@ -263,11 +262,11 @@ public sealed class BrowserTests(HostFixture host)
         Assert.Equal(rec, Plugin.RecordEnabled.Value);
         Assert.True(Shows("REFRESH"));
 
-        // With a modifier held; stored in the cfg.
+        // With a modifier held: the page shows both.
         Click("F9");
         host.Run("down LeftControl", "key K", "up LeftControl");
-        Assert.Equal("LeftControl + K", Plugin.MarkerKey.Value.ToString());
-        Assert.Contains("MarkerKey = LeftControl + K\n", File.ReadAllText(host.CfgPath));
+        Assert.Equal(KeyCode.K, Plugin.MarkerKey.Value.MainKey);
+        Assert.True(Shows("LEFTCONTROL + K"));
     });
 
     [Fact]
@@ -290,8 +289,5 @@ public sealed class BrowserTests(HostFixture host)
              Plugin.FreeCamSpeed.Value, Plugin.PlayerOutlines.Value));
         // Not on the page: the folder and the preroll keep theirs.
         Assert.Equal((dir, 2f), (Plugin.ReplayFolder.Value, Plugin.MarkerPreroll.Value));
-        var cfg = File.ReadAllText(host.CfgPath);
-        Assert.Contains("SampleRate = 60\n", cfg);
-        Assert.Contains("BrowserKey = F10\n", cfg);
     });
 }

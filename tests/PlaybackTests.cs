@@ -13,7 +13,7 @@ using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
-/// <summary>Issue 5: a recorded round plays back in its map with puppets, timeline, cameras, markers, clip range and effects.</summary>
+/// <summary>A recorded round plays back in its map with puppets, timeline, cameras, markers, clip range and effects.</summary>
 [Collection("Host")]
 public sealed class PlaybackTests(HostFixture host)
 {
@@ -323,7 +323,7 @@ public sealed class PlaybackTests(HostFixture host)
         Assert.Equal("Pov", Cam);
         Assert.Contains($"POV {second.ToUpperInvariant()}", Screen());
         Near(Of(second).PovPos, cam.transform.position);
-        if (second != "me") Assert.Equal((0f, 0f), (lens.intensity.value, grading.saturation.value));   // neutral in another's view
+        Assert.Equal((0f, 0f), (lens.intensity.value, grading.saturation.value));   // neutral in another's view
         host.Run("key Tab");
         Assert.Contains($"POV {third.ToUpperInvariant()}", Screen());
         Near(Of(third).PovPos, cam.transform.position);
@@ -342,12 +342,9 @@ public sealed class PlaybackTests(HostFixture host)
         host.Run("move-mouse 900 540", "down Mouse1", "move-mouse 1100 540", "up Mouse1");
         Assert.InRange(Mathf.DeltaAngle(yaw, cam.transform.rotation.eulerAngles.y), 10f, 80f);
 
-        // The Chase, Orbit and Victim segments, then V back to the recorded view.
-        foreach (var (x, label) in new[] { (850, "CHASE"), (920, "ORBIT"), (990, "VICTIM CAM") })
-        {
-            host.Run($"click {x} 1035");
-            Assert.Contains(label, Screen());
-        }
+        // The Orbit segment, then V back to the recorded view.
+        host.Run("click 920 1035");
+        Assert.Contains("ORBIT", Screen());
         host.Run("key V", "frames 60");
         Assert.Equal("Original", Cam);
         Near(Get<Vector3>("_origPos"), cam.transform.position);

@@ -109,7 +109,7 @@ public sealed class RecordingTests(HostFixture host)
             Assert.Contains(host.Log, l => l.EndsWith("Take 3 started"));
             host.Run("key F9");
             Assert.False(Plugin.RecordEnabled.Value);
-            Assert.Contains("Enabled = false", File.ReadAllText(host.CfgPath));
+            Assert.Contains("Enabled = false", File.ReadAllText(host.CfgPath));   // kept for the next start
             string off = host.Run("screen");
             Assert.Contains("RECORDING OFF", off);
             Assert.Contains("F9 to turn it back on", off);

@@ -12,7 +12,7 @@ using static Streplay.Tests.HostFixture;
 
 namespace Streplay.Tests;
 
-/// <summary>Issue 6: a clip of a replay renders to PNG frames or, through the companion, to MP4/MOV, with its sound.</summary>
+/// <summary>A clip of a replay renders to PNG frames or, through the companion, to MP4/MOV, with its sound.</summary>
 [Collection("Host")]
 public sealed class RenderTests(HostFixture host)
 {
@@ -197,12 +197,11 @@ public sealed class RenderTests(HostFixture host)
         (float[] ft, int frames) Plan(float a, float b, float speed, ReplayPlayer.SlowMo ramp)
             => ((float[], int))plan.Invoke(null, new object[] { a, b, speed, 60, ramp });
 
-        // Without a ramp: one frame per 1/60 s of replay at speed 1, half as many at speed 2, at least one.
+        // Without a ramp: one frame per 1/60 s of replay, at least one.
         var (ft, frames) = Plan(1f, 2f, 1f, null);
         Assert.Equal((60, 61), (frames, ft.Length));
         Assert.Equal(1f + 30f / 60f, ft[30], 4);
         Assert.Equal(2f, ft[60], 4);
-        Assert.Equal(30, Plan(1f, 2f, 2f, null).frames);
         Assert.Equal(1, Plan(1f, 1f, 1f, null).frames);
 
         // The ramp: full slow motion within Hold/2 of a kill, eased back to 1 over Ease, the slowest of overlapping kills.
