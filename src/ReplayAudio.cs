@@ -251,7 +251,7 @@ namespace Streplay
             if (_missing.Contains(name)) return null;
             // Pick up clips that loaded since the last look.
             foreach (AudioClip all in Resources.FindObjectsOfTypeAll<AudioClip>())
-                if (all != null && !_clips.ContainsKey(all.name)) _clips[all.name] = all;
+                if (all != null && (!_clips.TryGetValue(all.name, out var had) || had == null)) _clips[all.name] = all;
             if (_clips.TryGetValue(name, out c) && c != null) return c;
             _missing.Add(name);
             Plugin.Log.LogWarning("Replay sound clip '" + name + "' isn't loaded; it will be silent");

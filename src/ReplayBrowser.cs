@@ -872,7 +872,8 @@ internal sealed class ReplayBrowser : MonoBehaviour
                 _folderNote = "Paste a full folder path, like D:\\Replays";
                 return;
             }
-            path = Path.GetFullPath(path).TrimEnd('\\');
+            path = Path.GetFullPath(path);
+            if (path != Path.GetPathRoot(path)) path = path.TrimEnd('\\');
             Directory.CreateDirectory(path);
             // A file written and deleted proves the folder accepts writes before it becomes the
             // replay folder; any exception leaves the setting as it was.

@@ -117,7 +117,7 @@ namespace Streplay
                     // The object index of every recorded ID while that object is alive.
                     var live = new Dictionary<int, int>();
 
-                    // Per object index: which bones carry a position as well as a rotation.
+                    // Per recorded ID: which bones carry a position as well as a rotation.
                     var boneRoots = new Dictionary<int, bool[]>();
 
                     // Sounds whose cause is an RPC, waiting for that RPC's own record.
@@ -162,10 +162,10 @@ namespace Streplay
                                         o.BonePaths  = new string[n];
                                         o.BoneIsRoot = new bool[n];
                                         for (int i = 0; i < n; i++) { o.BonePaths[i] = r.ReadString(); o.BoneIsRoot[i] = r.ReadBoolean(); }
-                                        // Keyed by object index, which is what frame records
-                                        // resolve to, so the bone layout follows the object and
-                                        // not the reused ID.
-                                        boneRoots[o.Index] = o.BoneIsRoot;
+                                        // Keyed by the recorded ID: a new object under that ID
+                                        // replaces the layout, and after a despawn the ID keeps
+                                        // the last object's, which its frame records still carry.
+                                        boneRoots[o.ObjectId] = o.BoneIsRoot;
                                     }
                                     // A new object under an ID still alive ends the previous one.
                                     if (live.TryGetValue(o.ObjectId, out int clash) && rp.Objects[clash].DespawnTime == float.MaxValue)
@@ -415,10 +415,10 @@ namespace Streplay
                     int boneN = version >= 3 ? r.ReadUInt16() : 0;
                     if (boneN > 0)
                     {
-                        // Frames do not repeat the root flags; without a flags entry for this
-                        // object only rotations are read, and a mismatch would shift every later
-                        // field.
-                        boneRoots.TryGetValue(s.Obj, out var roots);
+                        // Frames do not repeat the root flags, so they are looked up by the recorded
+                        // ID, which keeps them after a despawn; without a flags entry only rotations
+                        // are read, and a mismatch would shift every later field.
+                        boneRoots.TryGetValue(obj, out var roots);
                         s.BoneRot = new Quaternion[boneN];
                         s.BonePos = new Vector3[boneN];
                         for (int i = 0; i < boneN; i++)

@@ -573,7 +573,7 @@ namespace Streplay
                 if (i == 1)
                 {
                     _weaponCam = c;
-                    _weaponNear = c.nearClipPlane; _weaponFar = c.farClipPlane;
+                    _weaponNear = c.nearClipPlane; _weaponFar = c.farClipPlane; _weaponFov = c.fieldOfView;
                 }
                 Plugin.Log.LogDebug($"Viewmodel camera {i}: fov={c.fieldOfView} mask={c.cullingMask:X8} near={c.nearClipPlane}");
             }

@@ -18,7 +18,7 @@ namespace Streplay
             // or a readable field there is nothing to pair, so post effects are left unset.
             var lp = _puppets.FirstOrDefault(p => p != null && p.IsLocalPlayer);
             var setup = lp != null ? lp.Go.GetComponent<PlayerSetup>() : null;
-            var native = F_SetupCameras?.GetValue(setup) as Camera[];
+            var native = setup != null ? F_SetupCameras?.GetValue(setup) as Camera[] : null;
             if (native == null || native.Length == 0)
             {
                 return;

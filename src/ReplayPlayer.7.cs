@@ -503,6 +503,7 @@ namespace Streplay
             }
 
             wc.transform.localPosition = Vector3.zero;
+            wc.fieldOfView = _weaponFov;
             wc.nearClipPlane = _weaponNear;
             wc.farClipPlane = _weaponFar;
             wc.ResetProjectionMatrix();

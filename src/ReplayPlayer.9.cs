@@ -97,9 +97,9 @@ namespace Streplay
                 _data.Header.Scene.ToUpperInvariant(), 12, Ui.Dim, true, TextAnchor.MiddleRight);
 
             var view = new Rect(outer.x + 10, outer.y + 42, w - 20, outer.height - 50);
-            // Inner scroll height is the content less the 46 used by the title strip above the
-            // scroll view.
-            float innerH = content - 46;
+            // Inner scroll height is the content less the 50 the view leaves out: the title strip
+            // above it and the margin below.
+            float innerH = content - 50;
             if (Event.current.type == EventType.ScrollWheel && view.Contains(Event.current.mousePosition))
             {
                 // One wheel notch scrolls 20 pixels per delta unit. The event is consumed so it
@@ -214,6 +214,8 @@ namespace Streplay
         internal static string Fmt(float t)
         {
             if (t < 0) t = 0;
+            // Rounded to the hundredths shown first, so 59.996 gives 1:00.00 and not 0:60.00.
+            t = Mathf.RoundToInt(t * 100f) / 100f;
             int m = (int)(t / 60);
             return string.Format(CultureInfo.InvariantCulture, "{0}:{1:00.00}", m, t - m * 60);
         }

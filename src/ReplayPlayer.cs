@@ -80,7 +80,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	bool _outlines;
 	Camera _weaponCam;
 
-	float _weaponNear, _weaponFar;
+	float _weaponNear, _weaponFar, _weaponFov;
 	bool _styled;
 	Camera _mirrored;
 	Puppet _armsOf;
@@ -251,7 +251,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 					fov = 60;
 					look = pivot;
 					// Slide the look point towards their face until both face and eyes are in frame.
-					for (float l = 0f; l <= 0.9f; l += 0.1f)
+					for (float l = 0f; l < 0.95f; l += 0.1f) // nine float steps of 0.1 sum to just over 0.9
 					{
 						look = Vector3.Lerp(pivot, face, l);
 						if (InFrame(pos, look, fov, face) && InFrame(pos, look, fov, ve)) break;

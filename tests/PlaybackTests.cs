@@ -191,6 +191,44 @@ public sealed class PlaybackTests(HostFixture host)
         }
     });
 
+    [Fact]
+    public void AFrameHoldingADespawnedObjectReadsInFullAndPlaysWithNoLocalPlayer()
+    {
+        // A player with a root bone (position and rotation) and a child bone (rotation) despawns; the next frame still holds it.
+        string path = Path.Combine(host.GameDir, "despawned.strp");
+        using (var w = ReplayIO.OpenWrite(path, new ReplayHeader { Scene = "Factory" }))
+        {
+            w.Write((byte)1); w.Write(0f); w.Write(7); w.Write(false); w.Write(0UL); w.Write((ushort)0); w.Write((ushort)0);
+            w.Write("Player(Clone)"); w.Write(true); w.Write((ushort)0); w.Write((ushort)0); w.Write((ushort)0);
+            w.Write((ushort)2); w.Write("Hips"); w.Write(true); w.Write("Hips/Spine"); w.Write(false);
+            w.Write((byte)3); w.Write(0.5f); w.Write(7);
+            foreach (int n in new[] { 1, 0 })
+            {
+                w.Write((byte)2); w.Write(1.5f - n); w.Write(Vector3.zero); w.Write(Quaternion.identity); w.Write(60f); w.Write((ushort)n);
+                if (n == 0) continue;
+                w.Write(7); w.Write(true); w.Write(Vector3.zero); w.Write(Quaternion.identity); w.Write(Vector3.one); w.Write((byte)0); w.Write((byte)0);
+                w.Write(true); w.Write(true); w.Write(Vector3.up); w.Write(Quaternion.identity); w.Write(-1); w.Write(-1); w.Write((byte)0);
+                w.Write((ushort)2); w.WriteQuatPacked(Quaternion.identity); w.Write(Vector3.up); w.WriteQuatPacked(Quaternion.identity);
+            }
+            w.Write((byte)0xFF); w.Write(1.5f);
+        }
+        var data = ReplayIO.Read(path);
+        Assert.False(data.Truncated);
+        Assert.Equal(new[] { 0.5f, 1.5f }, data.Frames.Select(f => f.T));
+        Assert.All(data.Frames, f => Assert.Empty(f.Objects));
+
+        // Played, it has no puppet of the local player: post effects are left unset, with no error.
+        host.Run("menu");
+        int logged = host.Log.Count;
+        P.Open(new ReplayMeta { MetaPath = path + ".json", ReplayFile = "despawned.strp" }, 0f);
+        try
+        {
+            Until(() => P.TestIsReady, "the replay to open");
+            Assert.DoesNotContain(host.Log.Skip(logged), l => l.Contains("Post-processing setup failed"));
+        }
+        finally { if (ReplayPlayer.Active) P.Exit(); host.Run("menu", "wait 0.5"); }
+    }
+
     /// <summary>The inflated header of a replay file (scene replaced when given) and the rest of the stream.</summary>
     static (byte[] Head, byte[] Tail) HeaderOf(byte[] file, string scene)
     {
