@@ -220,10 +220,9 @@ public sealed class PlaybackTests(HostFixture host)
         // Played, it has no puppet of the local player: post effects are left unset, with no error.
         host.Run("menu");
         int logged = host.Log.Count;
-        P.Open(new ReplayMeta { MetaPath = path + ".json", ReplayFile = "despawned.strp" }, 0f);
         try
         {
-            Until(() => P.TestIsReady, "the replay to open");
+            Open(new ReplayMeta { MetaPath = path + ".json", ReplayFile = "despawned.strp" });
             Assert.DoesNotContain(host.Log.Skip(logged), l => l.Contains("Post-processing setup failed"));
         }
         finally { if (ReplayPlayer.Active) P.Exit(); host.Run("menu", "wait 0.5"); }
