@@ -450,7 +450,7 @@ internal sealed class Recorder : MonoBehaviour
             if (!_torn) // after a failed write the stream may be torn; no end record then
             {
                 // The end record is tag 0xFF followed by the float duration.
-                w.Write((byte)0xFF);
+                w.Write(Rec.End);
                 w.Write(dur);
             }
         }
@@ -497,7 +497,7 @@ internal sealed class Recorder : MonoBehaviour
         if (auto && _lastMarker.TryGetValue(label, out float prev) && t - prev < (label == "Kill" ? 0.15f : 1f)) return null;
         if (auto) _lastMarker[label] = t;
         // Marker record: tag 0x05, time, label, auto flag.
-        _w.Write((byte)0x05);
+        _w.Write(Rec.Marker);
         _w.Write(t);
         _w.Write(label);
         _w.Write(auto);
@@ -549,7 +549,7 @@ internal sealed class Recorder : MonoBehaviour
             {
                 Plugin.Log.LogDebug($"Local player {nob.ObjectId} became ours after it was first seen: recording its arms from here");
                 _tracked.Remove(nob.ObjectId);
-                _w.Write((byte)0x03);
+                _w.Write(Rec.Despawn);
                 _w.Write(CurrentTime);
                 _w.Write(nob.ObjectId);
                 Track(nob);
@@ -567,7 +567,7 @@ internal sealed class Recorder : MonoBehaviour
         foreach (int id in _gone)
         {
             _tracked.Remove(id);
-            _w.Write((byte)0x03);
+            _w.Write(Rec.Despawn);
             _w.Write(t);
             _w.Write(id);
         }
@@ -580,7 +580,7 @@ internal sealed class Recorder : MonoBehaviour
             // Objects without renderers get no state.
             if (tr.Visual) _visual.Add(tr);
         }
-        _w.Write((byte)0x02);
+        _w.Write(Rec.Frame);
         _w.Write(t);
         // The viewer's camera, or a default view when there is none.
         var cam = ViewCamera();
@@ -663,7 +663,7 @@ internal sealed class Recorder : MonoBehaviour
             }
         }
         _tracked[nob.ObjectId] = tr;
-        _w.Write((byte)0x01);
+        _w.Write(Rec.ObjectInfo);
         _w.Write(CurrentTime);
         _w.Write(nob.ObjectId);
         _w.Write(nob.IsSceneObject);
@@ -695,7 +695,7 @@ internal sealed class Recorder : MonoBehaviour
         if (client == null) return;
         tr.PlayerInfoWritten = true;
         int mat = tr.Setup != null ? tr.Setup.mat : 0; // the player's material choice
-        _w.Write((byte)0x06);
+        _w.Write(Rec.PlayerInfo);
         _w.Write(tr.Id);
         _w.Write(client.PlayerId);
         _w.Write(client.PlayerSteamID);
@@ -837,7 +837,7 @@ internal sealed class Recorder : MonoBehaviour
         tr.Cosmetics = key;
         tr.CosmeticsWritten = true;
         var w = _w;
-        w.Write((byte)13);
+        w.Write(Rec.Cosmetics);
         w.Write(tr.Id);
         w.Write(key.mat);
         w.Write(key.cig);
@@ -873,7 +873,7 @@ internal sealed class Recorder : MonoBehaviour
         if (_hasView && view.SameAs(in _lastView)) return;
         _hasView = true;
         _lastView = view;
-        _w.Write((byte)0x0E);
+        _w.Write(Rec.View);
         _w.Write(view.Lens);
         _w.Write(view.Saturation);
         _w.Write(view.VmFov);
@@ -884,7 +884,7 @@ internal sealed class Recorder : MonoBehaviour
         // Ids count up from 1 and reset in Begin; a new id always forces a fresh state write.
         ts.Id = ++_lastSourceId;
         ts.HasLast = false;
-        _w.Write((byte)0x0B);
+        _w.Write(Rec.AudioSrc);
         _w.Write(ts.Id);
         _w.Write(top.ObjectId);
         _w.Write(RelPath(top.transform, ts.Src.transform));
@@ -919,17 +919,17 @@ internal sealed class Recorder : MonoBehaviour
             Rolloff = (byte)src.rolloffMode, Pos = src.transform.position,
             SourceIndex = SourceIndex(src),
         };
-        if (inRpc) ev.Flags |= 0b001;
-        if (fromPlay) ev.Flags |= 0b010;
+        if (inRpc) ev.Flags |= SoundFlags.InRpc;
+        if (fromPlay) ev.Flags |= SoundFlags.FromPlay;
         if (networked) ev.Path = RelPath(top.transform, src.transform);
         else
         {
             ev.Path = ScenePath(src.transform);
             // Flag bits: 1 = inside an RPC, 2 = from Play, 4 = DontDestroyOnLoad scene, 8 =
             // another scene.
-            ev.Flags |= src.gameObject.scene.name == "DontDestroyOnLoad" ? (byte)0b100 : (byte)0b1000;
+            ev.Flags |= src.gameObject.scene.name == "DontDestroyOnLoad" ? SoundFlags.Ddol : SoundFlags.ScenePath;
         }
-        _w.Write((byte)0x0A);
+        _w.Write(Rec.Sound);
         ReplayIO.WriteSound(_w, ev, networked ? top.ObjectId : -1);
     }
 
@@ -970,7 +970,7 @@ internal sealed class Recorder : MonoBehaviour
             }
         }
         if (_sourceChanges.Count == 0) return;
-        _w.Write((byte)0x0C);
+        _w.Write(Rec.AudioFrame);
         _w.Write((ushort)Math.Min(_sourceChanges.Count, ushort.MaxValue));
         foreach (var ts in _sourceChanges.Take(ushort.MaxValue))
         {
@@ -998,7 +998,7 @@ internal sealed class Recorder : MonoBehaviour
         int count = args == null ? 0 : Math.Min(args.Length, byte.MaxValue);
         for (int i = 0; i < count; i++) WriteArg(argWriter, args[i]);
         argWriter.Flush();
-        _w.Write((byte)0x04);
+        _w.Write(Rec.Event);
         _w.Write(CurrentTime);
         _w.Write(top.ObjectId);
         _w.Write(RelPath(top.transform, inst.transform));
@@ -1076,44 +1076,44 @@ internal sealed class Recorder : MonoBehaviour
     {
         switch (a)
         {
-            case null: w.Write((byte)0); break;
-            case bool b: w.Write((byte)1); w.Write(b); break;
-            case int i: w.Write((byte)2); w.Write(i); break;
-            case float f: w.Write((byte)3); w.Write(f); break;
-            case string s: w.Write((byte)4); w.Write(s); break;
-            case Vector3 v: w.Write((byte)5); ReplayIO.Write(w, v); break;
-            case Quaternion q: w.Write((byte)6); ReplayIO.Write(w, q); break;
-            case long l: w.Write((byte)9); w.Write(l); break;
-            case double d: w.Write((byte)10); w.Write(d); break;
-            case uint u: w.Write((byte)11); w.Write(u); break;
-            case byte by: w.Write((byte)12); w.Write(by); break;
-            case short sh: w.Write((byte)13); w.Write(sh); break;
-            case ushort us: w.Write((byte)14); w.Write(us); break;
-            case ulong ul: w.Write((byte)15); w.Write(ul); break;
-            case Color c: w.Write((byte)16); w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); break;
-            case Vector2 v2: w.Write((byte)17); w.Write(v2.x); w.Write(v2.y); break;
+            case null: w.Write(ArgTag.Null); break;
+            case bool b: w.Write(ArgTag.Bool); w.Write(b); break;
+            case int i: w.Write(ArgTag.Int); w.Write(i); break;
+            case float f: w.Write(ArgTag.Float); w.Write(f); break;
+            case string s: w.Write(ArgTag.String); w.Write(s); break;
+            case Vector3 v: w.Write(ArgTag.Vec3); ReplayIO.Write(w, v); break;
+            case Quaternion q: w.Write(ArgTag.Quat); ReplayIO.Write(w, q); break;
+            case long l: w.Write(ArgTag.Long); w.Write(l); break;
+            case double d: w.Write(ArgTag.Double); w.Write(d); break;
+            case uint u: w.Write(ArgTag.UInt); w.Write(u); break;
+            case byte by: w.Write(ArgTag.Byte); w.Write(by); break;
+            case short sh: w.Write(ArgTag.Short); w.Write(sh); break;
+            case ushort us: w.Write(ArgTag.UShort); w.Write(us); break;
+            case ulong ul: w.Write(ArgTag.ULong); w.Write(ul); break;
+            case Color c: w.Write(ArgTag.Color); w.Write(c.r); w.Write(c.g); w.Write(c.b); w.Write(c.a); break;
+            case Vector2 v2: w.Write(ArgTag.Vec2); w.Write(v2.x); w.Write(v2.y); break;
             // Enums use the int tag 2, so they read back as plain ints.
-            case Enum e: w.Write((byte)2); w.Write(Convert.ToInt32(e)); break;
+            case Enum e: w.Write(ArgTag.Int); w.Write(Convert.ToInt32(e)); break;
             case GameObject go: WriteObjRef(w, go); break;
             case Component comp: WriteObjRef(w, comp != null ? comp.gameObject : null); break;
-            default: w.Write((byte)0); break;
+            default: w.Write(ArgTag.Null); break;
         }
     }
 
     /// <summary>An object ref: 0 = null, 7 = networked (top object id + path under it), 8 = scene object (full path).</summary>
     private void WriteObjRef(BinaryWriter w, GameObject go)
     {
-        if (go == null) { w.Write((byte)0); return; }
+        if (go == null) { w.Write(ArgTag.Null); return; }
         var top = TopLevel(go.GetComponentInParent<NetworkObject>());
         if (top != null && top.IsSpawned)
         {
             EnsureTracked(top);
-            w.Write((byte)7);
+            w.Write(ArgTag.ObjRef);
             w.Write(top.ObjectId);
             w.Write(RelPath(top.transform, go.transform));
             return;
         }
-        w.Write((byte)8);
+        w.Write(ArgTag.SceneRef);
         w.Write(ScenePath(go.transform));
     }
 
