@@ -291,10 +291,10 @@ internal sealed class Recorder : MonoBehaviour
     /// pauses when that can't; it resumes at 2.5 GB, and says once when space drops below 5 GB.</summary>
     private void CheckDisk()
     {
-        // 2L << 30 is 2147483648 bytes. 5L << 29 is 2684354560, or 2.5 GB. 5L << 30 is 5368709120.
-        const long PauseBelow = 2L << 30;   // 2 GB
+        // 5L << 29 is 2684354560, or 2.5 GB.
+        const long PauseBelow = Disk.Floor;   // 2 GB
         const long ResumeAbove = 5L << 29;  // 2.5 GB
-        const long WarnBelow = 5L << 30;    // 5 GB
+        const long WarnBelow = Disk.Low;    // 5 GB
         string folder = Plugin.ReplayFolder.Value;
         long free = Disk.Free(folder);
         // A negative free-space value means it could not be measured; any pause is cleared so
