@@ -1160,7 +1160,7 @@ internal sealed class Recorder : MonoBehaviour
     private void DrawRecTag()
     {
         var r = new Rect(Ui.W - 84f, 12f, 72f, 24f);
-        Ui.Slant(r, Ui.WithA(Ui.Bg, 0.8f), 0.2126f);
+        Ui.Slant(r, Ui.WithA(Ui.Bg, 0.8f), Ui.SlantTan);
         float blink = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 3f);
         Ui.Circle(new Vector2(r.x + 19f, r.center.y), 4f, Ui.WithA(RecRed, 0.55f + 0.45f * blink));
         Ui.Text(new Rect(r.x + 30f, r.y, r.width - 30f, r.height), "REC", 12, Ui.Mint, true, TextAnchor.MiddleLeft);
@@ -1178,8 +1178,8 @@ internal sealed class Recorder : MonoBehaviour
         var r = new Rect(Ui.W / 2f - w / 2f, 64f - rise, w, 46f);
         var prevColor = GUI.color;
         GUI.color = new Color(1f, 1f, 1f, a);
-        Ui.Slant(r, Ui.Bg, 0.2126f);
-        Ui.Slant(new Rect(r.x + 10f, r.y + 9f, 7f, r.height - 18f), Ui.Accent, 0.2126f); // accent sliver, the title-bar/toggle language
+        Ui.Slant(r, Ui.Bg, Ui.SlantTan);
+        Ui.Slant(new Rect(r.x + 10f, r.y + 9f, 7f, r.height - 18f), Ui.Accent, Ui.SlantTan); // accent sliver, the title-bar/toggle language
         if (_toastIcon == ToastIcon.Rec)
         {
             bool on = Plugin.RecordEnabled.Value;
