@@ -52,7 +52,7 @@ internal sealed class Recorder : MonoBehaviour
     private KillMark _lastKill;             // the kill just marked, for 'flag last kill'
     private string _toastTitle;
     private string _toastSub;
-    private float ToastTime = 2.2f;
+    private float _toastSeconds = 2.2f;
     private ViewState _lastView;            // what the last ViewState frame held
     private bool _hasView;          // written at least once this round
     private bool _hudFailed;        // the HUD source is unreadable; stop trying after one error
@@ -522,7 +522,7 @@ internal sealed class Recorder : MonoBehaviour
 
     private void ShowToast(string title, string sub, ToastIcon icon = ToastIcon.Flag, float seconds = 2.2f)
     {
-        ToastTime = seconds;
+        _toastSeconds = seconds;
         _toastIcon = icon;
         _toastTitle = title;
         _toastSub = sub;
@@ -860,9 +860,9 @@ internal sealed class Recorder : MonoBehaviour
         var view = new ViewState();
         try
         {
-            var fpcVol = local.Fpc;
-            if (fpcVol.lensDistortion != null) view.Lens = fpcVol.lensDistortion.intensity.value;
-            if (fpcVol.colorGrading != null) view.Saturation = fpcVol.colorGrading.saturation.value;
+            var fpc = local.Fpc;
+            if (fpc.lensDistortion != null) view.Lens = fpc.lensDistortion.intensity.value;
+            if (fpc.colorGrading != null) view.Saturation = fpc.colorGrading.saturation.value;
         }
         catch { /* post-process settings unavailable: the values stay 0 */ }
         var cams = F_SetupCameras?.GetValue(local.Setup) as Camera[];
@@ -1149,10 +1149,10 @@ internal sealed class Recorder : MonoBehaviour
         bool rec = IsRecording && Plugin.ShowRecIndicator.Value;
         float age = Time.unscaledTime - _toastAt;
         // Nothing is drawn when there is no indicator and no live toast.
-        if (!rec && age > ToastTime) return;
+        if (!rec && age > _toastSeconds) return;
         Ui.Begin();
         if (rec) DrawRecTag();
-        if (age <= ToastTime) DrawMarkToast(age);
+        if (age <= _toastSeconds) DrawMarkToast(age);
         Ui.End();
     }
 
@@ -1171,7 +1171,7 @@ internal sealed class Recorder : MonoBehaviour
     {
         // Fades in over 0.125s and out over the last 0.25s; rise slides the card up 8px during the
         // fade-in.
-        float a = Mathf.Clamp01(age * 8f) * Mathf.Clamp01((ToastTime - age) * 4f);
+        float a = Mathf.Clamp01(age * 8f) * Mathf.Clamp01((_toastSeconds - age) * 4f);
         float rise = (1f - Mathf.Clamp01(age * 8f)) * 8f;
         string title = _toastTitle.ToUpperInvariant();
         float w = Mathf.Max(Ui.Measure(title, 16, true), Ui.Measure(_toastSub, 12, false)) + 76f;
