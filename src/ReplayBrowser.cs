@@ -382,10 +382,10 @@ internal sealed class ReplayBrowser : MonoBehaviour
         // Recording switched off, or a nearly full disk, shows beside the count.
         var notice = !Plugin.RecordEnabled.Value
             ? $"Recording is off: {Plugin.RecordToggleKey.Value} in a match or the Settings tab turns it on"
-            : _freeBytes >= 0 && _freeBytes < 2L * 1024 * 1024 * 1024
+            : _freeBytes >= 0 && _freeBytes < Disk.Floor
                 ? $"Disk almost full ({Disk.Gb(_freeBytes)} free on {Disk.Drive(Plugin.ReplayFolder.Value)}): " +
-                  "recording pauses until there's " + Disk.Gb(2L * 1024 * 1024 * 1024) + " free"
-                : _freeBytes >= 0 && _freeBytes < 5L * 1024 * 1024 * 1024
+                  "recording pauses until there's " + Disk.Gb(Disk.Floor) + " free"
+                : _freeBytes >= 0 && _freeBytes < Disk.Low
                     ? $"Low disk space: {Disk.Gb(_freeBytes)} free on {Disk.Drive(Plugin.ReplayFolder.Value)}"
                     : null;
         if (notice != null)
@@ -742,10 +742,10 @@ internal sealed class ReplayBrowser : MonoBehaviour
         {
             var cap = SizeStops[newSlot] <= 0 ? long.MaxValue : (long)(SizeStops[newSlot] * 1024d * 1024 * 1024);
             var driveN = Disk.Drive(Plugin.ReplayFolder.Value);
-            var diskNote = _freeBytes < 2L * 1024 * 1024 * 1024
-                ? $"Disk almost full ({Disk.Gb(_freeBytes)} free on {driveN}): recording pauses until there's {Disk.Gb(2L * 1024 * 1024 * 1024)} free"
-                : cap - _usedBytes > _freeBytes - 2L * 1024 * 1024 * 1024
-                    ? $"Only {Disk.Gb(_freeBytes)} free on {driveN}, less than this limit needs  ·  old rounds go early so {Disk.Gb(2L * 1024 * 1024 * 1024)} always stays free"
+            var diskNote = _freeBytes < Disk.Floor
+                ? $"Disk almost full ({Disk.Gb(_freeBytes)} free on {driveN}): recording pauses until there's {Disk.Gb(Disk.Floor)} free"
+                : cap - _usedBytes > _freeBytes - Disk.Floor
+                    ? $"Only {Disk.Gb(_freeBytes)} free on {driveN}, less than this limit needs  ·  old rounds go early so {Disk.Gb(Disk.Floor)} always stays free"
                     : null;
             if (diskNote != null)
             {
