@@ -302,7 +302,7 @@ internal sealed class ReplayBrowser : MonoBehaviour
 
         // Right edge first
         var rx = right;
-        Rect RBtn(string l) { var w2 = Ui.AutoW(l, null, 32, 12); rx -= w2; var r = new Rect(rx, y + 3, w2, 32); rx -= 4; return r; }
+        Rect RBtn(string label) { var width = Ui.AutoW(label, null, 32, 12); rx -= width; var r = new Rect(rx, y + 3, width, 32); rx -= 4; return r; }
         if (Ui.Button(new Rect(right - 34, y + 3, 34, 32), "", false, Ui.Kind.Ghost, Ui.IconClose, 12, "Close (Esc)"))
         { _open = false; _capture = null; }
         rx -= 42;
@@ -326,7 +326,7 @@ internal sealed class ReplayBrowser : MonoBehaviour
     }
 
     // "1 ROUND" / "12 ROUNDS", "2 MATCHES"
-    static string N(int n, string word)
+    static string Plural(int n, string word)
         => n == 1 ? $"1 {word}" : $"{n} {word}" + (word.EndsWith("CH") ? "ES" : word.EndsWith("ch") ? "es" : char.IsUpper(word[^1]) ? "S" : "s");
 
     // Everything round-related: the summary is LINQ over the whole list
@@ -349,22 +349,22 @@ internal sealed class ReplayBrowser : MonoBehaviour
         {
             // Grouping keeps the newest-first order of _list, so reversing puts round 1 at the top
             // and the title takes the oldest round's start time.
-            var g2 = g.Reverse().ToList();  // oldest round first
+            var matchRounds = g.Reverse().ToList();  // oldest round first
             // Opponent names only: your own name is the same on every take and says nothing.
-            var rivals = g2.SelectMany(m => m.Players).Where(p => !p.IsLocal)
+            var rivals = matchRounds.SelectMany(m => m.Players).Where(p => !p.IsLocal)
                 .Select(p => Strip(p.Name)).Distinct().Take(5).ToList();
-            var kills = g2.Sum(m => (m.Highlights ?? new()).Sum(h => h.Kills));
-            var flagged = g2.Sum(m => m.Markers.Count(k => !k.Auto));
+            var kills = matchRounds.Sum(m => (m.Highlights ?? new()).Sum(h => h.Kills));
+            var flagged = matchRounds.Sum(m => m.Markers.Count(k => !k.Auto));
             return new MatchGroup
             {
                 Key = g.Key,
-                Rounds = g2,
-                Title = $"{g2[0].StartUtc.ToLocalTime():ddd MMM d  ·  HH:mm}".ToUpperInvariant(),
-                Summary = N(g2.Count, "round")
-                    + (kills > 0 ? "  ·  " + N(kills, "kill") : "")
+                Rounds = matchRounds,
+                Title = $"{matchRounds[0].StartUtc.ToLocalTime():ddd MMM d  ·  HH:mm}".ToUpperInvariant(),
+                Summary = Plural(matchRounds.Count, "round")
+                    + (kills > 0 ? "  ·  " + Plural(kills, "kill") : "")
                     + (flagged > 0 ? $"  ·  {flagged} flagged" : "")
                     + (rivals.Count > 0 ? "  ·  vs " + string.Join(", ", rivals) : ""),
-                OpenHeight = g2.Sum(RoundHeight),
+                OpenHeight = matchRounds.Sum(RoundHeight),
             };
         }).ToList();
         return _groups;
@@ -377,7 +377,7 @@ internal sealed class ReplayBrowser : MonoBehaviour
 
         if (Ui.Chip(new Rect(body.x, body.y, 150, 28), "Marked only", _markersOnly, "Only rounds with markers"))
             _markersOnly = !_markersOnly;
-        Ui.Text(new Rect(body.x + 166, body.y, 400, 28), N(items, "ROUND") + "  ·  " + N(groups.Count, "MATCH"), 12, Ui.Dim, bold: true);
+        Ui.Text(new Rect(body.x + 166, body.y, 400, 28), Plural(items, "ROUND") + "  ·  " + Plural(groups.Count, "MATCH"), 12, Ui.Dim, bold: true);
 
         // Recording switched off, or a nearly full disk, shows beside the count.
         var notice = !Plugin.RecordEnabled.Value
@@ -467,13 +467,13 @@ internal sealed class ReplayBrowser : MonoBehaviour
         float y = r.y + 4;
         Ui.Text(new Rect(r.x + 14, y, 30, 38), $"{m.RoundIndex + 1}", 13, Ui.Faint, bold: true);
         Ui.Text(new Rect(r.x + 46, y, 320, 38), m.Scene, 16, Ui.Bright, bold: true);
-        float tageR = r.x + 46 + Mathf.Min(320, Ui.Measure(m.Scene, 16, true)) + 12;
+        float takeX = r.x + 46 + Mathf.Min(320, Ui.Measure(m.Scene, 16, true)) + 12;
         if (m.Take > 0)
         {
-            var tage = m.Part >= 2 ? $"TAKE {m.Take} · PART {m.Part}" : $"TAKE {m.Take}";
-            var tr = new Rect(tageR, y + 9, Mathf.Max(66, Ui.Measure(tage, 11, true) + 22), 20);
+            var takeLabel = m.Part >= 2 ? $"TAKE {m.Take} · PART {m.Part}" : $"TAKE {m.Take}";
+            var tr = new Rect(takeX, y + 9, Mathf.Max(66, Ui.Measure(takeLabel, 11, true) + 22), 20);
             Ui.Slant(tr, Ui.AccentSoft);
-            Ui.Text(tr, tage, 11, Ui.Accent, bold: true, anchor: TextAnchor.MiddleCenter);
+            Ui.Text(tr, takeLabel, 11, Ui.Accent, bold: true, anchor: TextAnchor.MiddleCenter);
         }
         Ui.Text(new Rect(r.x + 420, y, 90, 38), ReplayPlayer.Fmt(m.Duration) + (m.Finished ? "" : " (incomplete)"), 12, Ui.Dim);
 
@@ -533,8 +533,8 @@ internal sealed class ReplayBrowser : MonoBehaviour
 
         if (max > 0)
         {
-            var hh = area.height * area.height / content;
-            Ui.Fill(new Rect(area.xMax - 5, area.y + (area.height - hh) * (offset / max), 5, hh), Ui.Wash(0.20f), 2.5f);
+            var thumb = area.height * area.height / content;
+            Ui.Fill(new Rect(area.xMax - 5, area.y + (area.height - thumb) * (offset / max), 5, thumb), Ui.Wash(0.20f), 2.5f);
         }
         return offset;
     }
@@ -732,7 +732,7 @@ internal sealed class ReplayBrowser : MonoBehaviour
             : $"About {Hours(SizeStops[newSlot] * 1024.0 * 1024 * 1024 / (_bytesPerSecPerHz * hz))} of rounds at {hz:0} Hz";
         Ui.Text(new Rect(body.x + 190, y, w - 190, 20), summary, 13, Ui.TextC, bold: true);
         y += 22;
-        Ui.Text(new Rect(body.x + 190, y, w - 190, 18), $"Using {Size(_usedBytes)} · {N(_usedRounds, "round")}", 11, Ui.Dim);
+        Ui.Text(new Rect(body.x + 190, y, w - 190, 18), $"Using {Size(_usedBytes)} · {Plural(_usedRounds, "round")}", 11, Ui.Dim);
         y += 18;
         Ui.Text(new Rect(body.x + 190, y, w - 190, 18), "Rounds with your own markers are always kept", 11, Ui.Faint);
         y += 20;
@@ -741,11 +741,11 @@ internal sealed class ReplayBrowser : MonoBehaviour
         if (_freeBytes >= 0)
         {
             var cap = SizeStops[newSlot] <= 0 ? long.MaxValue : (long)(SizeStops[newSlot] * 1024d * 1024 * 1024);
-            var driveN = Disk.Drive(Plugin.ReplayFolder.Value);
+            var drive = Disk.Drive(Plugin.ReplayFolder.Value);
             var diskNote = _freeBytes < Disk.Floor
-                ? $"Disk almost full ({Disk.Gb(_freeBytes)} free on {driveN}): recording pauses until there's {Disk.Gb(Disk.Floor)} free"
+                ? $"Disk almost full ({Disk.Gb(_freeBytes)} free on {drive}): recording pauses until there's {Disk.Gb(Disk.Floor)} free"
                 : cap - _usedBytes > _freeBytes - Disk.Floor
-                    ? $"Only {Disk.Gb(_freeBytes)} free on {driveN}, less than this limit needs  ·  old rounds go early so {Disk.Gb(Disk.Floor)} always stays free"
+                    ? $"Only {Disk.Gb(_freeBytes)} free on {drive}, less than this limit needs  ·  old rounds go early so {Disk.Gb(Disk.Floor)} always stays free"
                     : null;
             if (diskNote != null)
             {
@@ -817,37 +817,37 @@ internal sealed class ReplayBrowser : MonoBehaviour
             Plugin.AutoMarkDeaths.Value = !Plugin.AutoMarkDeaths.Value;
 
         // Right: keys and free camera
-        var x = body.y + 4;
-        x = Section(kx, x, w, "Keys");
-        x = KeyRow(kx, x, w, "Replays window", Plugin.BrowserKey);
-        x = KeyRow(kx, x, w, "Mark / flag last kill", Plugin.MarkerKey);
-        x = KeyRow(kx, x, w, "Recording on / off", Plugin.RecordToggleKey);
-        Ui.Text(new Rect(kx + 190, x - 4, w - 190, 18),
+        var ky = body.y + 4;
+        ky = Section(kx, ky, w, "Keys");
+        ky = KeyRow(kx, ky, w, "Replays window", Plugin.BrowserKey);
+        ky = KeyRow(kx, ky, w, "Mark / flag last kill", Plugin.MarkerKey);
+        ky = KeyRow(kx, ky, w, "Recording on / off", Plugin.RecordToggleKey);
+        Ui.Text(new Rect(kx + 190, ky - 4, w - 190, 18),
             Capturing ? "Press a key (hold Ctrl / Shift / Alt to combine). Esc cancels, Backspace clears."
                       : "Click a key to change it", 11, Capturing ? Ui.Accent : Ui.Faint);
-        x += 34;
+        ky += 34;
 
-        x = Section(kx, x, w, "Free camera");
-        x = Stepped(kx, x, w, "Speed", Plugin.FreeCamSpeed, 1f, 40f, 1f, "0");
-        x = Stepped(kx, x, w, "Mouse sensitivity", Plugin.MouseSensitivity, 0.2f, 6f, 0.1f, "0.0");
-        x = Stepped(kx, x, w, "Field of view", Plugin.DefaultFov, 50f, 120f, 1f, "0");
-        x += 14;
-        x = Section(kx, x, w, "Replays and renders");
-        Label(kx, x, "Player outlines");
-        Toggle(new Rect(kx + 190, x + 2, 150, 32), Plugin.PlayerOutlines);
-        Ui.Text(new Rect(kx + 352, x, w - 352, 36), "Your outline colours", 11, Ui.Faint);
-        x += 44;
-        Label(kx, x, "Viewmodel");
+        ky = Section(kx, ky, w, "Free camera");
+        ky = Stepped(kx, ky, w, "Speed", Plugin.FreeCamSpeed, 1f, 40f, 1f, "0");
+        ky = Stepped(kx, ky, w, "Mouse sensitivity", Plugin.MouseSensitivity, 0.2f, 6f, 0.1f, "0.0");
+        ky = Stepped(kx, ky, w, "Field of view", Plugin.DefaultFov, 50f, 120f, 1f, "0");
+        ky += 14;
+        ky = Section(kx, ky, w, "Replays and renders");
+        Label(kx, ky, "Player outlines");
+        Toggle(new Rect(kx + 190, ky + 2, 150, 32), Plugin.PlayerOutlines);
+        Ui.Text(new Rect(kx + 352, ky, w - 352, 36), "Your outline colours", 11, Ui.Faint);
+        ky += 44;
+        Label(kx, ky, "Viewmodel");
         var kestrel = KestrelViewmodels.Installed;
         GUI.enabled = kestrel;
-        var vmSeg = Ui.Segmented(new Rect(kx + 190, x + 2, 200, 32), new[] { "Default", "Marlow" },
+        var vmSeg = Ui.Segmented(new Rect(kx + 190, ky + 2, 200, 32), new[] { "Default", "Marlow" },
             kestrel && Plugin.Viewmodel.Value == ViewmodelStyle.Kestrel ? 1 : 0, size: 12);
         GUI.enabled = true;
         // Without the viewmodel mod the stored style is left untouched, so it comes back once the
         // mod is installed.
         if (kestrel) Plugin.Viewmodel.Value = vmSeg == 1 ? ViewmodelStyle.Kestrel : ViewmodelStyle.Default;
-        x += 40;
-        Ui.Text(new Rect(kx + 190, x, w - 190, 34),
+        ky += 40;
+        Ui.Text(new Rect(kx + 190, ky, w - 190, 34),
             kestrel ? "Marlow: your arms and weapon as set in Minimal Viewmodels Reborn (offset, FOV, mirror, hidden arms)"
                     : "Marlow uses the viewmodel set in Marlow's Minimal Viewmodels Reborn, which isn't installed",
             11, Ui.Faint, anchor: TextAnchor.UpperLeft, wrap: true);
