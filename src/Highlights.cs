@@ -340,13 +340,13 @@ static class Highlights
                 // Ground is the lowest height the player reached in the 1.5 s before the kill.
                 var ground = float.MaxValue;
                 for (var j = FrameAt(frames, k.T - 1.5f); j <= i; j++)
-                    if (Me(frames[j]) is { } m3) ground = Mathf.Min(ground, m3.Pos.y);
+                    if (Me(frames[j]) is { } me) ground = Mathf.Min(ground, me.Pos.y);
                 // Example: standing 2 m above the lowest point of the last 1.5 s counts as
                 // airborne even with no vertical speed.
                 k.Airborne = Mathf.Abs(vy) > 2.5f || me1.Pos.y - ground > 1.5f;
                 // the HUD's speed readout, else the horizontal speed from positions
-                var fly = new Vector2(me1.Pos.x - me0.Pos.x, me1.Pos.z - me0.Pos.z).magnitude / (f.T - prev.T);
-                k.Speed = Hud(_speedHud, SpeedRx, k.T) ?? fly;
+                var flatSpeed = new Vector2(me1.Pos.x - me0.Pos.x, me1.Pos.z - me0.Pos.z).magnitude / (f.T - prev.T);
+                k.Speed = Hud(_speedHud, SpeedRx, k.T) ?? flatSpeed;
             }
             // A missing health reading becomes 0, which scoring treats as unknown.
             k.Health = Mathf.RoundToInt(Hud(_healthHud, HealthRx, k.T - 0.05f) ?? 0);
@@ -617,13 +617,13 @@ static class Highlights
                     // A meta that can no longer be loaded is marked current, so it isn't tried
                     // again.
                     if (work == null) { m.HighlightsVersion = Version; _done++; continue; }
-                    var feats = work.FeaturesVersion == FeaturesVersion && work.KillRecs != null;
+                    var measurementsCurrent = work.FeaturesVersion == FeaturesVersion && work.KillRecs != null;
                     // An unfinished recording is read even when its measurements are current, to
                     // fill in the duration.
-                    if (!feats || !work.Finished)
+                    if (!measurementsCurrent || !work.Finished)
                     {
                         var data = ReplayIO.Read(work.ReplayPath);
-                        if (!feats) { Measure(data, work); measured++; }
+                        if (!measurementsCurrent) { Measure(data, work); measured++; }
                         if (!work.Finished) { work.Duration = data.Duration; work.Finished = true; }
                     }
                     var found = Score(work);
