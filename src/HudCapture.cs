@@ -101,7 +101,7 @@ internal sealed class HudCapture
         }
         if (_changes.Count == 0) return;
 
-        w.Write((byte)8);
+        w.Write(Rec.UiFrame);
         var n = (ushort)Math.Min(_changes.Count, ushort.MaxValue);
         w.Write(n);
         for (var i = 0; i < n; i++)
@@ -167,7 +167,7 @@ internal sealed class HudCapture
             e = new Elem { Id = _elems.Count, Kind = kind, C = c,
                 Dynamic = kind != UiKind.Group && IsSpawned(c.transform, root.T) };
             _elems[c] = e;
-            w.Write((byte)7); w.Write(e.Id); w.Write(root.Anchor);
+            w.Write(Rec.UiElement); w.Write(e.Id); w.Write(root.Anchor);
             w.Write(root.Anchor == AnchorLocalPlayer
                 ? Recorder.RelPath(root.AnchorRoot, c.transform)
                 : Recorder.ScenePath(c.transform));
@@ -246,7 +246,7 @@ internal sealed class HudCapture
         if (_strings.TryGetValue(s, out var id)) return id;
         id = _strings.Count;
         _strings[s] = id;
-        w.Write((byte)9); w.Write(id); w.Write(s);
+        w.Write(Rec.UiString); w.Write(id); w.Write(s);
         return id;
     }
 }
