@@ -299,7 +299,7 @@ namespace Streplay
         /// </summary>
         private static Transform Resolve(byte anchor, string path, Transform localPlayer, GameObject[] ddolRoots)
         {
-            if (anchor == 1) // anchored at the watched player
+            if (anchor == HudCapture.AnchorLocalPlayer) // anchored at the watched player
             {
                 if (localPlayer == null) return null;
                 return string.IsNullOrEmpty(path) ? localPlayer : localPlayer.Find(path);
@@ -356,7 +356,7 @@ namespace Streplay
             {
                 int slash = path.LastIndexOf('/');
                 path = slash < 0 ? "" : path.Substring(0, slash);
-                if (path.Length == 0 && el.Anchor != 1) break;
+                if (path.Length == 0 && el.Anchor != HudCapture.AnchorLocalPlayer) break;
                 anchor = Resolve(el.Anchor, path, localPlayer, ddolRoots);
             }
             var host = anchor != null ? anchor.GetComponentInParent<Canvas>(true) : null;
