@@ -154,9 +154,9 @@ internal sealed class HudCapture
         if (cs[2] is Graphic g && g != null && g.enabled && g is not TMP_SubMeshUI)
             Visit(w, root, g, g is TMP_Text or Text ? UiKind.Text : UiKind.Graphic);
 
-        var c = t.localScale;
+        var scale = t.localScale;
         // Children of a collapsed (near-zero X or Y scale) node are not drawn.
-        if (t != root.T && (Mathf.Abs(c.x) < 0.0001f || Mathf.Abs(c.y) < 0.0001f)) return;
+        if (t != root.T && (Mathf.Abs(scale.x) < 0.0001f || Mathf.Abs(scale.y) < 0.0001f)) return;
         for (var i = 0; i < t.childCount; i++) Walk(w, root, t.GetChild(i));
     }
 
@@ -225,10 +225,10 @@ internal sealed class HudCapture
         if (dynamic)
         {
             // World position and size normalised by the screen size.
-            var p = r.TransformPoint(r.rect.center); var s3 = r.lossyScale;
-            float w2 = Mathf.Max(1, Screen.width), h2 = Mathf.Max(1, Screen.height);
-            s.Pos = new Vector2(p.x / w2, p.y / h2);
-            s.Size = new Vector2(r.rect.width * s3.x / w2, r.rect.height * s3.y / w2);
+            var p = r.TransformPoint(r.rect.center); var lossy = r.lossyScale;
+            float screenW = Mathf.Max(1, Screen.width), screenH = Mathf.Max(1, Screen.height);
+            s.Pos = new Vector2(p.x / screenW, p.y / screenH);
+            s.Size = new Vector2(r.rect.width * lossy.x / screenW, r.rect.height * lossy.y / screenW);
             s.Scale = Vector3.one; s.RotZ = r.eulerAngles.z;
             return s;
         }
