@@ -525,7 +525,7 @@ namespace Streplay
 
         // Overlay canvases moved onto the render camera while the HUD is shown, with the
         // settings they had before, so that they appear in what that camera renders.
-        private readonly List<(Canvas c, RenderMode mode, Camera cam, float d, CanvasScaler s, bool se, float factor)> _moved =
+        private readonly List<(Canvas c, RenderMode mode, Camera cam, float distance, CanvasScaler s, bool scalerOn, float factor)> _moved =
             new List<(Canvas, RenderMode, Camera, float, CanvasScaler, bool, float)>();
         private readonly List<Renderer> _hiddenRenderers = new List<Renderer>();
 
@@ -595,9 +595,9 @@ namespace Streplay
                         }
                     }
             }
-            var tex2 = _renderCam.targetTexture;
-            float w = tex2 != null ? tex2.width : _renderCam.pixelWidth;
-            float h = tex2 != null ? tex2.height : _renderCam.pixelHeight;
+            var target = _renderCam.targetTexture;
+            float w = target != null ? target.width : _renderCam.pixelWidth;
+            float h = target != null ? target.height : _renderCam.pixelHeight;
             foreach (var c in _roots)
             {
                 // Canvases already drawn by a camera are left as they are and are not put back.
@@ -634,11 +634,11 @@ namespace Streplay
 
         private void RestoreFromCamera()
         {
-            foreach (var (c, mode, cam, d, s, se, factor) in _moved)
+            foreach (var (c, mode, cam, distance, s, scalerOn, factor) in _moved)
             {
                 if (c == null) continue;
-                c.renderMode = mode; c.worldCamera = cam; c.planeDistance = d; c.scaleFactor = factor;
-                if (s != null) s.enabled = se;
+                c.renderMode = mode; c.worldCamera = cam; c.planeDistance = distance; c.scaleFactor = factor;
+                if (s != null) s.enabled = scalerOn;
             }
             _moved.Clear();
             foreach (var r in _hiddenRenderers) if (r != null) r.enabled = true;
@@ -880,8 +880,8 @@ namespace Streplay
                 foreach (var a in Resources.FindObjectsOfTypeAll<TMP_SpriteAsset>())
                     if (a != null && a.spriteCharacterTable != null)
                     {
-                        var names2 = new HashSet<string>(a.spriteCharacterTable.Where(i => i != null && i.name != null).Select(j => j.name), StringComparer.OrdinalIgnoreCase);
-                        int n = names.Count(names2.Contains);
+                        var held = new HashSet<string>(a.spriteCharacterTable.Where(i => i != null && i.name != null).Select(j => j.name), StringComparer.OrdinalIgnoreCase);
+                        int n = names.Count(held.Contains);
                         // Only a strictly higher count replaces the best, so the first asset found
                         // wins a tie; an asset holding none of the names is never chosen.
                         if (n > bestCount) { best = a; bestCount = n; }
