@@ -25,7 +25,7 @@ namespace Streplay
 
 			var b = _slot.bounds;
 			// Seeded inverted (min 1, max 0) so the first corner sets both bounds.
-			float minX = 1, minYv = 1, maxX = 0, maxYv = 0;
+			float minX = 1, minY = 1, maxX = 0, maxY = 0;
 			for (int i = 0; i < 8; i++)
 			{
 				var corner = b.center + Vector3.Scale(b.extents, new Vector3(
@@ -35,7 +35,7 @@ namespace Streplay
 				// the whole rect is dropped.
 				if (v.z <= 0) return null; // straddling/behind the camera
 				minX = Mathf.Min(minX, v.x); maxX = Mathf.Max(maxX, v.x);
-				minYv = Mathf.Min(minYv, v.y); maxYv = Mathf.Max(maxYv, v.y);
+				minY = Mathf.Min(minY, v.y); maxY = Mathf.Max(maxY, v.y);
 			}
 
 			// Viewport -> screen pixels: the rect of the image the camera's texture is drawn in,
@@ -51,7 +51,7 @@ namespace Streplay
 				view = Rect.MinMaxRect(c[0].x, c[0].y, c[2].x, c[2].y);
 			}
 			float left = view.x + minX * view.width, right = view.x + maxX * view.width;
-			float bottom = view.y + minYv * view.height, top = view.y + maxYv * view.height;
+			float bottom = view.y + minY * view.height, top = view.y + maxY * view.height;
 			// Viewport y grows upward and Rect y here downward, so y is flipped: on a 1080-high
 			// screen, top 800 and bottom 700 become yMin 280 and yMax 380.
 			var r = Rect.MinMaxRect(left, Screen.height - top, right, Screen.height - bottom);
