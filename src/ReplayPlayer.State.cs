@@ -104,14 +104,14 @@ namespace Streplay
             {
                 // One wheel notch scrolls 20 pixels per delta unit. The event is consumed so it
                 // does not also zoom or scrub behind the panel.
-                _sideScroll2.y = Mathf.Clamp(_sideScroll2.y + Event.current.delta.y * 20, 0, Mathf.Max(0, innerH - view.height));
+                _sideScroll.y = Mathf.Clamp(_sideScroll.y + Event.current.delta.y * 20, 0, Mathf.Max(0, innerH - view.height));
                 Event.current.Use();
             }
             // Clamped again every frame because rows or panel height can change between frames,
             // which would leave a stale offset past the end.
-            _sideScroll2.y = Mathf.Clamp(_sideScroll2.y, 0, Mathf.Max(0, innerH - view.height));
+            _sideScroll.y = Mathf.Clamp(_sideScroll.y, 0, Mathf.Max(0, innerH - view.height));
             GUI.BeginGroup(view);
-            float cy = -_sideScroll2.y;
+            float cy = -_sideScroll.y;
             // Reserves 8 pixels for the scrollbar only when content overflows.
             float cw = view.width - (innerH > view.height ? 8 : 0);
 
@@ -168,7 +168,7 @@ namespace Streplay
                 // The thumb size is the visible fraction of the content. Its top moves over the
                 // free track in proportion to the scroll offset, which is safe to divide because
                 // innerH > view.height here.
-                Ui.Fill(new Rect(view.xMax - 4, view.y + (view.height - view.height * hh) * (_sideScroll2.y / (innerH - view.height)), 4, view.height * hh), Ui.Wash(0.2f), 2);
+                Ui.Fill(new Rect(view.xMax - 4, view.y + (view.height - view.height * hh) * (_sideScroll.y / (innerH - view.height)), 4, view.height * hh), Ui.Wash(0.2f), 2);
             }
         }
 

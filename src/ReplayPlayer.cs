@@ -90,7 +90,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	bool _wasPlaying;
 	int _lastScrubFrame;
 	float _v0;
-	Vector2 _sideScroll2;
+	Vector2 _sideScroll;
 
 	void FindLocalKills()
 	{
