@@ -98,7 +98,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 		catch (Exception e)
 		{
 			Plugin.Log.LogWarning("Could not read kills: " + e.Message);
-			_localKills = new List<(float t, int killer)>();
+			_localKills = new List<(float t, int victim)>();
 		}
 	}
 
@@ -108,21 +108,21 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	{
 		// _localKills is scanned in order, so it must be sorted by time for this to return the
 		// first upcoming kill. A kill up to 0.6s past still counts as due.
-		foreach (var (kt, kk) in _localKills)
-			if (kt >= t - 0.6f) return kk;
+		foreach (var (killT, victim) in _localKills)
+			if (killT >= t - 0.6f) return victim;
 
 		if (_localKills.Count > 0 && t - _localKills[_localKills.Count - 1].Item1 < 3f)
 			return _localKills[_localKills.Count - 1].Item2;
 
 		Puppet best = null;
-		float bestA = float.MaxValue;
+		float bestScore = float.MaxValue;
 		Vector3 face = _origRot * Vector3.forward;
 		foreach (var p in _puppets)
 		{
 			if (p == null || !p.Info.IsPlayer || p.IsLocalPlayer || !p.Seen) continue;
 			Vector3 d = p.Go.transform.position + Vector3.up * 1.2f - _origPos;
 			float score = Vector3.Angle(face, d) + d.magnitude * 0.2f;   // mild pull towards the near one
-			if (score < bestA) { bestA = score; best = p; }
+			if (score < bestScore) { bestScore = score; best = p; }
 		}
 		// int.MinValue means no victim; callers test for it before looking one up.
 		return best != null ? PlayerKey(best) : int.MinValue;
@@ -467,11 +467,11 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 			return $"vp=({v.x:0.00},{v.y:0.00},{v.z:0.0})";
 		}
 		int key = VictimKeyAt(_t);
-		var k = key != int.MinValue ? CurrentOf(key) : null;
+		var victim = key != int.MinValue ? CurrentOf(key) : null;
 		var tr = _cam.transform;
-		return $"t={_t:0.00} key={key} victim={k?.DisplayName ?? "none"} seen={k?.Seen} gfx={(k?.Health?.graphics != null ? k.Health.graphics.activeSelf.ToString() : "?")} "
-		     + $"pov={k?.PovPos} root={k?.Go.transform.position} cam={tr.position} fov={_cam.fieldOfView:0} me={_origPos} "
-		     + $"victimRoot {(k != null ? where(k.Go.transform.position + Vector3.up) : "")} victimPov {(k != null ? where(k.PovPos) : "")} me {where(_origPos)}";
+		return $"t={_t:0.00} key={key} victim={victim?.DisplayName ?? "none"} seen={victim?.Seen} gfx={(victim?.Health?.graphics != null ? victim.Health.graphics.activeSelf.ToString() : "?")} "
+		     + $"pov={victim?.PovPos} root={victim?.Go.transform.position} cam={tr.position} fov={_cam.fieldOfView:0} me={_origPos} "
+		     + $"victimRoot {(victim != null ? where(victim.Go.transform.position + Vector3.up) : "")} victimPov {(victim != null ? where(victim.PovPos) : "")} me {where(_origPos)}";
 	}
 
 	static bool InFrame(Vector3 pos, Vector3 look, float vFov, Vector3 p)
