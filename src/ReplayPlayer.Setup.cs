@@ -364,8 +364,8 @@ namespace Streplay
         private void KeepUiHidden()
         {
             if (Time.realtimeSinceStartup < _nextUiCheck) return;
-            // Checks at most once per FlyStep of real time, because FindObjectsOfType is costly.
-            _nextUiCheck = Time.realtimeSinceStartup + FlyStep;
+            // Checks at most once per quarter second of real time, because FindObjectsOfType is costly.
+            _nextUiCheck = Time.realtimeSinceStartup + 0.25f;
             foreach (var c in FindObjectsOfType<Canvas>())
             {
                 // Nested canvases go with their root. World-space canvases belong to the map, so

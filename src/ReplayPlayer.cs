@@ -419,7 +419,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 		if (L > 1f) { float r = d % (2f * L); d = r <= L ? r : 2f * L - r; }
 
 		Vector3 p = FlyAt(d) + Vector3.up * 0.7f;
-		Vector3 l = FlyAt(d + FlySpeed) + Vector3.up * FlyStep;   // 5m ahead
+		Vector3 l = FlyAt(d + 5f) + Vector3.up * 0.25f;   // 5m ahead
 		float dt = _t - _flyLastT;
 		if (dt < 0f || dt > 0.3f || float.IsInfinity(_flyLastT)) { _flyPos = p; _flyLook = l; }
 		else
@@ -507,7 +507,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 			var h = _hits[k];
 			if (h.collider == null || IsPlayerCollider(h.collider)) continue;
 			// Stop a quarter metre short of the hit, but never closer than 0.2m to the origin.
-			stop = Mathf.Min(stop, Mathf.Max(0.2f, h.distance - FlyStep));
+			stop = Mathf.Min(stop, Mathf.Max(0.2f, h.distance - 0.25f));
 		}
 		return from + dir * stop;
 	}
