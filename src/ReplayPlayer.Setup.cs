@@ -80,10 +80,10 @@ namespace Streplay
             _staticLook = centre;
             // Searches pitches of 14°, 24° and 36° against 24 bearings 15° apart, 72 candidates in
             // all.
-            foreach (float dir in new[] { 14f, 24f, 36f })
+            foreach (float pitch in new[] { 14f, 24f, 36f })
                 for (int bearing = 0; bearing < 24; bearing++)
                 {
-                    Quaternion rot = Quaternion.Euler(dir, bearing * 15f, 0f);
+                    Quaternion rot = Quaternion.Euler(pitch, bearing * 15f, 0f);
                     Vector3 look = rot * Vector3.forward;
                     float fit = 0f;
                     Quaternion inv = Quaternion.Inverse(rot);
@@ -102,12 +102,12 @@ namespace Streplay
                     if (!Clear(centre, cam)) continue;
                     int seen = bodies.Count(c => Clear(cam, c));
                     Vector3 off = new Vector3(look.x, 0f, look.z).normalized;
-                    float above = 1f - Mathf.Abs(Vector3.Dot(off, side));
+                    float across = 1f - Mathf.Abs(Vector3.Dot(off, side));
                     // Each visible body is worth 10. Looking across the fight line adds up to 4,
                     // every metre of distance costs 0.55, and each degree away from the 24° pitch
                     // costs 0.04.
-                    float s = seen * 10f + above * 4f - dist * 0.55f - Mathf.Abs(dir - 24f) * 0.04f;
-                    if (s > best) { best = s; _staticPos = cam; _staticLook = centre; }
+                    float score = seen * 10f + across * 4f - dist * 0.55f - Mathf.Abs(pitch - 24f) * 0.04f;
+                    if (score > best) { best = score; _staticPos = cam; _staticLook = centre; }
                 }
             Plugin.Log.LogDebug($"[angle] static: {bodies.Count} players, camera {Vector3.Distance(_staticPos, centre):0.0} m from them");
         }
