@@ -366,7 +366,7 @@ namespace Streplay
 
                     // Let physics run until the next re-fired effect, at most a few seconds.
                     var until = r + 1 < fire.Count ? Mathf.Min(evs[fire[r + 1]].T, t) : t;
-                    var span = Mathf.Min(4f, until - ev.T);
+                    var span = Mathf.Min(SettleSeconds, until - ev.T);
                     for (var s = 0f; s < span; s += Time.fixedDeltaTime)
                     {
                         Physics.Simulate(Time.fixedDeltaTime);
