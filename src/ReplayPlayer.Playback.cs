@@ -805,10 +805,10 @@ namespace Streplay
 
             // The effect runs on the recorded component, found by child path and type name. Any
             // missing piece makes the event quietly do nothing.
-            var t = string.IsNullOrEmpty(ev.ChildPath)
+            var target = string.IsNullOrEmpty(ev.ChildPath)
                 ? p.Go.transform
                 : p.Go.transform.Find(ev.ChildPath);
-            if (t == null)
+            if (target == null)
             {
                 return;
             }
@@ -819,7 +819,7 @@ namespace Streplay
                 return;
             }
 
-            var comp = t.GetComponent(type);
+            var comp = target.GetComponent(type);
             if (comp == null)
             {
                 return;
@@ -862,8 +862,8 @@ namespace Streplay
             var roots = new List<(Transform P, int Mark)>();
             foreach (var arg in args)
             {
-                var tr = arg is Component c2 && c2 != null ? c2.transform
-                    : arg is GameObject g2 && g2 != null ? g2.transform : null;
+                var tr = arg is Component c && c != null ? c.transform
+                    : arg is GameObject g && g != null ? g.transform : null;
                 if (tr != null)
                 {
                     roots.Add((tr, tr.childCount));
