@@ -175,9 +175,9 @@ namespace Streplay
         bool ListRow(Rect r, string lead, string main, string tag, bool active, Color dot)
         {
             bool hov = Ui.Hover(r);
-            if (active) Ui.Slant(r, Ui.Wash(0.1f), 0.2126f);
-            else if (hov) Ui.Slant(r, Ui.Wash(0.06f), 0.2126f);
-            Ui.Slant(new Rect(r.x + 6, r.y + 7, 6, r.height - 14), active ? Ui.Accent : dot, 0.2126f);
+            if (active) Ui.Slant(r, Ui.Wash(0.1f), Ui.SlantTan);
+            else if (hov) Ui.Slant(r, Ui.Wash(0.06f), Ui.SlantTan);
+            Ui.Slant(new Rect(r.x + 6, r.y + 7, 6, r.height - 14), active ? Ui.Accent : dot, Ui.SlantTan);
             Ui.Text(new Rect(r.x + 22, r.y, 50, r.height), lead.ToUpperInvariant(), 12, Ui.Dim, true, TextAnchor.MiddleLeft);
             Ui.Text(new Rect(r.x + 74, r.y, r.width - 74 - (tag.Length > 0 ? 48 : 8), r.height), main, 13,
                 active ? Ui.Bright : Ui.TextC, true, TextAnchor.MiddleLeft);
