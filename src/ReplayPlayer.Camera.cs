@@ -924,8 +924,8 @@ namespace Streplay
 
             var old = UnityEngine.GUI.color;
             UnityEngine.GUI.color = new Color(1f, 1f, 1f, fade);
-            Ui.Slant(r, new Color(0f, 0f, 0f, 0.95f), 0.2126f);
-            Ui.Slant(new Rect(r.x + 10, r.y + 10, 7, r.height - 20), Ui.Accent, 0.2126f);
+            Ui.Slant(r, new Color(0f, 0f, 0f, 0.95f), Ui.SlantTan);
+            Ui.Slant(new Rect(r.x + 10, r.y + 10, 7, r.height - 20), Ui.Accent, Ui.SlantTan);
             Ui.Text(new Rect(r.x + 28, r.y, r.width - 40, r.height), _toast, 14, Ui.Bright, true);
             UnityEngine.GUI.color = old;
         }

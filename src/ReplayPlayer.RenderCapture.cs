@@ -394,7 +394,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
     private static void EscChip(Rect card)
     {
         var chip = new Rect(card.xMax - 140f, card.y + 16f, 116f, 24f);
-        Ui.Slant(chip, Ui.Wash(0.08f), 0.2126f);
+        Ui.Slant(chip, Ui.Wash(0.08f), Ui.SlantTan);
         Ui.Text(chip, "ESC CANCELS", 11, Ui.Dim, true, TextAnchor.MiddleCenter);
     }
 

@@ -39,7 +39,7 @@ namespace Streplay
                 string txt = $"{Fmt(a)}  →  {Fmt(b)}    {Mathf.Max(0f, b - a):0.00}S";
                 float w = Ui.Measure(txt, 13, true) + 96f;
                 var chip = new Rect(tr.xMax - w - 20f, y + 2f, w, 28f);
-                Ui.Slant(chip, Ui.AccentSoft, 0.2126f);
+                Ui.Slant(chip, Ui.AccentSoft, Ui.SlantTan);
                 Ui.Text(new Rect(chip.x + 18f, chip.y, 40f, chip.height), "CLIP", 12, Ui.Accent, true, TextAnchor.MiddleLeft);
                 Ui.Text(new Rect(chip.x + 58f, chip.y, w - 90f, chip.height), txt, 13, Ui.Bright, true, TextAnchor.MiddleLeft);
                 if (Ui.Button(new Rect(chip.xMax - 34f, chip.y + 2f, 26f, 24f), "", false, Ui.Kind.Ghost, Ui.IconClose, 12, "Clear the clip range"))
@@ -59,9 +59,9 @@ namespace Streplay
             text = text.ToUpperInvariant();
             // The slant offset (0.2126 × the height) is added so the text clears the sheared
             // edges.
-            float w = Ui.Measure(text, 12, true) + 24f + 0.2126f * 22f;
+            float w = Ui.Measure(text, 12, true) + 24f + Ui.SlantTan * 22f;
             var r = new Rect(x, y, w, 22f);
-            Ui.Slant(r, new Color(c.r, c.g, c.b, 0.16f), 0.2126f);
+            Ui.Slant(r, new Color(c.r, c.g, c.b, 0.16f), Ui.SlantTan);
             Ui.Text(r, text, 12, c, true, TextAnchor.MiddleCenter);
             return x + w + 6f;
         }
@@ -140,11 +140,11 @@ namespace Streplay
 
             // kills, as a row of flat slanted ticks
             foreach (var (kt, _) in ko)
-                Ui.Slant(new Rect(LocalX(kt) - 3f, local.yMax - 14f, 6f, 14f), Ui.Kill, 0.2126f);
+                Ui.Slant(new Rect(LocalX(kt) - 3f, local.yMax - 14f, 6f, 14f), Ui.Kill, Ui.SlantTan);
 
             // markers
             foreach (var m in markers)
-                Ui.Slant(new Rect(LocalX(m.T) - 5f, local.y + 2f, 10f, 10f), MarkerColor(m), 0.2126f);
+                Ui.Slant(new Rect(LocalX(m.T) - 5f, local.y + 2f, 10f, 10f), MarkerColor(m), Ui.SlantTan);
 
             // the clip handles
             if (_in.HasValue) Handle(LocalX(_in.Value), local, _drag == Drag.In);
@@ -156,8 +156,8 @@ namespace Streplay
             if (hx >= -2f && hx <= local.width + 2f)
             {
                 Ui.Fill(new Rect(hx - 1.5f, local.y - 2f, 3f, local.height + 4f), Ui.Bright);
-                Ui.Slant(new Rect(hx - 9f, local.y - 14f, 18f, 12f), Ui.Bright, 0.2126f);
-                Ui.Slant(new Rect(hx - 4f, local.y - 11f, 8f, 6f), Ui.Accent, 0.2126f);  // a deliberate grip
+                Ui.Slant(new Rect(hx - 9f, local.y - 14f, 18f, 12f), Ui.Bright, Ui.SlantTan);
+                Ui.Slant(new Rect(hx - 4f, local.y - 11f, 8f, 6f), Ui.Accent, Ui.SlantTan);  // a deliberate grip
             }
             GUI.EndGroup();
 
@@ -182,7 +182,7 @@ namespace Streplay
                     // Centre the tooltip on the pointer, but let it overhang the track by at most
                     // 10 px on either side.
                     var r = new Rect(Mathf.Clamp(mp.x - w / 2f, tr.x - 10f, tr.xMax - w + 10f), tr.y - 42f, w, 24f);
-                    Ui.Slant(r, new Color(0f, 0f, 0f, 0.97f), 0.2126f);   // a plain slab
+                    Ui.Slant(r, new Color(0f, 0f, 0f, 0.97f), Ui.SlantTan);   // a plain slab
                     Ui.Fill(new Rect(r.x + 4f, r.yMax - 2f, r.width - 8f, 2f), Ui.Accent);
                     Ui.Text(r, pop, 12, Ui.Bright, true, TextAnchor.MiddleCenter);
                 }
@@ -349,7 +349,7 @@ namespace Streplay
             // The readout's slot is sized for the text "0.25x", so its width does not change as
             // the speed changes.
             var tag = Piece("0.25x", null, 0f);
-            Ui.Slant(tag, new Color(0, 0, 0, 0.6f), 0.2126f);
+            Ui.Slant(tag, new Color(0, 0, 0, 0.6f), Ui.SlantTan);
             Ui.Text(tag, $"{Speed:0.##}X", 13, Speed < 1f ? Ui.Warn : Ui.Bright, true, TextAnchor.MiddleCenter);
             if (Ui.Button(Piece("+", null, 0f), "+", false, Ui.Kind.Normal, null, 15, "Faster ( = )")) _speedIndex = Mathf.Min(Speeds.Length - 1, _speedIndex + 1);
             x += 14f;
