@@ -77,7 +77,7 @@ namespace Streplay
 
                     var spd = Plugin.FreeCamSpeed.Value * _speedMul;
                     if (UnityEngine.Input.GetKey(KeyCode.LeftShift)) spd *= 4f;
-                    if (UnityEngine.Input.GetKey(KeyCode.LeftControl)) spd *= FlyStep;  // precision move
+                    if (UnityEngine.Input.GetKey(KeyCode.LeftControl)) spd *= 0.25f;  // precision move
                     _freePos += rot * move * spd * dt;
 
                     _cam.transform.SetPositionAndRotation(_freePos, rot);

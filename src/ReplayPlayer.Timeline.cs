@@ -108,7 +108,7 @@ namespace Streplay
             var local = new Rect(0, 16f, tr.width, tr.height);
 
             // ruler
-            float step = new[] { 0.1f, FlyStep, 0.5f, 1f, 2f, 5f, 10f, 15f, 30f, 60f, 120f }
+            float step = new[] { 0.1f, 0.25f, 0.5f, 1f, 2f, 5f, 10f, 15f, 30f, 60f, 120f }
                 .FirstOrDefault(s => (v1 - v0) / s <= 12) is var s0 && s0 > 0 ? s0 : 120f;
             // Start at the first whole multiple of the step inside the view, so labels stay on
             // round times while panning.
