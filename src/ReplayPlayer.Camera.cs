@@ -160,10 +160,10 @@ namespace Streplay
                 // A hat is shown for every puppet except the viewed one, and only while its body
                 // graphics are active or there is nothing to check; the viewed player's hat stays
                 // hidden.
-                var deadBody = p != me && (p.Health == null || p.Health.graphics == null || p.Health.graphics.activeSelf);
-                if (p.HatRoot.activeSelf != deadBody)
+                var showHat = p != me && (p.Health == null || p.Health.graphics == null || p.Health.graphics.activeSelf);
+                if (p.HatRoot.activeSelf != showHat)
                 {
-                    p.HatRoot.SetActive(deadBody);
+                    p.HatRoot.SetActive(showHat);
                 }
             }
 
@@ -897,12 +897,12 @@ namespace Streplay
 
         private void DrawLoading()
         {
-            var w = new Rect(Ui.W / 2 - 190, Ui.H / 2 - 46, 380, 92);
-            Ui.Panel(w, 0);
-            Ui.Text(new Rect(w.x + 24, w.y + 14, w.width - 48, 28), "Loading replay".ToUpperInvariant(), 18, null, true);
-            Ui.Text(new Rect(w.x + 24, w.y + 40, w.width - 48, 20), _meta != null ? _meta.Scene : "", 12, Ui.Dim);
+            var panel = new Rect(Ui.W / 2 - 190, Ui.H / 2 - 46, 380, 92);
+            Ui.Panel(panel, 0);
+            Ui.Text(new Rect(panel.x + 24, panel.y + 14, panel.width - 48, 28), "Loading replay".ToUpperInvariant(), 18, null, true);
+            Ui.Text(new Rect(panel.x + 24, panel.y + 40, panel.width - 48, 20), _meta != null ? _meta.Scene : "", 12, Ui.Dim);
 
-            var bar = new Rect(w.x + 24, w.y + 68, w.width - 48, 4);
+            var bar = new Rect(panel.x + 24, panel.y + 68, panel.width - 48, 4);
             Ui.Fill(bar, Ui.Wash(0.08f));
             // The bar position cycles through -0.3 to 1.0 every 1.625 s; the clamps shrink the bar
             // near the right edge so it never draws past the track.
