@@ -21,10 +21,10 @@ namespace Streplay
             // time, large
             string clock = Fmt(_t);
             Ui.Text(new Rect(x, y - 2f, 160f, 34f), clock, 26, Ui.Bright, true, TextAnchor.MiddleLeft);
-            float after = Ui.Measure(clock, 26, true);
-            Ui.Text(new Rect(x + after + 8f, y + 6f, 100f, 24f), "/ " + Fmt(_data.Duration), 13, Ui.Dim, true, TextAnchor.MiddleLeft);
+            float clockW = Ui.Measure(clock, 26, true);
+            Ui.Text(new Rect(x + clockW + 8f, y + 6f, 100f, 24f), "/ " + Fmt(_data.Duration), 13, Ui.Dim, true, TextAnchor.MiddleLeft);
             // Leave a fixed width for the duration text after the clock, rather than measuring it.
-            x += after + 96f;
+            x += clockW + 96f;
 
             // what is playing
             x = HeaderChip(x, y + 4f, _data.Header.Scene + (_meta != null && _meta.Take > 0 ? $"  ·  take {_meta.Take}" : ""), Ui.Dim);
@@ -47,8 +47,7 @@ namespace Streplay
             }
 
             // the track
-            var tl = new Rect(tr.x + 20f, tr.y + 50f, tr.width - 40f, 40f);
-            DrawTrack(tl);
+            DrawTrack(new Rect(tr.x + 20f, tr.y + 50f, tr.width - 40f, 40f));
 
             // transport + the rest of the controls
             DrawControls(new Rect(tr.x + 20f, tr.y + 104f, tr.width - 40f, 34f));
@@ -99,7 +98,7 @@ namespace Streplay
 
             var markers = Markers;
             // Only kills inside the visible window are drawn and hit-tested.
-            var ko = _localKills.Where(k => k.Item1 >= v0 && k.Item1 <= v1).ToList();
+            var kills = _localKills.Where(k => k.Item1 >= v0 && k.Item1 <= v1).ToList();
 
             Ui.Slant(tr, Ui.Wash(0.06f), 0.12f);
             // Everything on the track is drawn inside a local group and in local
@@ -123,10 +122,10 @@ namespace Streplay
                 for (int i = 1; i < 5; i++)
                 { float xm = LocalX(t + step * i / 5f); if (xm < local.width) Ui.Fill(new Rect(xm, local.yMax - 4f, 1f, 4f), Ui.Wash(0.10f)); }
             }
-            float z = LocalX(_t);
+            float headX = LocalX(_t);
             // Shade the elapsed part of the track. The clamp keeps the shade inside the track when
             // the playhead is off-view.
-            Ui.Fill(new Rect(0, local.y, Mathf.Clamp(z, 0, local.width), local.height), Ui.Wash(0.05f));
+            Ui.Fill(new Rect(0, local.y, Mathf.Clamp(headX, 0, local.width), local.height), Ui.Wash(0.05f));
 
             // clip range
             if (_in != null || _out != null)
@@ -139,7 +138,7 @@ namespace Streplay
             }
 
             // kills, as a row of flat slanted ticks
-            foreach (var (kt, _) in ko)
+            foreach (var (kt, _) in kills)
                 Ui.Slant(new Rect(LocalX(kt) - 3f, local.yMax - 14f, 6f, 14f), Ui.Kill, Ui.SlantTan);
 
             // markers
@@ -175,7 +174,7 @@ namespace Streplay
                     foreach (var m in markers)
                         if (Mathf.Abs(TimeX(m.T) - mp.x) < 7f && mp.y < tr.y + 16f)
                             pop = Fmt(m.T) + "   " + m.Label;
-                    foreach (var (kt, v) in ko)
+                    foreach (var (kt, v) in kills)
                         if (Mathf.Abs(TimeX(kt) - mp.x) < 5f && mp.y > tr.yMax - 16f)
                             pop = Fmt(kt) + "   Kill: " + VictimName(v);
                     float w = Ui.Measure(pop, 12, true) + 30f;
