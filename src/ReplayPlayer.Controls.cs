@@ -39,8 +39,8 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         Ui.Text(new Rect(r.x + 22f, r.y + 40f, pw - 260f, 18f),
             $"{Fmt(a)} → {Fmt(b)}  ·  {(float)frames / fps:0.00} s of video  ·  {frames} frames", 12, Ui.Dim, false, anchor: TextAnchor.MiddleLeft);
 
-        float ss = Ui.AutoW("Start render", Ui.IconFilm, 36f, 14);
-        if (Ui.Button(new Rect(r.xMax - 52f - ss, r.y + 16f, ss, 36f), "Start render", false, Ui.Kind.Accent, Ui.IconFilm, 14, "Render the clip range (or from here to the end) from the camera you're in"))
+        float startW = Ui.AutoW("Start render", Ui.IconFilm, 36f, 14);
+        if (Ui.Button(new Rect(r.xMax - 52f - startW, r.y + 16f, startW, 36f), "Start render", false, Ui.Kind.Accent, Ui.IconFilm, 14, "Render the clip range (or from here to the end) from the camera you're in"))
             _startRender = true;
         if (Ui.Button(new Rect(r.xMax - 44f, r.y + 18f, 32f, 32f), "", false, Ui.Kind.Ghost, Ui.IconClose, 12, "Close (R)"))
             _renderPanel = false;
@@ -186,31 +186,31 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         Ui.Text(new Rect(fx + 152f, y, 300f, 30f), "around players, in your outline colours", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Viewmodel");
-        bool kv = KestrelViewmodels.Installed;
+        bool hasKestrel = KestrelViewmodels.Installed;
         // GUI.enabled is restored right after the control. Leaving it false would grey out
         // everything drawn after it.
-        GUI.enabled = kv;
+        GUI.enabled = hasKestrel;
         var vm = new Rect(fx, y, 200f, 30f);
         // Without the viewmodel mod, the control always shows Default, and the stored setting is
         // left untouched below.
-        int nv = Ui.Segmented(vm, new[] { "Default", "Kestrel" }, kv && Plugin.Viewmodel.Value == ViewmodelStyle.Kestrel ? 1 : 0);
+        int nv = Ui.Segmented(vm, new[] { "Default", "Kestrel" }, hasKestrel && Plugin.Viewmodel.Value == ViewmodelStyle.Kestrel ? 1 : 0);
         GUI.enabled = true;
-        if (kv) Plugin.Viewmodel.Value = nv == 1 ? ViewmodelStyle.Kestrel : ViewmodelStyle.Default;
-        Ui.Text(new Rect(fx + 212f, y, 300f, 30f), kv ? "Kestrel: as set in Minimal Viewmodels Reborn" : "Kestrel needs Minimal Viewmodels Reborn", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
+        if (hasKestrel) Plugin.Viewmodel.Value = nv == 1 ? ViewmodelStyle.Kestrel : ViewmodelStyle.Default;
+        Ui.Text(new Rect(fx + 212f, y, 300f, 30f), hasKestrel ? "Kestrel: as set in Minimal Viewmodels Reborn" : "Kestrel needs Minimal Viewmodels Reborn", 11, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 36f;
         Label("Folder");
         // Every keystroke in the folder field is stored at once. A blank value means the default
         // "renders" folder inside the replay folder, which is shown as a placeholder.
-        string fo = Ui.Field(new Rect(fx, y, pw - 160f, 30f), Plugin.RenderFolder.Value, 200);
-        if (fo != Plugin.RenderFolder.Value) Plugin.RenderFolder.Value = fo;
+        string folder = Ui.Field(new Rect(fx, y, pw - 160f, 30f), Plugin.RenderFolder.Value, 200);
+        if (folder != Plugin.RenderFolder.Value) Plugin.RenderFolder.Value = folder;
         if (string.IsNullOrWhiteSpace(Plugin.RenderFolder.Value))
             Ui.Text(new Rect(fx + 10f, y, pw - 180f, 30f), Path.Combine(Plugin.ReplayFolder.Value, "renders"), 12, Ui.Faint, false, anchor: TextAnchor.MiddleLeft);
         y += 40f;
-        string dir = Ffmpeg.Cached;
+        string ffmpegPath = Ffmpeg.Cached;
         // The ffmpeg line is only shown for video formats, since a PNG sequence does not need it.
         // The row space is still taken either way.
         if (Plugin.RenderFormatSetting.Value != RenderFormat.PngSequence)
-            Ui.Text(new Rect(lx, y, pw - 44f, 34f), dir != null ? $"ffmpeg: {dir}" : Ffmpeg.NotFoundMessage, 11, dir != null ? Ui.Faint : Ui.Warn, wrap: true);
+            Ui.Text(new Rect(lx, y, pw - 44f, 34f), ffmpegPath != null ? $"ffmpeg: {ffmpegPath}" : Ffmpeg.NotFoundMessage, 11, ffmpegPath != null ? Ui.Faint : Ui.Warn, wrap: true);
         y += 34f;
         if (_renderSummary != null)
             Ui.Text(new Rect(lx, y, pw - 44f, 34f), _renderSummary, 11, Ui.Good, wrap: true);
