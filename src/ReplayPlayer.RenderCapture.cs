@@ -338,8 +338,8 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
         var ap = _audioPass;
         // Need and Frames count samples; dividing by the rate gives seconds, e.g. 480000 at 48000
         // Hz is 10 s.
-        float sec = Mathf.Max(1, AudioSettings.outputSampleRate);
-        float need = ap.Need / sec, got = ap.Recording ? ap.Tap.Frames / sec : 0f;
+        float rate = Mathf.Max(1, AudioSettings.outputSampleRate);
+        float need = ap.Need / rate, got = ap.Recording ? ap.Tap.Frames / rate : 0f;
         var panel = new Rect(Ui.W / 2f - 330f, Ui.H - 140f, 660f, 104f);
         Ui.Panel(panel);
         Ui.Text(new Rect(panel.x + 24f, panel.y + 12f, 420f, 28f), "Recording the sound".ToUpperInvariant(),
