@@ -133,11 +133,11 @@ namespace Streplay
                             if (tag < 0) { rp.Truncated = true; break; }
                             // The footer carries the duration and ends reading; any bytes after it
                             // are never read.
-                            if (tag == 0xFF) { rp.Duration = r.ReadSingle(); break; }
+                            if (tag == Rec.End) { rp.Duration = r.ReadSingle(); break; }
 
                             switch ((byte)tag)
                             {
-                                case 1:
+                                case Rec.ObjectInfo:
                                 {
                                     var o = new ObjectInfo
                                     {
@@ -175,7 +175,7 @@ namespace Streplay
                                     rp.Objects.Add(o);
                                     break;
                                 }
-                                case 6:
+                                case Rec.PlayerInfo:
                                 {
                                     int obj = r.ReadInt32();
                                     var p = new PlayerInfo
@@ -194,14 +194,14 @@ namespace Streplay
                                     }
                                     break;
                                 }
-                                case 13:
+                                case Rec.Cosmetics:
                                 {
                                     int obj = r.ReadInt32();
                                     var c = new Cosmetics { Mat = r.ReadInt32(), Cig = r.ReadInt32(), Hat = r.ReadString() };
                                     if (live.TryGetValue(obj, out int i)) rp.Objects[i].Cosmetics = c;
                                     break;
                                 }
-                                case 3:
+                                case Rec.Despawn:
                                 {
                                     float t = r.ReadSingle();
                                     int obj = r.ReadInt32();
@@ -211,12 +211,12 @@ namespace Streplay
                                     live.Remove(obj);
                                     break;
                                 }
-                                case 2:
+                                case Rec.Frame:
                                 {
                                     rp.Frames.Add(ReadFrame(r, live, version, boneRoots));
                                     break;
                                 }
-                                case 4:
+                                case Rec.Event:
                                 {
                                     var e = ReadEvent(r, live);
                                     // Claim only the waiting sounds with this RPC's timestamp.
@@ -232,14 +232,14 @@ namespace Streplay
                                     rp.Events.Add(e);
                                     break;
                                 }
-                                case 10:
+                                case Rec.Sound:
                                 {
                                     var s = ReadSound(r, live);
                                     rp.Sounds.Add(s);
                                     if (s.InRpc) now.Add(s);
                                     break;
                                 }
-                                case 11:
+                                case Rec.AudioSrc:
                                 {
                                     var s = new AudioSrcInfo { Id = r.ReadInt32() };
                                     s.Obj = Resolve(live, r.ReadInt32());
@@ -248,7 +248,7 @@ namespace Streplay
                                     rp.AudioSources[s.Id] = s;
                                     break;
                                 }
-                                case 12:
+                                case Rec.AudioFrame:
                                 {
                                     // States attach to the most recent frame; before any frame
                                     // they go to index 0 with time 0.
@@ -279,7 +279,7 @@ namespace Streplay
                                     }
                                     break;
                                 }
-                                case 14:
+                                case Rec.View:
                                 {
                                     int f  = Math.Max(0, rp.Frames.Count - 1);
                                     var v = new ViewState { Lens = r.ReadSingle(), Saturation = r.ReadSingle(), VmFov = r.ReadSingle() };
@@ -290,7 +290,7 @@ namespace Streplay
                                     else { rp.ViewFrames.Add(f); rp.ViewStates.Add(v); }
                                     break;
                                 }
-                                case 7:
+                                case Rec.UiElement:
                                 {
                                     var e = new UiElementInfo { Id = r.ReadInt32(), Anchor = r.ReadByte(), Path = r.ReadString(), Kind = (UiKind)r.ReadByte() };
                                     if (version >= 5)
@@ -309,13 +309,13 @@ namespace Streplay
                                     rp.Ui[e.Id] = e;
                                     break;
                                 }
-                                case 9:
+                                case Rec.UiString:
                                 {
                                     int id = r.ReadInt32();
                                     rp.UiStrings[id] = r.ReadString();
                                     break;
                                 }
-                                case 8:
+                                case Rec.UiFrame:
                                 {
                                     int f  = Math.Max(0, rp.Frames.Count - 1);
                                     int n  = r.ReadUInt16();
@@ -330,7 +330,7 @@ namespace Streplay
                                     }
                                     break;
                                 }
-                                case 5:
+                                case Rec.Marker:
                                     rp.Markers.Add(new Marker { T = r.ReadSingle(), Label = r.ReadString(), Auto = r.ReadBoolean() });
                                     break;
                                 default:
@@ -487,14 +487,14 @@ namespace Streplay
             byte kind = r.ReadByte();
             switch (kind)
             {
-                case 0: return null;
-                case 1: return r.ReadBoolean();
-                case 2: return r.ReadInt32();
-                case 3: return r.ReadSingle();
-                case 4: return r.ReadString();
-                case 5: return r.ReadVec3();
-                case 6: return r.ReadQuat();
-                case 7:
+                case ArgTag.Null: return null;
+                case ArgTag.Bool: return r.ReadBoolean();
+                case ArgTag.Int: return r.ReadInt32();
+                case ArgTag.Float: return r.ReadSingle();
+                case ArgTag.String: return r.ReadString();
+                case ArgTag.Vec3: return r.ReadVec3();
+                case ArgTag.Quat: return r.ReadQuat();
+                case ArgTag.ObjRef:
                 {
                     int obj = r.ReadInt32();
                     string path = r.ReadString();
@@ -504,16 +504,16 @@ namespace Streplay
                     return i < 0 ? null : (object)new ArgObjRef { Obj = i, Path = path };
                 }
                 // Scene references are kept as a path and resolved against the scene at playback.
-                case 8: return new ArgSceneRef { Path = r.ReadString() };
-                case 9:  return r.ReadInt64();
-                case 10: return r.ReadDouble();
-                case 11: return r.ReadUInt32();
-                case 12: return r.ReadByte();
-                case 13: return r.ReadInt16();
-                case 14: return r.ReadUInt16();
-                case 15: return r.ReadUInt64();
-                case 16: return new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                case 17: return new Vector2(r.ReadSingle(), r.ReadSingle());
+                case ArgTag.SceneRef: return new ArgSceneRef { Path = r.ReadString() };
+                case ArgTag.Long: return r.ReadInt64();
+                case ArgTag.Double: return r.ReadDouble();
+                case ArgTag.UInt: return r.ReadUInt32();
+                case ArgTag.Byte: return r.ReadByte();
+                case ArgTag.Short: return r.ReadInt16();
+                case ArgTag.UShort: return r.ReadUInt16();
+                case ArgTag.ULong: return r.ReadUInt64();
+                case ArgTag.Color: return new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                case ArgTag.Vec2: return new Vector2(r.ReadSingle(), r.ReadSingle());
                 default: throw new InvalidDataException($"Unknown arg tag {kind}");
             }
         }
