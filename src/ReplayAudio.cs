@@ -97,7 +97,7 @@ namespace Streplay
                 // up behind a stall.
                 if (s.T <= from || s.Rpc != null || to - s.T > 0.5f) continue;
                 // A sound anchored on a replayed effect is left to the effect rather than played a second time.
-                if ((s.Flags & 8) != 0 && IsEffectObject != null)
+                if ((s.Flags & SoundFlags.ScenePath) != 0 && IsEffectObject != null)
                 {
                     Transform fromAnchor = ResolveAnchor(s.Obj, s.Path, s.Flags);
                     if (fromAnchor != null && IsEffectObject.Invoke(fromAnchor.root.gameObject))
@@ -186,13 +186,13 @@ namespace Streplay
                 if (po?.Go == null) return null;
                 return !string.IsNullOrEmpty(path) ? po.Go.transform.Find(path) : po.Go.transform;
             }
-            if ((flags & 4) != 0)
+            if ((flags & SoundFlags.Ddol) != 0)
             {
                 SoundManager manager = SoundManager.Instance;
                 return manager != null ? FindScenePath(manager.gameObject.scene, path) : null;
             }
             // A live scene object, found by its path in the active scene.
-            return (flags & 8) != 0 ? FindScenePath(SceneManager.GetActiveScene(), path) : null;
+            return (flags & SoundFlags.ScenePath) != 0 ? FindScenePath(SceneManager.GetActiveScene(), path) : null;
         }
 
         internal static Transform FindScenePath(Scene scene, string path)

@@ -92,7 +92,7 @@ namespace Streplay
         /// Bit 0 of Flags marks a sound raised during an RPC; the reader holds such sounds until
         /// the next RPC record claims them.
         /// </summary>
-        public bool  InRpc { get { return (Flags & 1) != 0; } }
+        public bool  InRpc { get { return (Flags & SoundFlags.InRpc) != 0; } }
 
         /// <summary>Playback voice.</summary>
         public byte   SourceIndex;
