@@ -121,7 +121,7 @@ namespace Streplay
                     var boneRoots = new Dictionary<int, bool[]>();
 
                     // Sounds whose cause is an RPC, waiting for that RPC's own record.
-                    var now = new List<SoundEvent>();
+                    var waiting = new List<SoundEvent>();
 
                     try
                     {
@@ -220,7 +220,7 @@ namespace Streplay
                                 {
                                     var e = ReadEvent(r, live);
                                     // Claim only the waiting sounds with this RPC's timestamp.
-                                    foreach (var s in now)
+                                    foreach (var s in waiting)
                                         if (s.T == e.T)
                                         {
                                             s.Rpc = e;
@@ -228,7 +228,7 @@ namespace Streplay
                                         }
                                     // Waiting sounds with a different timestamp are dropped
                                     // unclaimed, so they never attach to a later RPC.
-                                    now.Clear();
+                                    waiting.Clear();
                                     rp.Events.Add(e);
                                     break;
                                 }
@@ -236,7 +236,7 @@ namespace Streplay
                                 {
                                     var s = ReadSound(r, live);
                                     rp.Sounds.Add(s);
-                                    if (s.InRpc) now.Add(s);
+                                    if (s.InRpc) waiting.Add(s);
                                     break;
                                 }
                                 case Rec.AudioSrc:
@@ -270,8 +270,8 @@ namespace Streplay
                                         // A new play starts when there was no state, the last one
                                         // had stopped, or the PlayCount or clip changed; otherwise
                                         // the start time carries over.
-                                        bool again = last < 0 || !src.States[last].Playing || src.States[last].PlayCount != st.PlayCount || src.States[last].Clip != st.Clip;
-                                        st.StartT = again ? t : src.States[last].StartT;
+                                        bool newPlay = last < 0 || !src.States[last].Playing || src.States[last].PlayCount != st.PlayCount || src.States[last].Clip != st.Clip;
+                                        st.StartT = newPlay ? t : src.States[last].StartT;
                                         // A second update in the same frame replaces the first so
                                         // each frame keeps one state.
                                         if (last >= 0 && src.Frames[last] == f) src.States[last] = st;
@@ -368,7 +368,7 @@ namespace Streplay
         {
             var f = new Frame { T = r.ReadSingle(), CamPos = r.ReadVec3(), CamRot = r.ReadQuat(), CamFov = r.ReadSingle() };
             int n = r.ReadUInt16();
-            var list = new List<ObjState>(n);
+            var states = new List<ObjState>(n);
             for (int k = 0; k < n; k++)
             {
                 int obj = r.ReadInt32();
@@ -430,9 +430,9 @@ namespace Streplay
                 }
                 // The record is always read in full, even when the object is not alive, so the
                 // stream stays aligned; the state is then discarded.
-                if (s.Obj >= 0) list.Add(s);
+                if (s.Obj >= 0) states.Add(s);
             }
-            f.Objects = list.ToArray();
+            f.Objects = states.ToArray();
             return f;
         }
 
