@@ -501,7 +501,7 @@ namespace Streplay
                     int i = Resolve(live, obj);
                     // A reference to an object that is not alive becomes null, the same as an
                     // absent argument.
-                    return i < 0 ? null : (object)new ArgObjRef { Obj = i, Path = path };
+                    return i < 0 ? null : new ArgObjRef { Obj = i, Path = path };
                 }
                 // Scene references are kept as a path and resolved against the scene at playback.
                 case ArgTag.SceneRef: return new ArgSceneRef { Path = r.ReadString() };
