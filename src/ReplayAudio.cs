@@ -145,36 +145,36 @@ namespace Streplay
                 // An out-of-range index falls back to the first source, or null if there is none.
                 src = s.SourceIndex < all.Length ? all[s.SourceIndex] : all.FirstOrDefault();
             }
-            AudioSource third;
+            AudioSource voice;
             // Scene sources (Obj < 0) are remembered so StopAll can silence them; a puppet's
             // sources are already in _puppetSources.
-            if (src != null && src.isActiveAndEnabled) { third = src; if (s.Obj < 0) _usedSources.Add(src); }
+            if (src != null && src.isActiveAndEnabled) { voice = src; if (s.Obj < 0) _usedSources.Add(src); }
             else
             {
-                third = Take();
+                voice = Take();
                 if (src != null)
-                    CopySettings(src, third);
+                    CopySettings(src, voice);
                 else
                 {
-                    third.outputAudioMixerGroup = null;
-                    third.spatialBlend = s.SpatialBlend;
+                    voice.outputAudioMixerGroup = null;
+                    voice.spatialBlend = s.SpatialBlend;
                     // Rolloff values 0 and 1 map straight onto the enum.
-                    third.rolloffMode = s.Rolloff == 2 ? AudioRolloffMode.Logarithmic : (AudioRolloffMode)s.Rolloff; // 2 is Custom: fall back
-                    third.minDistance = s.MinDistance; third.maxDistance = s.MaxDistance;
-                    third.dopplerLevel = 0f;
+                    voice.rolloffMode = s.Rolloff == 2 ? AudioRolloffMode.Logarithmic : (AudioRolloffMode)s.Rolloff; // 2 is Custom: fall back
+                    voice.minDistance = s.MinDistance; voice.maxDistance = s.MaxDistance;
+                    voice.dopplerLevel = 0f;
                 }
                 Vector3 p = a != null ? a.position : s.Pos;
                 // 2D sounds are placed on the listener.
-                if (third.spatialBlend < 0.01f && _listener != null) p = _listener.position;
-                third.transform.position = p;
+                if (voice.spatialBlend < 0.01f && _listener != null) p = _listener.position;
+                voice.transform.position = p;
             }
-            third.pitch = s.Pitch;
-            third.volume = s.SourceVolume;
+            voice.pitch = s.Pitch;
+            voice.volume = s.SourceVolume;
             AudioCapture.OwnPlay = true; // this playback is ours; only the game's own PlayOneShot calls are captured
             // The finally clears the flag even if PlayOneShot throws, so later game sounds are
             // still captured.
-            try { third.PlayOneShot(clip, s.VolumeScale); } finally { AudioCapture.OwnPlay = false; }
-            if (LogEach) Plugin.Log.LogDebug("[sound] t=" + s.T.ToString("0.00") + " clip=" + s.Clip + " via=" + (third == src ? "source" : "standin") + " anchor=" + (s.Obj >= 0 ? _data.Objects[s.Obj].Name + "/" + s.Path : s.Path) + " 2d=" + (s.SpatialBlend < 0.01f) + " rpc=" + (s.Rpc?.Method ?? "-"));
+            try { voice.PlayOneShot(clip, s.VolumeScale); } finally { AudioCapture.OwnPlay = false; }
+            if (LogEach) Plugin.Log.LogDebug("[sound] t=" + s.T.ToString("0.00") + " clip=" + s.Clip + " via=" + (voice == src ? "source" : "standin") + " anchor=" + (s.Obj >= 0 ? _data.Objects[s.Obj].Name + "/" + s.Path : s.Path) + " 2d=" + (s.SpatialBlend < 0.01f) + " rpc=" + (s.Rpc?.Method ?? "-"));
             return true;
         }
 
@@ -250,8 +250,8 @@ namespace Streplay
             // Names already found missing skip the costly scan of every loaded clip.
             if (_missing.Contains(name)) return null;
             // Pick up clips that loaded since the last look.
-            foreach (AudioClip all in Resources.FindObjectsOfTypeAll<AudioClip>())
-                if (all != null && (!_clips.TryGetValue(all.name, out var had) || had == null)) _clips[all.name] = all;
+            foreach (AudioClip loaded in Resources.FindObjectsOfTypeAll<AudioClip>())
+                if (loaded != null && (!_clips.TryGetValue(loaded.name, out var had) || had == null)) _clips[loaded.name] = loaded;
             if (_clips.TryGetValue(name, out c) && c != null) return c;
             _missing.Add(name);
             Plugin.Log.LogWarning("Replay sound clip '" + name + "' isn't loaded; it will be silent");
