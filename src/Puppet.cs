@@ -363,14 +363,14 @@ namespace Streplay
             // live one; null means the caller skips this object.
             if (proto == null || IsSessionObject(proto.gameObject)) return null;
             var src = proto.gameObject;
-            bool was = src.activeSelf;
+            bool wasActive = src.activeSelf;
             // Deactivating the prefab before cloning keeps Awake and OnEnable from running on the
             // clone, so its gameplay scripts stay inert until they can be neutralized; the finally
             // restores the prefab's own active state even if Instantiate throws.
             src.SetActive(false);
             GameObject clone;
             try { clone = UnityEngine.Object.Instantiate(src); }
-            finally { src.SetActive(was); }
+            finally { src.SetActive(wasActive); }
             clone.name = info.Name + " [replay]";
             return clone;
         }
