@@ -31,30 +31,30 @@ namespace Streplay
                 return null;
             // Candidates are tried in insertion order, so the configured path beats the drop
             // folder, which beats this dll's folder, the plugin folders and then PATH.
-            List<string> c = new List<string>();
+            List<string> candidates = new List<string>();
             // Quotes are stripped because a path pasted from a file manager often keeps them.
             string configured = Plugin.FfmpegPath.Value?.Trim().Trim('"');
             if (!string.IsNullOrEmpty(configured))
             {
                 // The configured value may name the exe itself or a folder holding it, directly or
                 // under bin.
-                c.Add(configured);
+                candidates.Add(configured);
                 // Path.Combine throws on invalid path characters; a bad setting just adds no
                 // folder candidates.
-                try { c.Add(Path.Combine(configured, "ffmpeg.exe")); c.Add(Path.Combine(configured, "bin", "ffmpeg.exe")); } catch { }
+                try { candidates.Add(Path.Combine(configured, "ffmpeg.exe")); candidates.Add(Path.Combine(configured, "bin", "ffmpeg.exe")); } catch { }
             }
-            c.Add(Path.Combine(DropFolder, "ffmpeg.exe"));
-            c.Add(Path.Combine(DropFolder, "bin", "ffmpeg.exe"));
+            candidates.Add(Path.Combine(DropFolder, "ffmpeg.exe"));
+            candidates.Add(Path.Combine(DropFolder, "bin", "ffmpeg.exe"));
             // Next to this dll.
-            try { c.Add(Path.Combine(Path.GetDirectoryName(typeof(Ffmpeg).Assembly.Location) ?? "", "ffmpeg.exe")); } catch { }
+            try { candidates.Add(Path.Combine(Path.GetDirectoryName(typeof(Ffmpeg).Assembly.Location) ?? "", "ffmpeg.exe")); } catch { }
             try
             {
                 // Only plugin folders and one level of subfolders below them are searched.
                 foreach (string pluginDir in Directory.GetDirectories(Paths.PluginPath))
                 {
-                    c.Add(Path.Combine(pluginDir, "ffmpeg.exe"));
+                    candidates.Add(Path.Combine(pluginDir, "ffmpeg.exe"));
                     foreach (string sub in Directory.GetDirectories(pluginDir))
-                        c.Add(Path.Combine(sub, "ffmpeg.exe"));
+                        candidates.Add(Path.Combine(sub, "ffmpeg.exe"));
                 }
             }
             catch { }
@@ -63,10 +63,10 @@ namespace Streplay
                 try
                 {
                     if (dir.Trim().Length > 0)
-                        c.Add(Path.Combine(dir.Trim().Trim('"'), "ffmpeg.exe"));
+                        candidates.Add(Path.Combine(dir.Trim().Trim('"'), "ffmpeg.exe"));
                 }
                 catch { }
-            foreach (string path in c)
+            foreach (string path in candidates)
                 try
                 {
                     // Only .exe paths count, so a configured folder that merely exists is not
