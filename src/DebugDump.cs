@@ -47,8 +47,7 @@ internal sealed class DebugDump : MonoBehaviour
                         }
                     }
                 }
-                var objs = cm.Objects;
-                foreach (var n in objs.Spawned.Values
+                foreach (var n in cm.Objects.Spawned.Values
                     .Where(n => n != null && n.ParentNetworkObject == null)
                     .OrderBy(n => n.ObjectId))
                 {
