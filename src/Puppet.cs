@@ -36,7 +36,7 @@ namespace Streplay
         public GameObject HatPrefab;
         public bool Seen;
         public bool VmShown;
-        public ObjState CurS, CurN;
+        public ObjState CurState, NextState;
         public float CurAlpha;
         public Vector3 PovPos;
 

@@ -197,7 +197,7 @@ namespace Streplay
         private static bool Sliding(Puppet p)
         {
             var fpc = p.Go.GetComponent<FirstPersonController>();
-            if (fpc == null || p.CurS?.Anims == null)
+            if (fpc == null || p.CurState?.Anims == null)
             {
                 return false;
             }
@@ -211,13 +211,13 @@ namespace Streplay
             // The recorded animator parameters are matched by the animator's index in the puppet;
             // a mismatch in index or parameter count means no slide.
             var idx = System.Array.IndexOf(p.Anims, anim);
-            if (idx < 0 || idx >= p.CurS.Anims.Length)
+            if (idx < 0 || idx >= p.CurState.Anims.Length)
             {
                 return false;
             }
 
             var pars = p.AnimParams[idx];
-            var vals = p.CurS.Anims[idx].Params;
+            var vals = p.CurState.Anims[idx].Params;
             if (pars == null || pars.Length != vals.Length)
             {
                 return false;
@@ -346,7 +346,7 @@ namespace Streplay
                     continue;
                 }
 
-                if (p.CurS?.BoneRot != null)
+                if (p.CurState?.BoneRot != null)
                 {
                     ApplyBones(p);
                 }
@@ -371,7 +371,7 @@ namespace Streplay
                     continue;
                 }
 
-                if (InFirstPerson(p) && p.Seen && p.CurS != null && p.CurS.VmPos != null && p.CurS.VmActive)
+                if (InFirstPerson(p) && p.Seen && p.CurState != null && p.CurState.VmPos != null && p.CurState.VmActive)
                 {
                     ShowViewmodel(p);
                 }
@@ -653,10 +653,10 @@ namespace Streplay
 
         private static void ApplyBones(Puppet p)
         {
-            var cur = p.CurS;
+            var cur = p.CurState;
             // Falls back to the current sample when the next one is missing or has a different
             // bone count, so the Slerp below never indexes past next.BoneRot.
-            var next = p.CurN != null && p.CurN.BoneRot != null && p.CurN.BoneRot.Length == cur.BoneRot.Length ? p.CurN : cur;
+            var next = p.NextState != null && p.NextState.BoneRot != null && p.NextState.BoneRot.Length == cur.BoneRot.Length ? p.NextState : cur;
             var alpha = p.CurAlpha;
             var isRoot = p.Info.BoneIsRoot;
 
@@ -711,10 +711,10 @@ namespace Streplay
                 }
             }
 
-            var cur = p.CurS;
+            var cur = p.CurState;
             // Same fallback as for bones: an absent or differently sized next sample means no
             // interpolation.
-            var next = p.CurN != null && p.CurN.VmPos != null && p.CurN.VmPos.Length == cur.VmPos.Length ? p.CurN : cur;
+            var next = p.NextState != null && p.NextState.VmPos != null && p.NextState.VmPos.Length == cur.VmPos.Length ? p.NextState : cur;
             var alpha = p.CurAlpha;
 
             var n = System.Math.Min(p.Vm.Length, cur.VmPos.Length);
@@ -933,8 +933,8 @@ namespace Streplay
         /// <summary>
         /// A negative end value means no zoom window, so the whole replay is shown.
         /// </summary>
-        private float ViewStart => _v1 < 0f ? 0f : _v0;
+        private float ViewStart => _zoomEnd < 0f ? 0f : _zoomStart;
 
-        private float ViewEnd => _v1 < 0f ? _data.Duration : _v1;
+        private float ViewEnd => _zoomEnd < 0f ? _data.Duration : _zoomEnd;
     }
 }

@@ -342,10 +342,10 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 
     internal void TestZoom(float a, float b)
     {
-        // An empty or inverted range sets _v1 to -1 and leaves _v0 as it is.
-        if (b <= a) { _v1 = -1f; return; }
-        _v0 = a;
-        _v1 = b;
+        // An empty or inverted range sets _zoomEnd to -1 and leaves _zoomStart as it is.
+        if (b <= a) { _zoomEnd = -1f; return; }
+        _zoomStart = a;
+        _zoomEnd = b;
     }
 
     internal void TestHelp(bool on) => _help = on;
@@ -417,7 +417,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
                 var item = _puppets[idx].Go.transform;
                 var point = p.HandPoints.Length > hand ? p.HandPoints[hand] : null;
                 if (point == null) continue;
-                var rec = _puppets[idx].CurS;
+                var rec = _puppets[idx].CurState;
                 Plugin.Log.LogDebug($"[held] {p.DisplayName}{(p.IsLocalPlayer ? " (you)" : "")} hand{hand} {_puppets[idx].Info.Name}: "
                     + $"item→handpoint {Vector3.Distance(item.position, point.position):0.000}m, "
                     + $"recorded→handpoint {(rec != null ? Vector3.Distance(rec.Pos, point.position) : -1f):0.000}m, "

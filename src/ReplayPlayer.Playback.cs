@@ -595,8 +595,8 @@ namespace Streplay
                 ApplyAnimator(p, k, s.Anims[k], k < n.Anims.Length ? n.Anims[k] : null, alpha);
             }
 
-            p.CurS = s;
-            p.CurN = n;
+            p.CurState = s;
+            p.NextState = n;
             p.CurAlpha = alpha;
             if (s.HasPlayer)
             {

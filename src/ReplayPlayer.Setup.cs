@@ -211,7 +211,7 @@ namespace Streplay
             _phase = Phase.Loading;
             _loadError = null;
             _meta = meta;
-            _v1 = -1f;
+            _zoomEnd = -1f;
             _uiVisible = true;
             // Waits a frame before the blocking file read.
             yield return null;

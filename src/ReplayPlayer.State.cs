@@ -22,7 +22,7 @@ namespace Streplay
 
         RaycastHit[] _hits = new RaycastHit[16];
 
-        float _v1 = -1f, _staticFov = 50f;
+        float _zoomEnd = -1f, _staticFov = 50f;
         Puppet[] _puppets = Array.Empty<Puppet>();
         int[] _nextLookup = Array.Empty<int>();
         int _speedIndex = 4;

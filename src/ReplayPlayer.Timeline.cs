@@ -75,16 +75,16 @@ namespace Streplay
             float v0 = ViewStart, v1 = Mathf.Max(v0 + 0.5f, ViewEnd);
 
             // Following the playhead across a zoomed-in view: keep it on screen.
-            if (_v1 >= 0f && _playing && _drag == Drag.None)
+            if (_zoomEnd >= 0f && _playing && _drag == Drag.None)
             {
                 if (_t > v1 || _t < v0)
                 {
                     float span = v1 - v0;
                     // Re-anchor the view so the playhead sits 10% in from the left edge, keeping
-                    // the span. For example, a 20 s span with _t = 47 gives _v0 = 45, _v1 = 65.
+                    // the span. For example, a 20 s span with _t = 47 gives _zoomStart = 45, _zoomEnd = 65.
                     // The clamp keeps the window inside the replay.
-                    _v0 = Mathf.Clamp(_t - span * 0.1f, 0f, dur - span);
-                    _v1 = _v0 + span;
+                    _zoomStart = Mathf.Clamp(_t - span * 0.1f, 0f, dur - span);
+                    _zoomEnd = _zoomStart + span;
                 }
             }
             var ev = Event.current;
@@ -188,7 +188,7 @@ namespace Streplay
             }
 
             // a thin minimap under the track when zoomed
-            if (_v1 >= 0f)
+            if (_zoomEnd >= 0f)
             {
                 var mm = new Rect(tr.x, tr.yMax + 6f, tr.width, 4f);
                 Ui.Fill(mm, Ui.Wash(0.07f));
@@ -212,7 +212,7 @@ namespace Streplay
                         float mx = ev.mousePosition.x;
                         // Double-click without Shift resets the zoom and eats the click, so it
                         // neither scrubs nor starts a range.
-                        if (ev.clickCount == 2 && !ev.shift) { _v1 = -1f; ev.Use(); break; }
+                        if (ev.clickCount == 2 && !ev.shift) { _zoomEnd = -1f; ev.Use(); break; }
                         GUIUtility.hotControl = id;
                         GUIUtility.keyboardControl = 0;
                         // Handles are tested before Shift and markers, so grabbing an existing In
@@ -282,10 +282,10 @@ namespace Streplay
                         // span by 1.25 out or 0.8 in, so one notch out and one in gets back to the
                         // same span.
                         float ns = Mathf.Clamp(span * factor, Mathf.Min(1f, dur), dur);
-                        // Once zoomed out to the whole replay, drop back to "no zoom" (_v1 < 0)
+                        // Once zoomed out to the whole replay, drop back to "no zoom" (_zoomEnd < 0)
                         // rather than keep a window equal to the duration.
-                        if (ns >= dur - 0.001f) { _v1 = -1f; }
-                        else { float a = Mathf.Clamp(at - (at - v0) * ns / span, 0f, dur - ns); _v0 = a; _v1 = a + ns; }
+                        if (ns >= dur - 0.001f) { _zoomEnd = -1f; }
+                        else { float a = Mathf.Clamp(at - (at - v0) * ns / span, 0f, dur - ns); _zoomStart = a; _zoomEnd = a + ns; }
                         ev.Use();
                     }
                     break;

@@ -89,7 +89,7 @@ internal sealed partial class ReplayPlayer : MonoBehaviour
 	float _dragAnchor;
 	bool _wasPlaying;
 	int _lastScrubFrame;
-	float _v0;
+	float _zoomStart;
 	Vector2 _sideScroll;
 
 	void FindLocalKills()

@@ -308,7 +308,7 @@ public sealed class PlaybackTests(HostFixture host)
         Assert.Null(Out());
 
         // A kill in the side panel clips around it and seeks to its start.
-        float kill = Get<List<(float t, int killer)>>("_localKills").Single().t;
+        float kill = Get<List<(float t, int victim)>>("_localKills").Single().t;
         var row = HostScreen.Texts.Last(x => x.Text == "CLIP").Rect;
         host.Run($"click {row.center.x} {row.center.y}");
         float a = Mathf.Max(0f, kill - Plugin.HighlightPreroll.Value), b = Mathf.Min(dur, kill + Plugin.HighlightPostroll.Value);
